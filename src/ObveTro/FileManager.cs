@@ -1097,7 +1097,7 @@ namespace ObveTro
 		
 		public static string NameFromPath(string path)
 		{
-			int k = path.LastIndexOf('\\');
+			int k = path.LastIndexOfAny(new char[] { '\\', '/' });
 			string name = path;
 			if (k >= 0)
 				name = name.Substring(k+1);
@@ -1141,7 +1141,7 @@ namespace ObveTro
 		
 		public static string DirFromPath(string path)
 		{
-			int k = path.LastIndexOf('\\');
+			int k = path.LastIndexOfAny(new char[] { '\\', '/' });
 			string dir;
 			if (k >= 0)
 				dir = path.Substring(0, k);

@@ -193,7 +193,7 @@ namespace ObveTro
 				currentDirectory = RegistryManager.ReadString("Preferences", "Directory", null);
 				if(currentDirectory == null) {
 					currentDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-					currentDirectory += @"\ObveTro";
+					currentDirectory = Path.Combine(currentDirectory, "ObveTro");
 					if(!Directory.Exists(currentDirectory)) {
 						Directory.CreateDirectory(currentDirectory);
 					}
@@ -602,7 +602,7 @@ namespace ObveTro
 			if(this.listView.Items.Count == 0) return false;
 
 			try {
-				ListViewItem item = this.listView.Items[0];
+				ListViewItem item = this.listView.Items[index];
 
 				string path = (string) item.Tag;
 
@@ -828,7 +828,7 @@ namespace ObveTro
 			int index = -1;
 			// In name order the new entry goes before the first name that compares greater, and -1
 			// means it is appended. Any other sort order puts the new entry at the top.
-			if(fileList.SortBy == SortOption.Name) {
+			if(fileList.SortBy == SortOption.AZ) {
 				for(int i = 0; i < fileList.Count; i++) {
 					if(name.CompareTo(fileList[i].Name) < 0) {
 						index = i;

@@ -1023,7 +1023,7 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            ArrayList selectedIndices = Outline.SelectedIndices;
+            int[] selectedIndices = Outline.SelectedIndices;
 
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())
@@ -1054,7 +1054,7 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            ArrayList selectedIndices = Outline.SelectedIndices;
+            int[] selectedIndices = Outline.SelectedIndices;
 
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())
@@ -1081,7 +1081,7 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            ArrayList selectedIndices = Outline.SelectedIndices;
+            int[] selectedIndices = Outline.SelectedIndices;
 
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())

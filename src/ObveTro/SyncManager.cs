@@ -241,7 +241,7 @@ namespace ObveTro
                 // Only *.cn files take part. The history .lst files in the same folders are never
                 // treated as notes.
                 string syncPath = devicePath + @"\*.cn";
-                FileList files = rapi.EnumFiles(syncPath);
+                OpenNETCF.Desktop.Communication.FileList files = rapi.EnumFiles(syncPath);
                 // Check for the sync history file in the PC notes folder. A log of the last sync is stored in a file
                 // such as cnsync-2006-01-01-06-43-25.lst. It contains one entry per line.
                 // A copy is also saved in the notes folder on the device.
@@ -271,8 +271,7 @@ namespace ObveTro
                 }
                 string currentDir = NoteListView.CurrentDirectory;
                 // The timestamp to the second gives each run its own history file name.
-                newSyncFile = currentDir + @"\cnsync-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".lst";
-                newSyncFile = newSyncFile.Replace('/', '-');
+                newSyncFile = currentDir + @"\cnsync-" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss").Replace('/', '-') + ".lst";
                 string logFile = currentDir + @"\cnsync.log";
                 // Prepare a list of the things we want to do
                 localPath = NoteListView.CurrentDirectory;
@@ -598,7 +597,7 @@ namespace ObveTro
         /// empty list or no match. The search is linear, so planning is quadratic in the note
         /// count.
         /// </summary>
-        private FileInformation FindOnDevice(string path, FileList list)
+        private FileInformation FindOnDevice(string path, OpenNETCF.Desktop.Communication.FileList list)
         {
             if (list == null)
             {
