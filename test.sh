@@ -6,4 +6,4 @@ cd "$(dirname "$0")"
 dotnet build tests/ObveTro.Tests/ObveTro.Tests.csproj
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 export HOME=$(mktemp -d) MONO_IOMAP=all
-xvfb-run -a mono "$runner" tests/ObveTro.Tests/bin/ObveTro.Tests.dll -parallel none -noshadow
+xvfb-run -a mono "$runner" tests/ObveTro.Tests/bin/ObveTro.Tests.dll -parallel none -noshadow "$@"

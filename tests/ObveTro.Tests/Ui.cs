@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,6 +31,26 @@ namespace ObveTro.Tests
 			form.Show();
 			Application.DoEvents();
 			return form;
+		}
+
+		/// <summary>
+		/// Sends keys to the focused window as a user's keyboard would (xdotool on the X display),
+		/// e.g. Keys("type", "Milk") or Keys("key", "shift+Tab"), and lets the window handle them.
+		/// </summary>
+		public static void Keys(params string[] args)
+		{
+			Application.DoEvents();
+			using (Process p = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\"")))
+				{ UseShellExecute = false }))
+			{
+				while (!p.WaitForExit(20))
+					Application.DoEvents();
+			}
+			for (int i = 0; i < 10; i++)
+			{
+				Application.DoEvents();
+				System.Threading.Thread.Sleep(10);
+			}
 		}
 
 		/// <summary>
