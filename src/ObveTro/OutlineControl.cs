@@ -967,6 +967,15 @@ namespace ObveTro
                     else if (e.Control)
                         Copy();
                     break;
+                // Under X, Shift+Tab types no character for OnKeyPress, so it outdents here; the
+                // suppressed key press keeps Windows from outdenting twice.
+                case Keys.Tab:
+                    if (e.Shift)
+                    {
+                        PromoteItem(currentItem);
+                        e.SuppressKeyPress = true;
+                    }
+                    break;
                 default:
                     break;
             }
