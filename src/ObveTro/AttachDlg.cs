@@ -390,7 +390,9 @@ namespace ObveTro
         public void PrintRichTextContents() 
         {
             // The page count is measured before the dialog opens, so the From/To limits match the
-            // current text. Printing starts only on OK.
+            // current text. Printing starts only on OK. The count takes the whole text, whatever
+            // range the last job printed.
+            printDoc.PrinterSettings.PrintRange = PrintRange.AllPages;
             int max = PageCountPrintController.GetPageCount(printDoc);
             printDoc.PrinterSettings.FromPage = 1;
             printDoc.PrinterSettings.ToPage = max;
@@ -465,6 +467,10 @@ namespace ObveTro
         private void printDoc_PrintPage(
             object sender, System.Drawing.Printing.PrintPageEventArgs e)
         {
+            // Mono places and measures text on a printer's page in points whatever the PageUnit;
+            // laid out in points the page is the same on Windows. A preview keeps the page's unit.
+            if (!printDoc.PrintController.IsPreview)
+                e.Graphics.PageUnit = GraphicsUnit.Point;
             if (printDoc.PrinterSettings.PrintRange == PrintRange.SomePages)
             {
                 // page carries over between PrintPage events, so this loop only runs during the
@@ -489,6 +495,12 @@ namespace ObveTro
         {
             // Runs after every job, whether it was printed or previewed.
             richText.FormatRangeDone();
+            // Mono then hands the job to CUPS with the landscape flag of the settings it started
+            // with, and CUPS would turn the pages after the first once more: that flag is cleared,
+            // and the chosen settings go on in a copy.
+            PageSettings chosen = (PageSettings)printDoc.DefaultPageSettings.Clone();
+            printDoc.DefaultPageSettings.Landscape = false;
+            printDoc.DefaultPageSettings = chosen;
         }
 
         private void menuPrint_Click(object sender, System.EventArgs e)

@@ -233,7 +233,7 @@ namespace ObveTro
 					bw.Write(rtfversion);
 
 					// We read some, but don't write it out, "Creative Note" and the version
-					size -= 4;
+					size = start - bin.BaseStream.Position;
 					while (size > 0)
 					{
 						// Huge files fail unless we allow in chunks, instream.read[those bytes]

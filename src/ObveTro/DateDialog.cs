@@ -73,17 +73,21 @@ namespace ObveTro {
 
          // Find the largest number of rows that will fit.
          int rows = 1, cols;
+         // Mono's MonthCalendar reports one size whatever the months, so a month that adds no
+         // room counts as not fitting.
+         Size last = Size.Empty;
          // Grow the calendar one month row at a time until its preferred height exceeds the panel,
          // then step back one; at least one row always remains even if it overflows.
          for (rows = 1; rows < 10; rows++) {
             picker.CalendarDimensions = new Size(1, rows);
             Size size = picker.GetPreferredSize(panel.Size);
-            if (size.Height > panel.Height) {
+            if (size.Height > panel.Height || size.Height == last.Height) {
                // If the loop runs to 10 without overflowing, rows ends at 10, which is one more
                // than was measured.
                if (rows > 1) --rows;
                break;
             }
+            last = size;
          }
 
          // And the columns.
@@ -92,10 +96,11 @@ namespace ObveTro {
             // over a wide one.
             picker.CalendarDimensions = new Size(cols, rows);
             Size size = picker.GetPreferredSize(panel.Size);
-            if (size.Width > panel.Width) {
+            if (size.Width > panel.Width || (cols > 1 && size.Width == last.Width)) {
                if (cols > 1) --cols;
                break;
             }
+            last = size;
          }
 
          // And use that to recalibrate the calendar.

@@ -173,7 +173,7 @@ namespace ObveTro {
 				rgelt = new NativeMethods.FILEDESCRIPTOR[fgd.cItems];
 
 				// Moves past the header's count field to the first descriptor.
-				ptr = (IntPtr)(((int)ptr) + Marshal.SizeOf(ptr));
+				ptr = (IntPtr)(((long)ptr) + Marshal.SizeOf(fgd));
 
 				for (int i = 0; i < fgd.cItems; i++) {
 					// Both layouts are read at every step, but only the one matching the format
@@ -210,7 +210,7 @@ namespace ObveTro {
 					}
 					// The stride must be the size of the chosen layout, since ANSI and Unicode
 					// descriptors differ in length.
-					ptr = (IntPtr)(((int)ptr) + Marshal.SizeOf(descriptorType));
+					ptr = (IntPtr)(((long)ptr) + Marshal.SizeOf(descriptorType));
 				}
 			}
 			catch {

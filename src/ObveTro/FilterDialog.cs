@@ -268,10 +268,9 @@ namespace ObveTro
             if (item.Text == null || item.Text == "") return;
             // The trimmed text is used so selections match the trimmed names stored in the sets.
             string selectedItem = item.Text.Trim();
+            selectedCats.Remove(selectedItem);
             if (e.NewValue == CheckState.Checked)
                 selectedCats.Add(selectedItem);
-            else
-                selectedCats.Remove(selectedItem);
         }
 
         private void buttonCancel_Click(object sender, System.EventArgs e)

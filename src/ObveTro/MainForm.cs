@@ -93,7 +93,8 @@ namespace ObveTro
 			Size = new Size(800, 600);
 
 			filterButton = new ToolStripButton("Filter", Properties.Resources.filter24, (a, b) => noteListView.OnFilter());
-			toolStrip = new ToolStrip(filterButton);
+			toolStrip = new ToolStrip();
+			toolStrip.Items.Add(filterButton);
 			noteListView = new NoteListView(this);
 			noteListView.Dock = DockStyle.Left;
 			noteListView.Width = 250;
@@ -101,6 +102,9 @@ namespace ObveTro
 			splitter.Dock = DockStyle.Left;
 			noteView = new NoteView(this);
 			noteView.Dock = DockStyle.Fill;
+			// Hidden until a note is opened or created (NoteView shows itself then, and hides on
+			// closing), so an expired trial leaves nothing to type into.
+			noteView.Visible = false;
 			if (IsNoteOnlyView)
 			{
 				noteListView.Visible = false;
@@ -273,7 +277,14 @@ namespace ObveTro
 		private void printDoc_PrintPage(object sender, PrintPageEventArgs e)
 		{
 			Graphics g = e.Graphics;
-			Rectangle margins = e.MarginBounds;
+			RectangleF margins = e.MarginBounds;
+			// Mono places and measures text on a printer's page in points whatever the PageUnit; laid
+			// out in points the page is the same on Windows. A preview keeps the page's own unit.
+			if (!printDoc.PrintController.IsPreview)
+			{
+				g.PageUnit = GraphicsUnit.Point;
+				margins = new RectangleF(margins.X * 0.72f, margins.Y * 0.72f, margins.Width * 0.72f, margins.Height * 0.72f);
+			}
 			Font headerFont = pageSetup.HeaderFont ?? new Font("Arial", 10, FontStyle.Bold);
 			Font noteFont = pageSetup.NoteFont ?? new Font("Arial", 8);
 			Font footerFont = pageSetup.FooterFont ?? new Font("Arial", 8, FontStyle.Bold);
@@ -302,6 +313,10 @@ namespace ObveTro
 			}
 			g.DrawString("Page " + printPage, footerFont, Brushes.Black, margins.Left, bottom);
 			e.HasMorePages = printIndex < items.Count;
+			// Mono hands the job to CUPS with this flag after the pages are already laid out across,
+			// and CUPS would turn the pages after the first once more. BeginPrint sets it again.
+			if (!e.HasMorePages)
+				printDoc.DefaultPageSettings.Landscape = false;
 		}
 		#endregion
 

@@ -356,7 +356,7 @@ namespace ObveTro
 						// look for and select the first added file...
 						for(int i = 0; i < listView.Items.Count; i++) {
 							if(listView.Items[i] == null) continue;
-							if(((string)listView.Items[i].Tag) != firstFile) continue;
+							if(i != FindEntry(firstFile)) continue;
 							this.SelectEntry(i);
 							break;
 						}
@@ -640,7 +640,7 @@ namespace ObveTro
 					this.Filter = dlg.SelectedCats;
 					RegistryManager.WriteCategories("Filter", this.Filter);
 					this.exclusive = dlg.Exclusive;
-					RegistryManager.WriteInt("Filter", "exclusive", (this.exclusive) ? 1 : 0);
+					RegistryManager.WriteInt("Filter", "Exclusive", (this.exclusive) ? 1 : 0);
 					this.RefreshNoteList();
 				}
 			}
@@ -715,7 +715,7 @@ namespace ObveTro
 					if(!IsFiltered(cats, Filter)) {
 						listView.BeginUpdate();
 							foreach(ListViewItem item in items)
-							  listView.Items.Remove(item);
+							  this.RemoveEntry((string) item.Tag);
 						listView.EndUpdate();
 					}
 				}
@@ -779,7 +779,8 @@ namespace ObveTro
 							this.mainForm.noteView.CloseNote();
 						}
 						File.Delete(path);
-						this.listView.Items.Remove(item);
+						// Removed from fileList too, which must stay index-aligned with the list.
+						this.RemoveEntry(path);
 					}
 					catch(Exception e) {
 						MessageBox.Show("Unable to delete file " + path + ".", "ObveTro");
@@ -800,7 +801,7 @@ namespace ObveTro
 				return;
 			try {
 				File.Delete(pathName);
-				this.listView.Items.Remove(current);
+				this.RemoveEntry(pathName);
 				this.SelectEntry(indexOfFirst);
 			}
 			catch(Exception e) {

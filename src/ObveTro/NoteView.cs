@@ -785,6 +785,8 @@ namespace ObveTro
                 {
                     // A renamed note is saved under its new title, in the same folder as before.
                     // If that folder is missing, it falls back to the current list directory.
+                    // A first line edited back to the note's name keeps the note where it is.
+                    fileRenamed = fileRenamed && FileManager.MakeValidFilename(Outline.Items[0].Text) != FileManager.NameFromPath(pathIn);
                     if (fileRenamed)
                     {
                         string title = Outline.Items[0].Text;
@@ -1349,9 +1351,9 @@ MainForm.menuPrint_Click(this , null);
 
             // The note and the master category list both gain "Templates", so the category can be
             // chosen elsewhere. The note is then saved so the category is stored with it.
-            this.Categories.Add("Templates");
+            if (!this.Categories.Contains("Templates")) this.Categories.Add("Templates");
             CategorySet master = RegistryManager.ReadCategories("Master Categories", new CategorySet());
-            master.Add("Templates");
+            if (!master.Contains("Templates")) master.Add("Templates");
             RegistryManager.WriteCategories("Master Categories", master);
 
             SaveNote();
@@ -1402,7 +1404,7 @@ MainForm.menuPrint_Click(this , null);
                                 {
                                     // One tab per level, the same convention ImportFile uses to
                                     // rebuild the levels.
-                                    for (int level = 0; level < item.Level; level++)
+                                    for (int level = 1; level < item.Level; level++)
                                     {
                                         writer.Write('\t');
                                     }

@@ -979,6 +979,8 @@ namespace ObveTro
                 default:
                     break;
             }
+            // Raises KeyDown, which NoteView handles for F3.
+            base.OnKeyDown(e);
         }
         protected override void OnKeyUp(KeyEventArgs e)
         {
@@ -1202,8 +1204,11 @@ namespace ObveTro
             }
             Items.Insert(ins, newItem);
             SetDirty(true);
+            // The text of the split item changed; for the first line that renames the note.
+            OnItemTextChanged(index);
             Redraw();
-            SetCurrentItem(ins, -1, 0, true);
+            // The caret stays where the split was: at the start of the new item.
+            SetCurrentItem(ins, 0, 0, true);
             undoIndex2 = ins;
             return ins;
         }
@@ -1239,6 +1244,7 @@ namespace ObveTro
             Items[prior].Text += Items[index].Text;
             undoItems = MoveItemsToList(index, 1);
             SetDirty(true);
+            OnItemTextChanged(prior);
             Redraw(prior);
             SetCurrentItem(prior, pos, 0, false);
             ScrollIntoView(prior, -1, -1);
@@ -1503,7 +1509,7 @@ namespace ObveTro
                     item.Attach = null;
                 else
                     item.Attach = at;
-                Dirty = dlg.Dirty;
+                Dirty = Dirty || dlg.Dirty;
             }
             Redraw();
         }
@@ -1978,7 +1984,7 @@ namespace ObveTro
             GetPriorVisible(selectedIndices[0]);
             ClearUndo();
             UndoCommand = "Delete";
-            undoIndex1 = currentItem;
+            undoIndex1 = selectedIndices[0];
             undoItems = MoveSelectedItemsToList();
             SetDirty(true);
             CurrentItem = FindNewCurrentItem(currentItem, true);
@@ -2022,7 +2028,7 @@ namespace ObveTro
                 return;
             ClearUndo();
             UndoCommand = "Show Checkbox";
-            undoIndex1 = index;
+            undoIndex1 = SelectedIndices[0];
             var list = ListSelected(false);
             undoValues = new int[list.Count];
             undoCount = list.Count;
@@ -2038,7 +2044,7 @@ namespace ObveTro
         }
         private bool UndoShowCheck()
         {
-            var list = ListGroup(undoIndex1);
+            var list = Items.GetRange(undoIndex1, undoCount);
             for (int i = 0; i < list.Count; i++)
             {
                 list[i].ShowCheck = undoValues[i] == 0 ? false : true;
@@ -2052,7 +2058,7 @@ namespace ObveTro
                 return;
             ClearUndo();
             UndoCommand = "text color";
-            undoIndex1 = currentItem;
+            undoIndex1 = SelectedIndices[0];
             var list = ListSelected(false);
             undoValues = new int[list.Count];
             undoCount = list.Count;
@@ -2067,7 +2073,7 @@ namespace ObveTro
         }
         private bool UndoSetTextColor()
         {
-            var list = ListGroup(undoIndex1);
+            var list = Items.GetRange(undoIndex1, undoCount);
             for (int i = 0; i < list.Count; i++)
             {
                 list[i].TextColor = Color.FromArgb(undoValues[i]);
@@ -2081,7 +2087,7 @@ namespace ObveTro
                 return;
             ClearUndo();
             UndoCommand = "bullet color";
-            undoIndex1 = currentItem;
+            undoIndex1 = SelectedIndices[0];
             var list = ListSelected(false);
             undoValues = new int[list.Count];
             undoCount = list.Count;
@@ -2096,7 +2102,7 @@ namespace ObveTro
         }
         private bool UndoSetBulletColor()
         {
-            var list = ListGroup(undoIndex1);
+            var list = Items.GetRange(undoIndex1, undoCount);
             for (int i = 0; i < list.Count; i++)
             {
                 list[i].BulletColor = Color.FromArgb(undoValues[i]);
@@ -2111,7 +2117,7 @@ namespace ObveTro
                 return;
             ClearUndo();
             UndoCommand = "background color";
-            undoIndex1 = currentItem;
+            undoIndex1 = SelectedIndices[0];
             var list = ListSelected(false);
             undoValues = new int[list.Count];
             undoCount = list.Count;
@@ -2126,7 +2132,7 @@ namespace ObveTro
         }
         private bool UndoSetBackgroundColor()
         {
-            var list = ListGroup(undoIndex1);
+            var list = Items.GetRange(undoIndex1, undoCount);
             for (int i = 0; i < list.Count; i++)
             {
                 list[i].BackColor = Color.FromArgb(undoValues[i]);
@@ -2187,7 +2193,7 @@ namespace ObveTro
             int selectedIndex = currentItem;
             ClearUndo();
             UndoCommand = "Cut";
-            undoIndex1 = selectedIndex;
+            undoIndex1 = SelectedIndices[0];
             // A text selection in a single item cuts only the text and keeps the old text for
             // undo. Otherwise whole items are cut and undoText1 is set to null, which UndoCut uses
             // to tell the two cases apart.
@@ -2254,7 +2260,8 @@ namespace ObveTro
             if (data.GetDataPresent("ObveTro"))
             {
                 var list = new ItemArray();
-                using (var memoryStream = (System.IO.MemoryStream)data.GetData("ObveTro"))
+                // A copy: under Mono the clipboard hands back the stream Copy/Cut wrote and closed.
+                using (var memoryStream = new System.IO.MemoryStream(((System.IO.MemoryStream)data.GetData("ObveTro")).ToArray()))
                 {
                     var reader = new System.IO.BinaryReader(memoryStream);
                     list.Deserialize(reader);
@@ -2434,7 +2441,8 @@ namespace ObveTro
         private string[] ParseText(string textIn)
         {
             var items = new List<string>();
-            string tmp = textIn;
+            // Text from X clients ends its lines with a lone LF, which separates lines too.
+            string tmp = textIn.Replace("\r\n", "\r").Replace('\n', '\r');
 
             var pos = tmp.IndexOf('\n');
             while (pos >= 0)
@@ -2579,9 +2587,9 @@ namespace ObveTro
             }
             // The root is always left open, so closing all still shows the level-1 items.
             Items[0].Open = true;
+            Redraw(0);
             if (!value)
                 CurrentItem = FindNewCurrentItem(CurrentItem, true);
-            Redraw(0);
         }
         private bool UndoOpenAll()
         {
@@ -2682,6 +2690,8 @@ namespace ObveTro
                     HideChecked = false;
                 parent = Items.GetParent(parent);
             }
+            // Lays the item out, so Find can select it and put the caret on it.
+            Redraw();
         }
         /// <summary>
         /// Scrolls so the given wrapped lines of the item are on screen. -1 means the item's last
@@ -3357,6 +3367,8 @@ namespace ObveTro
                     // before the Graphics object is used again. The old font is restored first.
                     IntPtr hDC = g.GetHdc();
                     IntPtr hOld = SelectObject(hDC, hFont);
+                    // Each GetHdc may start with the DC's own colours, so the first line sets them.
+                    currentTextColor = currentBackColor = Color.Empty;
                     Rectangle[] itemRects = GetTextRects(hDC, thisItem.Text, r1.Width, out int[] lineIndices, out Rectangle envelope);
                     int xOffset = r1.Left;
                     int yOffset = r1.Top;

@@ -26,7 +26,10 @@ namespace ObveTro
             string text = Text;
             int end = Math.Min(charTo, text.Length);
             Graphics g = e.Graphics;
-            Rectangle bounds = e.MarginBounds;
+            RectangleF bounds = e.MarginBounds;
+            // MarginBounds is in hundredths of an inch; a page laid out in points takes it in points.
+            if (g.PageUnit == GraphicsUnit.Point)
+                bounds = new RectangleF(bounds.X * 0.72f, bounds.Y * 0.72f, bounds.Width * 0.72f, bounds.Height * 0.72f);
             float lineHeight = Font.GetHeight(g);
 
             if (printFormat == null)

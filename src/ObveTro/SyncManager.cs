@@ -218,6 +218,8 @@ namespace ObveTro
                 {
                     MessageBox.Show("Unable to determine location of ObveTro directory on your mobile device. Please run ObveTro at least once on your device, then try again.",
                         "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    rapi.Disconnect();
+                    return;
                 }
             }
             catch

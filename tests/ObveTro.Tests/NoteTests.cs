@@ -1,13 +1,80 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ObveTro.Tests
 {
+	/// <summary>
+	/// Starting, and creating, typing, saving, opening, renaming and deleting notes; the notes
+	/// folder; windows that show only a note.
+	/// </summary>
 	public class NoteTests
 	{
+		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+		/// <summary>
+		/// Saves a note of a title and level-1 items in the folder.
+		/// </summary>
+		static string Note(string folder, string name, params string[] items)
+		{
+			ItemArray array = new ItemArray();
+			array.Add(new Item { Text = name });
+			foreach (string text in items)
+				array.Add(new Item { Level = 1, Text = text });
+			string path = Path.Combine(folder, name + ".cn");
+			new FileManager().SaveFile(path, array, new NoteView(null));
+			return path;
+		}
+
+		static string[] Texts(ItemArray items)
+		{
+			return items.Select(i => i.Text).ToArray();
+		}
+
+		static string[] Listed(MainForm form)
+		{
+			return form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+		}
+
+		static string[] Files(string folder)
+		{
+			return Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+		}
+
+		static void Menu(MainForm form, string menu, string item)
+		{
+			MenuItem m = form.Menu.MenuItems.Cast<MenuItem>().First(x => x.Text.Replace("&", "") == menu);
+			m.MenuItems.Cast<MenuItem>().First(x => x.Text.Replace("&", "") == item).PerformClick();
+			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// Clicks the mouse (twice for a double-click) at a point of the control, then puts the
+		/// pointer back: with no window manager the keys can follow the pointer.
+		/// </summary>
+		static void Click(Control control, Point at, int times)
+		{
+			Point p = control.PointToScreen(at);
+			Ui.Keys("mousemove", p.X.ToString(), p.Y.ToString(), "click", "--repeat", times.ToString(), "1", "mousemove", "restore");
+		}
+
+		/// <summary>
+		/// Presses the key in the list on its row. The list is focused each time: under Mono a
+		/// message box closing leaves the focus on the NoteListView around it.
+		/// </summary>
+		static void ListKey(MainForm form, int row, string key)
+		{
+			form.noteListView.SelectEntry(row);
+			form.noteListView.listView.Focus();
+			Ui.Keys("key", key);
+		}
+
 		[Fact]
 		public void TypedItemsKeepTheirLevelsAfterSaveAndReopen()
 		{
@@ -37,6 +104,391 @@ namespace ObveTro.Tests
 			finally
 			{
 				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// The first run records the trial start; once it is over 30 days old, notes neither open
+		/// nor get created, at start or later, and nothing is left to type into.
+		/// </summary>
+		[Fact]
+		public void StartListsTheNotesOpensTheFirstAndTheTrialGuardsThem()
+		{
+			string notes = Ui.NewFolder();
+			Note(notes, "Alpha", "one");
+			Note(notes, "Beta");
+			RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\QuaraTra\ObveTro\Registration");
+			object trial = key.GetValue("TrialStart");
+			key.DeleteValue("TrialStart", false);
+			MainForm form = null, expired = null;
+			try
+			{
+				form = Ui.Start(notes);
+				Assert.Equal(new[] { "Alpha", "Beta" }, Listed(form));
+				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
+				Assert.True(form.noteView.Visible);
+				Assert.InRange(RegistryManager.ReadTime("Registration", "TrialStart", DateTime.MinValue), DateTime.Now.AddMinutes(-1), DateTime.Now);
+
+				RegistryManager.WriteTime("Registration", "TrialStart", DateTime.Now.AddDays(-31));
+				int said = Ui.Said.Count;
+				Ui.Answer(Ui.Ok, Ui.Ok);
+				Menu(form, "File", "New Note");
+				ListKey(form, 1, "Right");
+				Assert.Equal(Path.Combine(notes, "Alpha.cn"), form.noteView.CurrentPath);
+				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
+
+				Ui.Answer(Ui.Ok);
+				expired = Ui.Start(notes);
+				Assert.False(expired.noteView.Visible);
+				Assert.Null(expired.noteView.CurrentPath);
+				Assert.Equal(3, Ui.Said.Skip(said).Count(s => s.Contains("more than 30 days")));
+			}
+			finally
+			{
+				if (trial != null)
+					key.SetValue("TrialStart", trial);
+				else
+					key.DeleteValue("TrialStart", false);
+				form?.Dispose();
+				expired?.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Ctrl+N in the list starts a note; it is saved 30 s after the last change (the timer's
+		/// tick), on switching to another note and on closing the window.
+		/// </summary>
+		[Fact]
+		public void NewNoteIsSavedAfterAPauseOnSwitchingAndOnClosing()
+		{
+			string notes = Ui.NewFolder();
+			string alpha = Note(notes, "Alpha", "one");
+			string beta = Path.Combine(notes, "Beta.cn");
+			MainForm form = Ui.Start(notes);
+			try
+			{
+				form.noteListView.listView.Focus();
+				Ui.Keys("key", "ctrl+n");
+				Ui.Keys("type", "Beta");
+				Ui.Keys("key", "Return");
+				Ui.Keys("type", "two");
+				Timer timer = (Timer)typeof(NoteView).GetField("dirtyTimer", Private).GetValue(form.noteView);
+				Assert.True(timer.Enabled);
+				Assert.Equal(30000, timer.Interval);
+				typeof(Timer).GetMethod("OnTick", Private).Invoke(timer, new object[] { EventArgs.Empty });
+				Assert.Equal(new[] { "Beta", "two" }, Texts(new FileManager().LoadFile(beta)));
+				Assert.Equal(new[] { "Alpha", "Beta" }, Listed(form));
+
+				Ui.Keys("type", "!");
+				ListKey(form, 0, "Right");
+				Assert.Equal(new[] { "Beta", "two!" }, Texts(new FileManager().LoadFile(beta)));
+
+				Ui.Keys("key", "Down", "End");
+				Ui.Keys("type", "!");
+				form.Close();
+				Assert.Equal(new[] { "Alpha", "one!" }, Texts(new FileManager().LoadFile(alpha)));
+			}
+			finally
+			{
+				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Enter leaves the caret where it split the item, Backspace there joins it back; Home,
+		/// End and the arrows move the caret, PageUp/PageDown scroll, a double-click selects a word.
+		/// </summary>
+		[Fact]
+		public void EnterSplitsAtTheCaretBackspaceJoinsAndKeysMoveIt()
+		{
+			string notes = Ui.NewFolder();
+			Note(notes, "Plan", new[] { "Buy milk today" }.Concat(Enumerable.Range(1, 60).Select(i => "Line " + i)).ToArray());
+			MainForm form = Ui.Start(notes);
+			try
+			{
+				OutlineControl outline = form.noteView.Outline;
+				outline.Focus();
+				Ui.Keys("key", "Down", "End", "Home", "Right", "Right", "Right", "Right", "Return");
+				Ui.Keys("type", "fresh ");
+				Assert.Equal(new[] { "Buy ", "fresh milk today" }, Texts(outline.Items).Skip(1).Take(2));
+				Ui.Keys("key", "Home", "BackSpace", "End");
+				Ui.Keys("type", "!");
+				Ui.Keys("key", "Down", "Home");
+				Ui.Keys("type", "#");
+				Ui.Keys("key", "Up", "End", "Left");
+				Ui.Keys("type", "?");
+				Assert.Equal(new[] { "Buy fresh milk today?!", "#Line 1" }, Texts(outline.Items).Skip(1).Take(2));
+
+				Ui.Keys("key", "Next");
+				Assert.True(outline.AutoScrollPosition.Y < 0);
+				Ui.Keys("key", "Prior");
+				Assert.Equal(0, outline.AutoScrollPosition.Y);
+
+				Ui.Keys("key", "Home");
+				Caret caret = (Caret)typeof(OutlineControl).GetField("caret", Private).GetValue(outline);
+				Click(outline, new Point(caret.Position.X + 4, caret.Position.Y + 4), 2);
+				Ui.Keys("type", "Get");
+				Assert.Equal("Get fresh milk today?!", outline.Items[1].Text);
+			}
+			finally
+			{
+				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Enter in the list opens the note too, but Mono's ListView handles it only in
+		/// Application.Run's loop, not in DoEvents: it was tried in the running program.
+		/// </summary>
+		[Fact]
+		public void NotesOpenFromTheListByDoubleClickAndRightArrow()
+		{
+			string notes = Ui.NewFolder();
+			Note(notes, "Alpha", "one");
+			Note(notes, "Beta", "two");
+			MainForm form = Ui.Start(notes);
+			try
+			{
+				ListView list = form.noteListView.listView;
+				Rectangle label = list.Items[1].GetBounds(ItemBoundsPortion.Label);
+				Click(list, new Point(label.X + 5, label.Y + label.Height / 2), 2);
+				Assert.Equal(new[] { "Beta", "two" }, Texts(form.noteView.Outline.Items));
+				Assert.Equal(Path.Combine(notes, "Beta.cn"), form.noteView.CurrentPath);
+				ListKey(form, 0, "Right");
+				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
+			}
+			finally
+			{
+				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// What differs before version 8: no hide-checked flag before 2, no encrypted flag before
+		/// 3, ANSI strings before 4, version 7's extra flag, items of version 1 without a bullet
+		/// colour, and the ATT0 attachment.
+		/// </summary>
+		[Fact]
+		public void OlderFileVersionsLoadWithTheirOwnLayouts()
+		{
+			string folder = Ui.NewFolder();
+			byte[] body = Encoding.ASCII.GetBytes(@"{\rtf1 old}");
+			foreach (int version in new[] { 1, 3, 7 })
+			{
+				string path = Path.Combine(folder, "V" + version + ".cn");
+				int itemVersion = version < 7 ? 1 : 2;
+				using (BinaryWriter bw = new BinaryWriter(File.Create(path)))
+				{
+					bw.Write(FileManager.AnsiSignature);
+					bw.Write(version);
+					if (version == 7)
+						bw.Write(false);
+					if (version >= 3)
+						bw.Write(false);	// encrypted
+					if (version >= 2)
+						bw.Write(true);	// hide checked
+					bw.Write(2);
+					foreach (string text in new[] { "Title", "Child" })
+					{
+						bw.Write(itemVersion);
+						bw.Write(text == "Title" ? 0 : 1);
+						bw.Write(true);	// open
+						bw.Write(true);	// check box shown
+						bw.Write(text == "Child");	// checked
+						bw.Write(0x0000FF);	// text colour, 0x00BBGGRR
+						bw.Write(0xFFFFFF);
+						if (itemVersion >= 2)
+							bw.Write(0x00FF00);
+						if (version < 4)
+						{
+							bw.Write((byte)text.Length);
+							bw.Write(Encoding.ASCII.GetBytes(text));
+						}
+						else
+							FileManager.WriteString(text, bw);
+					}
+					bw.Write(1001);	// ATT0
+					bw.Write(1);
+					bw.Write(60 + body.Length);
+					for (int i = 0; i < 15; i++)
+						bw.Write(i == 4 ? 3 : 0);
+					bw.Write(body);
+				}
+
+				bool hide;
+				CategorySet cats;
+				string password;
+				ItemArray loaded = new FileManager().LoadFile(path, out hide, true, out cats, true, out password);
+				Assert.Equal(new[] { "V" + version, "Child" }, Texts(loaded));
+				Assert.Equal(version >= 2, hide);
+				Assert.Equal(1, loaded[1].Level);
+				Assert.True(loaded[1].ShowCheck && loaded[1].Check);
+				Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), loaded[1].TextColor.ToArgb());
+				Assert.Equal((itemVersion >= 2 ? Color.FromArgb(0, 255, 0) : NoteView.DefaultBulletColor).ToArgb(), loaded[1].BulletColor.ToArgb());
+				Assert.Equal(@"{\rtf1 old}", FileManager.AsciiToString(loaded[1].Attach.rtfBuffer));
+				Assert.Equal(3, loaded[1].Attach.typeZoom);
+			}
+		}
+
+		/// <summary>
+		/// The note is saved under its first line, also when Enter or Backspace changes that
+		/// line; a first line edited back to the note's name keeps the file.
+		/// </summary>
+		[Fact]
+		public void EditingTheFirstLineRenamesTheNote()
+		{
+			string notes = Ui.NewFolder();
+			Note(notes, "Alpha", "one");
+			Note(notes, "Beta");
+			MainForm form = Ui.Start(notes);
+			try
+			{
+				form.noteView.Outline.Focus();
+				Ui.Keys("type", " list");
+				Ui.Keys("key", "ctrl+s");
+				Assert.Equal(new[] { "Alpha list.cn", "Beta.cn" }, Files(notes));
+				Assert.Equal(new[] { "Alpha list", "Beta" }, Listed(form));
+
+				Ui.Keys("type", "x");
+				Ui.Keys("key", "BackSpace", "ctrl+s");
+				Assert.Equal(new[] { "Alpha list.cn", "Beta.cn" }, Files(notes));
+
+				Ui.Keys("key", "Left", "Left", "Left", "Left", "Left", "Return", "ctrl+s");
+				Assert.Equal(new[] { "Alpha.cn", "Beta.cn" }, Files(notes));
+				Assert.Equal(new[] { "Alpha", " list", "one" }, Texts(new FileManager().LoadFile(Path.Combine(notes, "Alpha.cn"))));
+				Ui.Keys("key", "BackSpace", "ctrl+s");
+				Assert.Equal(new[] { "Alpha list.cn", "Beta.cn" }, Files(notes));
+				Assert.Equal(new[] { "Alpha list", "Beta" }, Listed(form));
+			}
+			finally
+			{
+				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// The context menu, Delete and Backspace delete after confirmation; the list stays in
+		/// step with its files, so a later rename replaces the right entry.
+		/// </summary>
+		[Fact]
+		public void NotesAreDeletedFromTheListAfterConfirmation()
+		{
+			string notes = Ui.NewFolder();
+			foreach (string name in new[] { "Ant", "Bee", "Cat", "Dog", "Eel" })
+				Note(notes, name);
+			MainForm form = Ui.Start(notes);
+			try
+			{
+				NoteListView list = form.noteListView;
+				list.SelectEntry(0);
+				Ui.Answer(Ui.Ok);
+				list.listView.ContextMenu.MenuItems.Cast<MenuItem>().First(m => m.Text == "Delete").PerformClick();
+				Assert.False(form.noteView.Visible);
+				Ui.Answer(Ui.Cancel);
+				ListKey(form, 3, "Delete");
+				Assert.Equal(new[] { "Bee", "Cat", "Dog", "Eel" }, Listed(form));
+				Ui.Answer(Ui.Ok);
+				ListKey(form, 3, "Delete");
+				Ui.Answer(Ui.Ok);
+				ListKey(form, 2, "BackSpace");
+				Assert.Equal(new[] { "Bee.cn", "Cat.cn" }, Files(notes));
+				Assert.Equal(new[] { "Bee", "Cat" }, Listed(form));
+				Assert.Contains("Really delete selected notes?", Ui.Said.Last());
+
+				ListKey(form, 0, "Right");
+				Ui.Keys("type", "s");
+				Ui.Keys("key", "ctrl+s");
+				Assert.Equal(new[] { "Bees.cn", "Cat.cn" }, Files(notes));
+				Assert.Equal(new[] { "Bees", "Cat" }, Listed(form));
+			}
+			finally
+			{
+				form.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// File > Notes Folder copies the notes into the chosen folder on Yes; notes left in the
+		/// old AppData folder move into the notes folder at start.
+		/// </summary>
+		[Fact]
+		public void NotesFolderCopiesTheNotesThereAndAppDataNotesMoveIn()
+		{
+			string old = Ui.NewFolder(), chosen = Ui.NewFolder();
+			Note(old, "Alpha");
+			string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraTra", "ObveTro");
+			Directory.CreateDirectory(appData);
+			Note(appData, "Legacy");
+			MainForm form = null;
+			try
+			{
+				form = Ui.Start(old);
+				Assert.Equal(new[] { "Alpha.cn", "Legacy.cn" }, Files(old));
+				Assert.Empty(Files(appData));
+
+				Ui.Answer(f =>
+				{
+					// Mono's FolderBrowserDialog shows a form that keeps its dialog in "owner".
+					FolderBrowserDialog dialog = (FolderBrowserDialog)f.GetType().GetField("owner", Private).GetValue(f);
+					dialog.SelectedPath = chosen;
+					Ui.Ok(f);
+				}, f => Ui.Button(f, "Yes"));
+				Menu(form, "File", "Notes Folder...");
+				Assert.Equal(new[] { "Alpha.cn", "Legacy.cn" }, Files(chosen));
+				Assert.Equal(chosen, RegistryManager.ReadString("Preferences", "Directory", null));
+				Assert.Equal(Path.Combine(chosen, "Alpha.cn"), form.noteListView.listView.Items[0].Tag);
+			}
+			finally
+			{
+				form?.Dispose();
+				Directory.Delete(appData, true);
+			}
+		}
+
+		/// <summary>
+		/// The arguments a second window gets (NoteView.ActivateNewWindow) open a window of only
+		/// the note, which stays in that window although Multiple Windows is on.
+		/// </summary>
+		[Fact]
+		public void ArgumentsOpenANoteOnlyWindowForNewTemplateImportOrPath()
+		{
+			string notes = Ui.NewFolder();
+			string alpha = Note(notes, "Alpha", "one");
+			string template = Note(notes, "Weekly", "Monday");
+			new FileManager().WriteFileCategories(new CategorySet { "Templates" }, template);
+			string import = Path.Combine(notes, "import.txt");
+			File.WriteAllText(import, "Trip\n\tTickets\n");
+			RegistryManager.WriteBool(RegistryManager.Prefs, "MultipleWindows", true);
+			try
+			{
+				foreach (string arg in new[] { "[New]", "[NewFromTemplate]" + template, "[NewFromImport]" + import, alpha })
+				{
+					MainForm form = Ui.Start(notes, arg);
+					try
+					{
+						Assert.True(form.IsNoteOnlyView);
+						Assert.False(form.noteListView.Visible);
+						Assert.True(form.noteView.Visible);
+						if (arg == "[New]")
+						{
+							form.noteView.Outline.Focus();
+							Ui.Keys("type", "Fresh");
+						}
+						form.Close();
+					}
+					finally
+					{
+						form.Dispose();
+					}
+				}
+				Assert.Equal(new[] { "Alpha.cn", "Fresh.cn", "Trip.cn", "Weekly(1).cn", "Weekly.cn", "import.txt" }, Files(notes));
+				Assert.Equal(new[] { "Weekly(1)", "Monday" }, Texts(new FileManager().LoadFile(Path.Combine(notes, "Weekly(1).cn"))));
+				Assert.Empty(new FileManager().ReadFileCategories(Path.Combine(notes, "Weekly(1).cn")));
+				Assert.Equal(new[] { 0, 1 }, new FileManager().LoadFile(Path.Combine(notes, "Trip.cn")).Select(i => i.Level));
+			}
+			finally
+			{
+				RegistryManager.WriteBool(RegistryManager.Prefs, "MultipleWindows", false);
 			}
 		}
 	}
