@@ -449,6 +449,7 @@ namespace ObveTro
 
 			bool isFiltered = Filter.Count > 0;
 			this.filterFlag.Visible = isFiltered;
+			this.mainForm.filterButton.CheckState = isFiltered ? CheckState.Checked : CheckState.Unchecked;
 
 			MainForm.TimeTrace("Start getting files");
 			// get the set of files in the note directory
@@ -492,7 +493,6 @@ namespace ObveTro
 			this.Sort();
 			MainForm.TimeTrace("End Sort");
 
-			this.mainForm.filterButton.CheckState = isFiltered ? CheckState.Checked : CheckState.Unchecked;
 			Cursor.Current = Cursors.Default;
 
 			this.SelectEntry(0);
@@ -1152,7 +1152,8 @@ namespace ObveTro
 				}
 			}
 
-			if(findInFiles) {
+			// An empty list has no note to search inside: the search by name says "Not found".
+			if(findInFiles && this.listView.Items.Count > 0) {
 				FindInFiles(start);
 				return;
 			}

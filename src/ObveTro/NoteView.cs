@@ -1402,8 +1402,8 @@ MainForm.menuPrint_Click(this , null);
                                 //	Write contents
                                 foreach (Item item in Outline.Items)
                                 {
-                                    // One tab per level, the same convention ImportFile uses to
-                                    // rebuild the levels.
+                                    // One tab per level below level 1, the same convention
+                                    // ImportFile uses to rebuild the levels.
                                     for (int level = 1; level < item.Level; level++)
                                     {
                                         writer.Write('\t');
@@ -1670,16 +1670,16 @@ MainForm.menuPrint_Click(this , null);
                                     level++;
                                     line = line.Substring(1);
                                 }
-                                // A leading 'X' or 'O' marks a checked or unchecked checkbox,
+                                // A leading "X " or "O " marks a checked or unchecked checkbox,
                                 // which mirrors the "X " and "O " prefixes of the text export.
                                 // Trim then removes the following space.
-                                if (line.StartsWith("X"))
+                                if (line.StartsWith("X "))
                                 {
                                     item.ShowCheck = true;
                                     item.Check = true;
                                     line = line.Substring(1);
                                 }
-                                else if (line.StartsWith("O"))
+                                else if (line.StartsWith("O "))
                                 {
                                     item.ShowCheck = true;
                                     item.Check = false;

@@ -95,8 +95,7 @@ namespace ObveTro.Tests
 				Assert.True(File.Exists(Path.Combine(notes, "Groceries.cn")));
 				Assert.Equal("Groceries", form.noteListView.listView.Items[0].Text);
 
-				form.noteListView.listView.Focus();
-				Ui.Keys("key", "Return");
+				ListKey(form, 0, "Right");
 				ItemArray items = form.noteView.Outline.Items;
 				Assert.Equal(new[] { "Groceries", "Milk", "Skimmed", "Bread" }, items.Select(i => i.Text));
 				Assert.Equal(new[] { 0, 1, 2, 1 }, items.Select(i => i.Level));

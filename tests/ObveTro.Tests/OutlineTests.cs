@@ -228,7 +228,6 @@ namespace ObveTro.Tests
 			MainForm form = Open(Shopping);
 			try
 			{
-				ItemArray items = form.noteView.Outline.Items;
 				Click(form, "Item", "Checkbox for All");
 				Select(form, 1);
 				Click(form, "Item", "Check");
