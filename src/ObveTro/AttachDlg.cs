@@ -520,7 +520,11 @@ namespace ObveTro
              printPreviewDialog.PrintPreviewControl.StartPage = 0;
 
         // Open the print preview dialog.
+            // Mono's preview leaves its own controller on the document, and Print would then only
+            // preview again: the document's controller is put back.
+            PrintController controller = printDoc.PrintController;
             printPreviewDialog.ShowDialog();        
+            printDoc.PrintController = controller;
         }
 
         private void menuPageSetup_Click(object sender, System.EventArgs e)
