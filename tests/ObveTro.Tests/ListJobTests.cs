@@ -14,19 +14,9 @@ namespace ObveTro.Tests
 		/// </summary>
 		static string Note(string dir, string name, CategorySet cats, params string[] lines)
 		{
-			ItemArray items = new ItemArray();
-			items.Add(new Item { Level = 0, Text = name });
-			foreach (string line in lines)
-				items.Add(new Item { Level = 1 + line.Length - line.TrimStart('\t').Length, Text = line.Trim() });
-			string path = Path.Combine(dir, name + ".cn");
-			new FileManager().SaveFile(path, items, new NoteView(null));
+			string path = Ui.Note(dir, name, lines);
 			new FileManager().WriteFileCategories(cats ?? new CategorySet(), path);
 			return path;
-		}
-
-		static string[] Listed(MainForm form)
-		{
-			return form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
 		}
 
 		/// <summary>
@@ -139,13 +129,13 @@ namespace ObveTro.Tests
 				form.noteListView.RefreshNoteList();
 				Ui.Answer(f => { Tick(f, "Fun"); Ui.Ok(f); });
 				form.noteListView.OnCategories();
-				Assert.Equal(new[] { "Work plan" }, Listed(form));
+				Assert.Equal(new[] { "Work plan" }, Ui.Listed(form));
 				form.noteListView.SelectEntry(0);
 				form.noteListView.OnOpenNote();
 				Ui.Answer(f => { Tick(f, "Home"); Ui.Ok(f); });
 				form.noteView.OnCategories();
 				form.noteView.SaveNote();
-				Assert.Empty(Listed(form));
+				Assert.Empty(Ui.Listed(form));
 
 				// Refresh brings back categories that notes have and the master list lacks.
 				RegistryManager.WriteCategories("Master Categories", new CategorySet { "Work" });
@@ -172,7 +162,7 @@ namespace ObveTro.Tests
 			{
 				Ui.Answer(f => { Tick(f, "Home", "<unfiled>"); Ui.Ok(f); });
 				form.filterButton.PerformClick();
-				Assert.Equal(new[] { "Garden", "Groceries", "Loose" }, Listed(form));
+				Assert.Equal(new[] { "Garden", "Groceries", "Loose" }, Ui.Listed(form));
 				Assert.True(form.filterButton.Checked && form.filterButton.Owner.Visible);
 
 				Ui.Answer(f =>
@@ -182,7 +172,7 @@ namespace ObveTro.Tests
 					Ui.Ok(f);
 				});
 				form.noteListView.OnFilter();
-				Assert.Equal(new[] { "Garden" }, Listed(form));
+				Assert.Equal(new[] { "Garden" }, Ui.Listed(form));
 				form.Dispose();
 
 				// Kept for the next start, shown also with no note to list.
@@ -190,12 +180,12 @@ namespace ObveTro.Tests
 				Assert.True(form.filterButton.Checked);
 				form.Dispose();
 				form = Ui.Start(dir);
-				Assert.Equal(new[] { "Garden" }, Listed(form));
+				Assert.Equal(new[] { "Garden" }, Ui.Listed(form));
 				Assert.True(form.filterButton.Checked);
 
 				Ui.Answer(f => { Tick(f); Ui.Ok(f); });
 				form.noteListView.OnFilter();
-				Assert.Equal(4, Listed(form).Length);
+				Assert.Equal(4, Ui.Listed(form).Length);
 				Assert.False(form.filterButton.Checked);
 			}
 			finally
@@ -226,15 +216,15 @@ namespace ObveTro.Tests
 			MainForm form = Ui.Start(dir);
 			try
 			{
-				Assert.Equal(new[] { "a", "b", "c" }, Listed(form));
+				Assert.Equal(new[] { "a", "b", "c" }, Ui.Listed(form));
 				form.noteListView.SelectEntry(1);
 				form.noteListView.OnSortOrder(SortOption.Newest);
-				Assert.Equal(new[] { "c", "a", "b" }, Listed(form));
+				Assert.Equal(new[] { "c", "a", "b" }, Ui.Listed(form));
 				Assert.Equal("b", form.noteListView.listView.FocusedItem.Text);
 				form.noteListView.OnSortOrder(SortOption.Recent);
-				Assert.Equal(new[] { "b", "c", "a" }, Listed(form));
+				Assert.Equal(new[] { "b", "c", "a" }, Ui.Listed(form));
 				form.noteListView.OnSortOrder(SortOption.AZ);
-				Assert.Equal(new[] { "a", "b", "c" }, Listed(form));
+				Assert.Equal(new[] { "a", "b", "c" }, Ui.Listed(form));
 			}
 			finally
 			{
@@ -361,7 +351,7 @@ namespace ObveTro.Tests
 				Ui.Answer(FileName(cnb), Ui.Ok);
 				form.noteListView.OnImport();
 				Assert.Contains("extract 2 notes", Ui.Said[Ui.Said.Count - 1]);
-				Assert.Equal(new[] { "Shop", "Trip" }, Listed(form));
+				Assert.Equal(new[] { "Shop", "Trip" }, Ui.Listed(form));
 				string trip = Path.Combine(dir, "Trip.cn"), shop = Path.Combine(dir, "Shop.cn");
 				// Only the note's own record is copied, nothing of the next one.
 				Assert.DoesNotContain("S\0h\0o\0p\0", System.Text.Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(trip)));

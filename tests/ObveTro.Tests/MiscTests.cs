@@ -19,45 +19,12 @@ namespace ObveTro.Tests
 		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
 		/// <summary>
-		/// Writes a note: its title, then each item one level below it.
-		/// </summary>
-		static string Note(string dir, string title, params string[] texts)
-		{
-			ItemArray items = new ItemArray();
-			items.Add(new Item { Level = 0, Text = title });
-			foreach (string text in texts)
-				items.Add(new Item { Level = 1, Text = text });
-			string path = Path.Combine(dir, title + ".cn");
-			Assert.True(new FileManager().SaveFile(path, items, new NoteView(null)));
-			return path;
-		}
-
-		/// <summary>
-		/// Clicks a menu item of the form as a user does: its menu opens first (which enables or
-		/// disables the items), then the item is chosen.
-		/// </summary>
-		static void Menu(Form form, params string[] path)
-		{
-			Menu menu = form.Menu;
-			MenuItem item = null;
-			foreach (string text in path)
-			{
-				if (item != null)
-					typeof(MenuItem).GetMethod("OnPopup", Private).Invoke(item, new object[] { EventArgs.Empty });
-				item = menu.MenuItems.Cast<MenuItem>().First(m => m.Text.Replace("&", "") == text);
-				menu = item;
-			}
-			Assert.True(item.Enabled, string.Join(" > ", path));
-			item.PerformClick();
-		}
-
-		/// <summary>
 		/// Selects the note in the list and opens it.
 		/// </summary>
 		static void OpenFromList(MainForm form, string path)
 		{
 			form.noteListView.SelectEntry(path);
-			Menu(form, "File", "Open Note");
+			Ui.Menu(form, "File", "Open Note");
 		}
 
 		static string LastSaid
@@ -69,7 +36,7 @@ namespace ObveTro.Tests
 		public void PasswordEncryptsTheNoteAndIsAskedWhenItOpens()
 		{
 			string notes = Ui.NewFolder();
-			string path = Note(notes, "Secret", "Pin 4711");
+			string path = Ui.Note(notes, "Secret", "Pin 4711");
 			MainForm form = Ui.Start(notes);
 			try
 			{
@@ -80,10 +47,10 @@ namespace ObveTro.Tests
 					Ui.Type("abc", "abd")(f);
 					Ui.Type("abc", "abc")(f);
 				});
-				Menu(form, "File", "Password...");
+				Ui.Menu(form, "File", "Password...");
 				Assert.Contains("doesn't match", LastSaid);
 				Assert.Equal("abc", view.Password);
-				Menu(form, "File", "Save");
+				Ui.Menu(form, "File", "Save");
 				Assert.DoesNotContain("Pin 4711", Encoding.Unicode.GetString(File.ReadAllBytes(path)));
 				Assert.Null(new FileManager().LoadFile(path));
 
@@ -98,8 +65,8 @@ namespace ObveTro.Tests
 				Assert.Equal("abc", view.Password);
 
 				Ui.Answer(f => { Ui.Button(f, "Clear"); Ui.Ok(f); });
-				Menu(form, "File", "Password...");
-				Menu(form, "File", "Save");
+				Ui.Menu(form, "File", "Password...");
+				Ui.Menu(form, "File", "Save");
 				Assert.Equal("Pin 4711", new FileManager().LoadFile(path)[1].Text);
 			}
 			finally
@@ -115,7 +82,7 @@ namespace ObveTro.Tests
 		public void AttachmentIsEditedKeptInTheNoteAndCleared()
 		{
 			string notes = Ui.NewFolder();
-			string path = Note(notes, "Shop", "Milk", "Bread");
+			string path = Ui.Note(notes, "Shop", "Milk", "Bread");
 			string txt = Path.Combine(notes, "recipe.txt"), rtf = Path.Combine(notes, "copy.rtf");
 			File.WriteAllText(txt, "from a file");
 			MainForm form = Ui.Start(notes);
@@ -130,20 +97,20 @@ namespace ObveTro.Tests
 				{
 					RichTextBox rich = Ui.All(f).OfType<RichTextBox>().Single();
 					Ui.Keys("type", "Two litres");
-					Menu(f, "Edit", "Select All");
-					Menu(f, "Edit", "Cut");
+					Ui.Menu(f, "Edit", "Select All");
+					Ui.Menu(f, "Edit", "Cut");
 					Assert.Equal("", rich.Text);
-					Menu(f, "Edit", "Paste");
-					Menu(f, "Edit", "Paste");
+					Ui.Menu(f, "Edit", "Paste");
+					Ui.Menu(f, "Edit", "Paste");
 					Assert.StartsWith("Two litresTwo litres", rich.Text);
 					Ui.Answer(FileDialog(txt, 1));
-					Menu(f, "File", "Open...");
+					Ui.Menu(f, "File", "Open...");
 					Ui.Answer(FileDialog(rtf, 0));
-					Menu(f, "File", "Save...");
+					Ui.Menu(f, "File", "Save...");
 					Ui.Answer(g => { Ui.All(g).OfType<RadioButton>().First(r => r.Text.Replace("&", "") == "Landscape").Checked = true; Ui.Ok(g); });
-					Menu(f, "File", "Page Setup...");
+					Ui.Menu(f, "File", "Page Setup...");
 					Assert.True(((PrintDocument)typeof(AttachDlg).GetField("printDoc", Private).GetValue(f)).DefaultPageSettings.Landscape);
-					Menu(f, "File", "Close");
+					Ui.Menu(f, "File", "Close");
 				});
 				Ui.Keys("key", "ctrl+j");
 				Assert.StartsWith(@"{\rtf", File.ReadAllText(rtf));
@@ -153,9 +120,9 @@ namespace ObveTro.Tests
 				Ui.Answer(f =>
 				{
 					shown = Ui.All(f).OfType<RichTextBox>().Single().Text;
-					Menu(f, "File", "Close");
+					Ui.Menu(f, "File", "Close");
 				});
-				Menu(form, "Item", "Attachment...");
+				Ui.Menu(form, "Item", "Attachment...");
 				Assert.Equal("from a file", shown.Trim());
 
 				OpenFromList(form, path);
@@ -165,14 +132,14 @@ namespace ObveTro.Tests
 				{
 					shown = Ui.All(f).OfType<RichTextBox>().Single().Text;
 					Ui.Answer(Ui.Ok);
-					Menu(f, "Edit", "Clear");
-					Menu(f, "File", "Close");
+					Ui.Menu(f, "Edit", "Clear");
+					Ui.Menu(f, "File", "Close");
 				});
-				Menu(form, "Item", "Attachment...");
+				Ui.Menu(form, "Item", "Attachment...");
 				Assert.Equal("from a file", shown.Trim());
 				Assert.Contains("Clear Attachment?", LastSaid);
 				Assert.Null(outline.Items[1].Attach);
-				Menu(form, "File", "Save");
+				Ui.Menu(form, "File", "Save");
 				Assert.Null(new FileManager().LoadFile(path)[1].Attach);
 			}
 			finally
@@ -199,7 +166,7 @@ namespace ObveTro.Tests
 		public void LinkOpensItsFileAndIsRemoved()
 		{
 			string notes = Ui.NewFolder();
-			string path = Note(notes, "Links", "Run", "Plan");
+			string path = Ui.Note(notes, "Links", "Run", "Plan");
 			string script = Path.Combine(notes, "run.sh"), ran = Path.Combine(notes, "ran");
 			File.WriteAllText(script, "#!/bin/sh\ntouch '" + ran + "'\n");
 			Process.Start(new ProcessStartInfo("chmod", "+x " + script) { UseShellExecute = false }).WaitForExit();
@@ -214,9 +181,9 @@ namespace ObveTro.Tests
 					Ui.Type(" ")(f);
 					Ui.Type(script)(f);
 				});
-				Menu(form, "Item", "Link...");
+				Ui.Menu(form, "Item", "Link...");
 				Assert.Contains("Please type a file path", LastSaid);
-				Menu(form, "Item", "Open Link");
+				Ui.Menu(form, "Item", "Open Link");
 				for (int i = 0; i < 100 && !File.Exists(ran); i++)
 					Ui.Keys("sleep", "0.05");
 				Assert.True(File.Exists(ran));
@@ -224,11 +191,11 @@ namespace ObveTro.Tests
 				// Mono starts only programs: a document or web address fails here.
 				outline.CurrentItem = 2;
 				Ui.Answer(Ui.Type("www.example.com/plan"));
-				Menu(form, "Item", "Link...");
+				Ui.Menu(form, "Item", "Link...");
 				Ui.Answer(Ui.Ok);
-				Menu(form, "Item", "Open Link");
+				Ui.Menu(form, "Item", "Open Link");
 				Assert.Contains("Unable to activate link: www.example.com/plan", LastSaid);
-				Menu(form, "Item", "Remove Link");
+				Ui.Menu(form, "Item", "Remove Link");
 				Assert.Null(outline.Items[2].Attach);
 
 				OpenFromList(form, path);
@@ -264,9 +231,9 @@ namespace ObveTro.Tests
 			try
 			{
 				Ui.Answer(PickFont("DejaVu Serif", "Bold", "14"));
-				Menu(form, "View", "Outline Font...");
+				Ui.Menu(form, "View", "Outline Font...");
 				Ui.Answer(PickFont("DejaVu Sans Mono", "Italic", "12"));
-				Menu(form, "View", "List Font...");
+				Ui.Menu(form, "View", "List Font...");
 				form.Dispose();
 
 				form = Ui.Start(notes);
@@ -306,8 +273,8 @@ namespace ObveTro.Tests
 		public void NotesDroppedOnTheListAreCopiedWithCtrlElseMoved()
 		{
 			string notes = Ui.NewFolder(), outside = Ui.NewFolder();
-			Note(notes, "Home");
-			string copied = Note(outside, "Copied"), moved = Note(outside, "Moved"), text = Path.Combine(outside, "Readme.txt");
+			Ui.Note(notes, "Home");
+			string copied = Ui.Note(outside, "Copied"), moved = Ui.Note(outside, "Moved"), text = Path.Combine(outside, "Readme.txt");
 			File.WriteAllText(text, "");
 			MainForm form = Ui.Start(notes);
 			try
@@ -343,8 +310,8 @@ namespace ObveTro.Tests
 		public void NoteDraggedOutOfTheListIsGone()
 		{
 			string notes = Ui.NewFolder(), outside = Ui.NewFolder();
-			string away = Note(notes, "Away");
-			Note(notes, "Stay");
+			string away = Ui.Note(notes, "Away");
+			Ui.Note(notes, "Stay");
 			MainForm form = Ui.Start(notes);
 			Form target = new Form { AllowDrop = true, StartPosition = FormStartPosition.Manual, Location = new Point(900, 300), Size = new Size(200, 200) };
 			string[] dropped = null;
@@ -438,7 +405,7 @@ namespace ObveTro.Tests
 		public void FileDroppedFromTheShellIsStoredAsANote()
 		{
 			string notes = Ui.NewFolder();
-			string dropped = Note(Ui.NewFolder(), "Dropped", "Item");
+			string dropped = Ui.Note(Ui.NewFolder(), "Dropped", "Item");
 			MainForm form = Ui.Start(notes);
 			OleData data = new OleData();
 			data.Blocks[NativeMethods.ShellClipboardFormats.CFSTR_FILENAMEW.Id] = Marshal.StringToHGlobalUni(dropped);
@@ -463,7 +430,7 @@ namespace ObveTro.Tests
 		public void VirtualFilesAreReadFromTheirDescriptorsAndStream()
 		{
 			string notes = Ui.NewFolder();
-			Note(notes, "Home");
+			Ui.Note(notes, "Home");
 			MainForm form = Ui.Start(notes);
 			int size = Marshal.SizeOf(typeof(NativeMethods.FILEDESCRIPTORW));
 			OleData data = new OleData();

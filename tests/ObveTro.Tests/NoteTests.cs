@@ -18,40 +18,14 @@ namespace ObveTro.Tests
 	{
 		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-		/// <summary>
-		/// Saves a note of a title and level-1 items in the folder.
-		/// </summary>
-		static string Note(string folder, string name, params string[] items)
-		{
-			ItemArray array = new ItemArray();
-			array.Add(new Item { Text = name });
-			foreach (string text in items)
-				array.Add(new Item { Level = 1, Text = text });
-			string path = Path.Combine(folder, name + ".cn");
-			new FileManager().SaveFile(path, array, new NoteView(null));
-			return path;
-		}
-
 		static string[] Texts(ItemArray items)
 		{
 			return items.Select(i => i.Text).ToArray();
 		}
 
-		static string[] Listed(MainForm form)
-		{
-			return form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
-		}
-
 		static string[] Files(string folder)
 		{
 			return Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
-		}
-
-		static void Menu(MainForm form, string menu, string item)
-		{
-			MenuItem m = form.Menu.MenuItems.Cast<MenuItem>().First(x => x.Text.Replace("&", "") == menu);
-			m.MenuItems.Cast<MenuItem>().First(x => x.Text.Replace("&", "") == item).PerformClick();
-			Application.DoEvents();
 		}
 
 		/// <summary>
@@ -114,8 +88,8 @@ namespace ObveTro.Tests
 		public void StartListsTheNotesOpensTheFirstAndTheTrialGuardsThem()
 		{
 			string notes = Ui.NewFolder();
-			Note(notes, "Alpha", "one");
-			Note(notes, "Beta");
+			Ui.Note(notes, "Alpha", "one");
+			Ui.Note(notes, "Beta");
 			RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\QuaraTra\ObveTro\Registration");
 			object trial = key.GetValue("TrialStart");
 			key.DeleteValue("TrialStart", false);
@@ -123,7 +97,7 @@ namespace ObveTro.Tests
 			try
 			{
 				form = Ui.Start(notes);
-				Assert.Equal(new[] { "Alpha", "Beta" }, Listed(form));
+				Assert.Equal(new[] { "Alpha", "Beta" }, Ui.Listed(form));
 				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
 				Assert.True(form.noteView.Visible);
 				Assert.InRange(RegistryManager.ReadTime("Registration", "TrialStart", DateTime.MinValue), DateTime.Now.AddMinutes(-1), DateTime.Now);
@@ -131,7 +105,7 @@ namespace ObveTro.Tests
 				RegistryManager.WriteTime("Registration", "TrialStart", DateTime.Now.AddDays(-31));
 				int said = Ui.Said.Count;
 				Ui.Answer(Ui.Ok, Ui.Ok);
-				Menu(form, "File", "New Note");
+				Ui.Menu(form, "File", "New Note");
 				ListKey(form, 1, "Right");
 				Assert.Equal(Path.Combine(notes, "Alpha.cn"), form.noteView.CurrentPath);
 				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
@@ -161,7 +135,7 @@ namespace ObveTro.Tests
 		public void NewNoteIsSavedAfterAPauseOnSwitchingAndOnClosing()
 		{
 			string notes = Ui.NewFolder();
-			string alpha = Note(notes, "Alpha", "one");
+			string alpha = Ui.Note(notes, "Alpha", "one");
 			string beta = Path.Combine(notes, "Beta.cn");
 			MainForm form = Ui.Start(notes);
 			try
@@ -176,7 +150,7 @@ namespace ObveTro.Tests
 				Assert.Equal(30000, timer.Interval);
 				typeof(Timer).GetMethod("OnTick", Private).Invoke(timer, new object[] { EventArgs.Empty });
 				Assert.Equal(new[] { "Beta", "two" }, Texts(new FileManager().LoadFile(beta)));
-				Assert.Equal(new[] { "Alpha", "Beta" }, Listed(form));
+				Assert.Equal(new[] { "Alpha", "Beta" }, Ui.Listed(form));
 
 				Ui.Keys("type", "!");
 				ListKey(form, 0, "Right");
@@ -201,7 +175,7 @@ namespace ObveTro.Tests
 		public void EnterSplitsAtTheCaretBackspaceJoinsAndKeysMoveIt()
 		{
 			string notes = Ui.NewFolder();
-			Note(notes, "Plan", new[] { "Buy milk today" }.Concat(Enumerable.Range(1, 60).Select(i => "Line " + i)).ToArray());
+			Ui.Note(notes, "Plan", new[] { "Buy milk today" }.Concat(Enumerable.Range(1, 60).Select(i => "Line " + i)).ToArray());
 			MainForm form = Ui.Start(notes);
 			try
 			{
@@ -243,8 +217,8 @@ namespace ObveTro.Tests
 		public void NotesOpenFromTheListByDoubleClickAndRightArrow()
 		{
 			string notes = Ui.NewFolder();
-			Note(notes, "Alpha", "one");
-			Note(notes, "Beta", "two");
+			Ui.Note(notes, "Alpha", "one");
+			Ui.Note(notes, "Beta", "two");
 			MainForm form = Ui.Start(notes);
 			try
 			{
@@ -337,8 +311,8 @@ namespace ObveTro.Tests
 		public void EditingTheFirstLineRenamesTheNote()
 		{
 			string notes = Ui.NewFolder();
-			Note(notes, "Alpha", "one");
-			Note(notes, "Beta");
+			Ui.Note(notes, "Alpha", "one");
+			Ui.Note(notes, "Beta");
 			MainForm form = Ui.Start(notes);
 			try
 			{
@@ -346,7 +320,7 @@ namespace ObveTro.Tests
 				Ui.Keys("type", " list");
 				Ui.Keys("key", "ctrl+s");
 				Assert.Equal(new[] { "Alpha list.cn", "Beta.cn" }, Files(notes));
-				Assert.Equal(new[] { "Alpha list", "Beta" }, Listed(form));
+				Assert.Equal(new[] { "Alpha list", "Beta" }, Ui.Listed(form));
 
 				Ui.Keys("type", "x");
 				Ui.Keys("key", "BackSpace", "ctrl+s");
@@ -357,7 +331,7 @@ namespace ObveTro.Tests
 				Assert.Equal(new[] { "Alpha", " list", "one" }, Texts(new FileManager().LoadFile(Path.Combine(notes, "Alpha.cn"))));
 				Ui.Keys("key", "BackSpace", "ctrl+s");
 				Assert.Equal(new[] { "Alpha list.cn", "Beta.cn" }, Files(notes));
-				Assert.Equal(new[] { "Alpha list", "Beta" }, Listed(form));
+				Assert.Equal(new[] { "Alpha list", "Beta" }, Ui.Listed(form));
 			}
 			finally
 			{
@@ -374,7 +348,7 @@ namespace ObveTro.Tests
 		{
 			string notes = Ui.NewFolder();
 			foreach (string name in new[] { "Ant", "Bee", "Cat", "Dog", "Eel" })
-				Note(notes, name);
+				Ui.Note(notes, name);
 			MainForm form = Ui.Start(notes);
 			try
 			{
@@ -385,20 +359,20 @@ namespace ObveTro.Tests
 				Assert.False(form.noteView.Visible);
 				Ui.Answer(Ui.Cancel);
 				ListKey(form, 3, "Delete");
-				Assert.Equal(new[] { "Bee", "Cat", "Dog", "Eel" }, Listed(form));
+				Assert.Equal(new[] { "Bee", "Cat", "Dog", "Eel" }, Ui.Listed(form));
 				Ui.Answer(Ui.Ok);
 				ListKey(form, 3, "Delete");
 				Ui.Answer(Ui.Ok);
 				ListKey(form, 2, "BackSpace");
 				Assert.Equal(new[] { "Bee.cn", "Cat.cn" }, Files(notes));
-				Assert.Equal(new[] { "Bee", "Cat" }, Listed(form));
+				Assert.Equal(new[] { "Bee", "Cat" }, Ui.Listed(form));
 				Assert.Contains("Really delete selected notes?", Ui.Said.Last());
 
 				ListKey(form, 0, "Right");
 				Ui.Keys("type", "s");
 				Ui.Keys("key", "ctrl+s");
 				Assert.Equal(new[] { "Bees.cn", "Cat.cn" }, Files(notes));
-				Assert.Equal(new[] { "Bees", "Cat" }, Listed(form));
+				Assert.Equal(new[] { "Bees", "Cat" }, Ui.Listed(form));
 			}
 			finally
 			{
@@ -414,10 +388,10 @@ namespace ObveTro.Tests
 		public void NotesFolderCopiesTheNotesThereAndAppDataNotesMoveIn()
 		{
 			string old = Ui.NewFolder(), chosen = Ui.NewFolder();
-			Note(old, "Alpha");
+			Ui.Note(old, "Alpha");
 			string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraTra", "ObveTro");
 			Directory.CreateDirectory(appData);
-			Note(appData, "Legacy");
+			Ui.Note(appData, "Legacy");
 			MainForm form = null;
 			try
 			{
@@ -432,7 +406,7 @@ namespace ObveTro.Tests
 					dialog.SelectedPath = chosen;
 					Ui.Ok(f);
 				}, f => Ui.Button(f, "Yes"));
-				Menu(form, "File", "Notes Folder...");
+				Ui.Menu(form, "File", "Notes Folder...");
 				Assert.Equal(new[] { "Alpha.cn", "Legacy.cn" }, Files(chosen));
 				Assert.Equal(chosen, RegistryManager.ReadString("Preferences", "Directory", null));
 				Assert.Equal(Path.Combine(chosen, "Alpha.cn"), form.noteListView.listView.Items[0].Tag);
@@ -452,8 +426,8 @@ namespace ObveTro.Tests
 		public void ArgumentsOpenANoteOnlyWindowForNewTemplateImportOrPath()
 		{
 			string notes = Ui.NewFolder();
-			string alpha = Note(notes, "Alpha", "one");
-			string template = Note(notes, "Weekly", "Monday");
+			string alpha = Ui.Note(notes, "Alpha", "one");
+			string template = Ui.Note(notes, "Weekly", "Monday");
 			new FileManager().WriteFileCategories(new CategorySet { "Templates" }, template);
 			string import = Path.Combine(notes, "import.txt");
 			File.WriteAllText(import, "Trip\n\tTickets\n");

@@ -104,7 +104,7 @@ namespace ObveTro.Tests
 		public void LongNotePrintsEachItemOnceIndentedOnNumberedPagesInThePageSetup()
 		{
 			int[] tabs = { 1, 2, 3, 2 };
-			string mark = Guid.NewGuid().ToString("N");
+			string mark = Guid.NewGuid().ToString("N").Replace('f', 'x');
 			string[] note = new[] { "Packing " + mark }.Concat(Enumerable.Range(1, 100).Select(i =>
 				new string('\t', tabs[i % 4]) + (i % 5 == 0 ? "X " : i % 7 == 0 ? "O " : "") + "Thing " + i)).ToArray();
 			MainForm form = Ui.Start(Ui.NewFolder(), "[NewFromImport]" + Import(note));
@@ -153,7 +153,7 @@ namespace ObveTro.Tests
 			MainForm form = Ui.Start(Ui.NewFolder(), "[NewFromImport]" + Import("Trip", "\tTickets"));
 			try
 			{
-				string mark = Guid.NewGuid().ToString("N");
+				string mark = Guid.NewGuid().ToString("N").Replace('f', 'x');
 				string text = string.Join("\n", Enumerable.Range(1, 150).Select(i => i % 25 == 0
 					? "Paragraph " + i + " " + mark + ": " + string.Join(" ", Enumerable.Range(1, 60).Select(w => "word" + w))
 					: "Line " + i + " of " + mark));

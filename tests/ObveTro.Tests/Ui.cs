@@ -24,6 +24,46 @@ namespace ObveTro.Tests
 			return dir;
 		}
 
+		/// <summary>
+		/// Saves a note of a title and its items, each a level below the title plus one for each
+		/// leading tab.
+		/// </summary>
+		public static string Note(string dir, string name, params string[] lines)
+		{
+			ItemArray items = new ItemArray();
+			items.Add(new Item { Level = 0, Text = name });
+			foreach (string line in lines)
+				items.Add(new Item { Level = 1 + line.Length - line.TrimStart('\t').Length, Text = line.Trim() });
+			string path = Path.Combine(dir, name + ".cn");
+			Assert.True(new FileManager().SaveFile(path, items, new NoteView(null)));
+			return path;
+		}
+
+		public static string[] Listed(MainForm form)
+		{
+			return form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+		}
+
+		/// <summary>
+		/// Clicks a menu item of the form as a user does: its menu opens first (which enables or
+		/// disables the items), then the item is chosen.
+		/// </summary>
+		public static void Menu(Form form, params string[] path)
+		{
+			Menu menu = form.Menu;
+			MenuItem item = null;
+			foreach (string text in path)
+			{
+				if (item != null)
+					typeof(MenuItem).GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(item, new object[] { EventArgs.Empty });
+				item = menu.MenuItems.Cast<MenuItem>().First(m => m.Text.Replace("&", "") == text);
+				menu = item;
+			}
+			Assert.True(item.Enabled, string.Join(" > ", path));
+			item.PerformClick();
+			Application.DoEvents();
+		}
+
 		public static MainForm Start(string notes, params string[] args)
 		{
 			RegistryManager.WriteString("Preferences", "Directory", notes);
