@@ -117,7 +117,7 @@ namespace ObveTro.Tests
 				Assert.Contains("PcOnly - copied to device", log);
 				Assert.Contains("DevOnly - copied from device", log);
 				Assert.Equal(@"\Program Files\ObveTro\ObveTroStart.exe [EndSync]", File.ReadAllText(Path.Combine(device, "launches.log")).Trim());
-				Assert.Contains("DevOnly", form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text));
+				Assert.Contains("DevOnly", Ui.Listed(form));
 			}
 			finally
 			{
@@ -164,7 +164,7 @@ namespace ObveTro.Tests
 				Assert.Contains("GoneOnDevice - deleted from PC", log);
 				Assert.Contains("GoneOnPc  - deleted from Device", log);
 				Assert.True(File.Exists(Path.Combine(device, "launches.log")));
-				Assert.Equal(new[] { "Kept" }, form.noteListView.listView.Items.Cast<ListViewItem>().Select(i => i.Text));
+				Assert.Equal(new[] { "Kept" }, Ui.Listed(form));
 			}
 			finally
 			{
