@@ -521,8 +521,12 @@ namespace ObveTro
 
         // Open the print preview dialog.
             // Mono's preview leaves its own controller on the document, and Print would then only
-            // preview again: the document's controller is put back.
+            // preview again: the document's controller is put back. Mono's preview also prints
+            // through a controller that a Print left there: it is given a plain one, and lays
+            // its pages out anew.
             PrintController controller = printDoc.PrintController;
+            printDoc.PrintController = new StandardPrintController();
+            printPreviewDialog.PrintPreviewControl.InvalidatePreview();
             printPreviewDialog.ShowDialog();        
             printDoc.PrintController = controller;
         }
@@ -842,7 +846,19 @@ namespace ObveTro
 
         private void Paste()
         {
-            richText.Paste();
+            // Mono's RichTextBox can fail on a rich paste (at the end of the text), leaving its
+            // selection out of place: the selection is put back and the text pasted plain.
+            int start = richText.SelectionStart;
+            int length = richText.SelectionLength;
+            try
+            {
+                richText.Paste();
+            }
+            catch (NullReferenceException)
+            {
+                richText.Select(start, length);
+                richText.SelectedText = Clipboard.GetText();
+            }
         }
 
         private void Clear()

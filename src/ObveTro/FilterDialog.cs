@@ -154,8 +154,7 @@ namespace ObveTro
         }
 
         /// <summary>
-        /// Setting this rebuilds the list, which leaves every item unchecked. Set it before
-        /// SelectedCats so the ticks are applied to the new items.
+        /// Setting this rebuilds the list and ticks the current selection in it again.
         /// </summary>
         public CategorySet MasterCats
         {
@@ -167,6 +166,7 @@ namespace ObveTro
             {
                 masterCats = value;
                 ListMasterCategories();
+                SelectCategories();
             }
         }
         /// <summary>
@@ -345,9 +345,10 @@ namespace ObveTro
                         new ListViewItem(addDialog.Category);
                     listCtrl.Items.Add(item);
                     masterCats.Add(newCat);
-                    // Rebuilding the list puts the new category into sorted order, and all ticks
-                    // are cleared.
+                    // Rebuilding the list puts the new category into sorted order; the ticks are
+                    // put back.
                     ListMasterCategories();
+                    SelectCategories();
                 }
             }
         }

@@ -463,7 +463,7 @@ namespace ObveTro
 
         public void ActivateNewWindow(String path)
         {
-            System.Diagnostics.Process.Start(System.Windows.Forms.Application.ExecutablePath, path);
+            System.Diagnostics.Process.Start(System.Windows.Forms.Application.ExecutablePath, "\"" + path + "\"");
         }
 
         public bool ActivateFile(string path, int showItem)
@@ -762,6 +762,10 @@ namespace ObveTro
         }
         public void SaveNote(String pathIn)
         {
+            // The view is hidden while no note is open: there is no note to save.
+            if (!Visible)
+                return;
+
             // A note with no items is not saved at all, since the file name comes from the first
             // item.
             if (Outline.Items == null)
@@ -986,7 +990,7 @@ MainForm.menuPrint_Click(this , null);
             {
 
                 dlg.MasterCats = RegistryManager.ReadCategories("Master Categories", new CategorySet());
-                dlg.SelectedCats = original;
+                dlg.SelectedCats = (CategorySet)original.Clone();
 
                 DialogResult result = dlg.ShowDialog();
                 if (result == DialogResult.OK)

@@ -1104,8 +1104,10 @@ namespace ObveTro
                         else
                             DemoteItem(currentItem);
                         return;
+                    // Control characters such as Escape are not text.
                     default:
-                        DoTyping(e.KeyChar);
+                        if (!char.IsControl(e.KeyChar))
+                            DoTyping(e.KeyChar);
                         break;
                 }
             }

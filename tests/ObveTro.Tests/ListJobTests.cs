@@ -91,21 +91,38 @@ namespace ObveTro.Tests
 			MainForm form = Ui.Start(dir);
 			try
 			{
-				// The open note (Garden): the master list starts with the defaults; add " Shop",
-				// remove Family, tick Fun and Shop.
+				// The open note (Garden): the master list starts with the defaults; tick Fun, add
+				// " Shop", remove Family, tick Shop: what is ticked at OK is saved.
+				string[] ticked = null;
 				Ui.Answer(f =>
 				{
 					ListView cats = Ui.All(f).OfType<ListView>().Single();
 					Assert.Equal(new[] { "Family", "Fun", "Home", "Templates", "Work" }, cats.Items.Cast<ListViewItem>().Select(i => i.Text));
+					Tick(f, "Fun");
 					Ui.Answer(Ui.Type(" Shop"));
 					Ui.Button(f, "Add");
 					cats.Items.Cast<ListViewItem>().Single(i => i.Text == "Family").Selected = true;
 					Ui.Button(f, "Remove");
-					Tick(f, "Fun", "Shop");
+					cats.Items.Cast<ListViewItem>().Single(i => i.Text == "Shop").Checked = true;
+					ticked = cats.CheckedItems.Cast<ListViewItem>().Select(i => i.Text).ToArray();
 					Ui.Ok(f);
 				});
 				form.noteView.OnCategories();
 				form.noteView.SaveNote();
+				Assert.Equal(new[] { "Fun", "Shop" }, ticked);
+				Assert.Equal(new CategorySet { "Fun", "Shop" }, new FileManager().ReadFileCategories(garden));
+
+				// Refresh List keeps the ticks; Cancel leaves the note's categories as they were.
+				Ui.Answer(f =>
+				{
+					Tick(f, "Home");
+					Ui.Button(f, "Refresh List");
+					ticked = Ui.All(f).OfType<ListView>().Single().CheckedItems.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+					Ui.Cancel(f);
+				});
+				form.noteView.OnCategories();
+				form.noteView.SaveNote();
+				Assert.Equal(new[] { "Home" }, ticked);
 				Assert.Equal(new CategorySet { "Fun", "Shop" }, new FileManager().ReadFileCategories(garden));
 				Assert.Equal(new CategorySet { "Fun", "Home", "Shop", "Templates", "Work" }, RegistryManager.ReadCategories("Master Categories", null));
 

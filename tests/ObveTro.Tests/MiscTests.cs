@@ -103,6 +103,20 @@ namespace ObveTro.Tests
 					Ui.Menu(f, "Edit", "Paste");
 					Ui.Menu(f, "Edit", "Paste");
 					Assert.StartsWith("Two litresTwo litres", rich.Text);
+					// Pasted at the end, on the line after the last line break, where Mono's rich paste
+					// fails (here on the empty RTF that its Select All and Copy give before an empty
+					// line, with a text beside it), the text goes in plain.
+					Ui.Menu(f, "Edit", "Select All");
+					Ui.Keys("type", "Two litres");
+					Ui.Keys("key", "Return");
+					Ui.Menu(f, "Edit", "Select All");
+					Ui.Menu(f, "Edit", "Copy");
+					DataObject copied = new DataObject(DataFormats.Rtf, Clipboard.GetData(DataFormats.Rtf));
+					copied.SetText("of milk");
+					Clipboard.SetDataObject(copied);
+					Ui.Keys("key", "ctrl+End");
+					Ui.Menu(f, "Edit", "Paste");
+					Assert.Equal("Two litres\nof milk", rich.Text);
 					Ui.Answer(FileDialog(txt, 1));
 					Ui.Menu(f, "File", "Open...");
 					Ui.Answer(FileDialog(rtf, 0));

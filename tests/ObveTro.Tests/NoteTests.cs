@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -58,7 +59,7 @@ namespace ObveTro.Tests
 			{
 				form.noteView.Outline.Focus();
 				Ui.Keys("type", "Groceries");
-				Ui.Keys("key", "Return");
+				Ui.Keys("key", "Escape", "Return");
 				Ui.Keys("type", "Milk");
 				Ui.Keys("key", "Return", "Tab");
 				Ui.Keys("type", "Skimmed");
@@ -114,6 +115,9 @@ namespace ObveTro.Tests
 				expired = Ui.Start(notes);
 				Assert.False(expired.noteView.Visible);
 				Assert.Null(expired.noteView.CurrentPath);
+				Ui.Menu(expired, "Edit", "Today's Date");
+				Ui.Menu(expired, "File", "Save");
+				Assert.Equal(new[] { "Alpha.cn", "Beta.cn" }, Files(notes));
 				Assert.Equal(3, Ui.Said.Skip(said).Count(s => s.Contains("more than 30 days")));
 			}
 			finally
@@ -357,6 +361,7 @@ namespace ObveTro.Tests
 				Ui.Answer(Ui.Ok);
 				list.listView.ContextMenu.MenuItems.Cast<MenuItem>().First(m => m.Text == "Delete").PerformClick();
 				Assert.False(form.noteView.Visible);
+				Ui.Menu(form, "File", "Save");
 				Ui.Answer(Ui.Cancel);
 				ListKey(form, 3, "Delete");
 				Assert.Equal(new[] { "Bee", "Cat", "Dog", "Eel" }, Ui.Listed(form));
@@ -458,6 +463,47 @@ namespace ObveTro.Tests
 				Assert.Equal(new[] { "Weekly(1)", "Monday" }, Texts(new FileManager().LoadFile(Path.Combine(notes, "Weekly(1).cn"))));
 				Assert.Empty(new FileManager().ReadFileCategories(Path.Combine(notes, "Weekly(1).cn")));
 				Assert.Equal(new[] { 0, 1 }, new FileManager().LoadFile(Path.Combine(notes, "Trip.cn")).Select(i => i.Level));
+
+				// The program as a user starts it: a note whose name has a space, opened from the
+				// list with a double-click, starts a second window with its whole path.
+				string other = Ui.NewFolder();
+				Ui.Note(other, "Alpha");
+				string old = Ui.Note(other, "Old v7");
+				RegistryManager.WriteString(RegistryManager.Prefs, "Directory", other);
+				Registry.CurrentUser.OpenSubKey(@"Software\QuaraTra\ObveTro\Preferences").Flush();
+				using (Process first = Process.Start(new ProcessStartInfo("mono", "ObveTro.exe") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }))
+				{
+					string[] second = null;
+					int pid = 0;
+					try
+					{
+						Ui.Keys("search", "--sync", "--name", "Alpha$", "sleep", "1", "mousemove", "0", "0", "mousemove", "--window", "%1", "60", "69", "click", "--repeat", "2", "1", "mousemove", "restore");
+						for (int i = 0; i < 100 && pid == 0; i++)
+						{
+							System.Threading.Thread.Sleep(100);
+							foreach (string proc in Directory.GetDirectories("/proc").Where(d => d != "/proc/" + first.Id))
+							{
+								try
+								{
+									string[] args = File.ReadAllText(proc + "/cmdline").Split('\0');
+									if (args.Any(a => a.StartsWith(other)))
+									{
+										second = args;
+										pid = int.Parse(Path.GetFileName(proc));
+									}
+								}
+								catch (IOException) { }
+							}
+						}
+					}
+					finally
+					{
+						first.Kill();
+						if (pid != 0)
+							Process.GetProcessById(pid).Kill();
+					}
+					Assert.Equal(old, second[second.Length - 2]);
+				}
 			}
 			finally
 			{

@@ -46,15 +46,13 @@ namespace ObveTro.Tests
 		/// </summary>
 		static List<Page> Printed(string mark, Action print)
 		{
-			string dir = Run("sh", "-c \"getent passwd $(id -u) | cut -d: -f6\"").Trim() + "/PDF";
-			Func<string[]> pdfs = () => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.pdf") : new string[0];
-			string[] before = pdfs();
+			string[] before = Pdfs();
 			Dictionary<string, long> sizes = new Dictionary<string, long>();
 			print();
 			for (int i = 0; i < 600; i++)
 			{
 				Thread.Sleep(100);
-				foreach (string pdf in pdfs().Except(before))
+				foreach (string pdf in Pdfs().Except(before))
 				{
 					// A PDF is read once its size holds still.
 					long size = File.Exists(pdf) ? new FileInfo(pdf).Length : -1, last;
@@ -84,7 +82,19 @@ namespace ObveTro.Tests
 						}).ToList();
 				}
 			}
-			throw new Exception("No PDF came from the printer into " + dir + "; .ci/run sets the printer up");
+			throw new Exception("No PDF came from the printer into " + Dir + "; .ci/run sets the printer up");
+		}
+
+		static readonly string Dir = Run("sh", "-c \"getent passwd $(id -u) | cut -d: -f6\"").Trim() + "/PDF";
+
+		/// <summary>
+		/// The PDFs the printer has written, once it has no job left.
+		/// </summary>
+		static string[] Pdfs()
+		{
+			for (int i = 0; i < 600 && Run("lpstat", "-o").Trim() != ""; i++)
+				Thread.Sleep(100);
+			return Directory.Exists(Dir) ? Directory.GetFiles(Dir, "*.pdf") : new string[0];
 		}
 
 		static void Choose(Form f, string radio)
@@ -159,7 +169,7 @@ namespace ObveTro.Tests
 					: "Line " + i + " of " + mark));
 				form.noteView.Outline.Items[1].Attach = new Attachment { type = AttachmentType.Native, rtfBuffer = Encoding.ASCII.GetBytes(text) };
 				List<Page> all = null, second = null, across = null;
-				int previewed = 0;
+				int previewed = 0, again = 0;
 				bool ended = false;
 				Exception error = null;
 				Ui.Answer(f =>
@@ -171,16 +181,30 @@ namespace ObveTro.Tests
 						PrintDocument doc = (PrintDocument)typeof(AttachDlg).GetField("printDoc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
 						doc.PrintPage += (s, e) => previewed += ended ? 0 : 1;
 						doc.EndPrint += (s, e) => ended = true;
-						Ui.Answer(p =>
+						Action<Form> preview = p =>
 						{
 							for (int i = 0; i < 500 && !ended; i++)
 							{
 								Application.DoEvents();
 								Thread.Sleep(10);
 							}
+							// Mono shows an error box over a preview that fails, on each paint: the preview
+							// is emptied and closed too.
+							PrintPreviewDialog dialog = (PrintPreviewDialog)typeof(AttachDlg).GetField("printPreviewDialog", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+							dialog.Document = null;
 							Ui.Cancel(p);
-						}, Ui.Ok);
+							Ui.Cancel(dialog);
+						};
+						Ui.Answer(preview, Ui.Ok);
 						all = Printed(mark, () => { menu("menuPrintPreview").PerformClick(); menu("menuPrint").PerformClick(); });
+						// A preview after the print lays its pages out again and prints nothing.
+						string[] printed = Pdfs();
+						int before = previewed;
+						ended = false;
+						Ui.Answer(preview);
+						menu("menuPrintPreview").PerformClick();
+						again = previewed - before;
+						Assert.Equal(printed, Pdfs());
 						Ui.Answer(p =>
 						{
 							// Page 2 alone, if the dialog's limits allow it; else it would wait on a message box.
@@ -208,7 +232,7 @@ namespace ObveTro.Tests
 				Assert.Null(error);
 
 				string[] words = text.Split(' ', '\n');
-				Assert.True(all.Count > 2 && previewed > 2);
+				Assert.True(all.Count > 2 && previewed > 2 && again > 2);
 				Assert.Equal(words, all.SelectMany(p => p.Lines).SelectMany(l => l.Text.Split(' ')));
 				Assert.Equal(all[1].Lines.Select(l => l.Text), second.Single().Lines.Select(l => l.Text));
 				Assert.True(across.Count > 2 && across.All(p => p.Width > p.Height));
