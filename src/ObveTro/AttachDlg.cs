@@ -522,11 +522,9 @@ namespace ObveTro
         // Open the print preview dialog.
             // Mono's preview leaves its own controller on the document, and Print would then only
             // preview again: the document's controller is put back. Mono's preview also prints
-            // through a controller that a Print left there: it is given a plain one, and lays
-            // its pages out anew.
+            // through a controller that a Print left there: it is given a plain one.
             PrintController controller = printDoc.PrintController;
             printDoc.PrintController = new StandardPrintController();
-            printPreviewDialog.PrintPreviewControl.InvalidatePreview();
             printPreviewDialog.ShowDialog();        
             printDoc.PrintController = controller;
         }
