@@ -99,11 +99,12 @@ namespace ObveTro
 				// Rewind to the first record, because OnStep reads notes sequentially from here.
 				bin.BaseStream.Position = begin;
 			}
-			catch
+			catch (Exception ex)
 			{
+				MessageBox.Show(ex.Message, "ObveTro");
 			}
-			// This is also reached when opening fails or the header id is wrong, because the catch
-			// above swallows the error. An empty list makes Start return false.
+			// This is also reached when opening fails or the header id is wrong, after the catch
+			// above shows the error. An empty list makes Start return false.
 			if (noteList.Count == 0)
 			{
 				Cursor.Current = Cursors.Default;
@@ -277,13 +278,13 @@ namespace ObveTro
 			}
 			catch (Exception)
 			{
-				msg = "Failed during extraction of note " + name + ": attempting recovery";
+				msg = "Failed during extraction of note " + name;
 				MessageBox.Show(msg, "ObveTro");
+				result = false;
 			}
 			try
 			{
-				// Seek to the next record even after a failure, so the remaining notes stay
-				// reachable whatever the copy consumed.
+				// Seek to the next record, so it is read from its start whatever the copy consumed.
 				if (start >= 0)
 				{
 					bin.BaseStream.Position = start;

@@ -244,7 +244,7 @@ namespace ObveTro
 									{
 										rijndael.Key = key;
 										rijndael.IV = IV;
-										using (CryptoStream crypto = new CryptoStream(stream, rijndael.CreateDecryptor(), CryptoStreamMode.Read))
+										using (CryptoStream crypto = new CryptoStream(stream, rijndael.CreateDecryptor(), CryptoStreamMode.Read, true))
 										using (BinaryReader cryptread = new BinaryReader(crypto))
 										{
 											arry.Deserialize(cryptread);
@@ -263,9 +263,13 @@ namespace ObveTro
 								}
 								catch (CryptographicException)
 								{
+									MessageBox.Show("The note could not be decrypted", "ObveTro");
+									return null;
 								}
 								catch (ArgumentNullException)
 								{
+									MessageBox.Show("The note could not be decrypted", "ObveTro");
+									return null;
 								}
 								
 							}
@@ -363,6 +367,8 @@ namespace ObveTro
 					}
 					catch(CryptographicException)
 					{
+						MessageBox.Show("The note could not be decrypted", "ObveTro");
+						return null;
 					}
 					finally
 					{
@@ -387,10 +393,12 @@ namespace ObveTro
 			catch (System.IO.IOException)
 			{
 				MessageBox.Show("An input error occurred", "ObveTro");
+				return null;
 			}
 			catch
 			{
 				MessageBox.Show("Unable to access file. Please refresh your note list and try again.", "ObveTro");
+				return null;
 			}
 			
 			return arry;
@@ -489,6 +497,7 @@ namespace ObveTro
 					}
 					catch (CryptographicException)
 					{
+						success = false;
 					}
 					finally
 					{
@@ -512,18 +521,22 @@ namespace ObveTro
 			catch (FileNotFoundException)
 			{
 				MessageBox.Show("The file could not be found", "ObveTro");
+				success = false;
 			}
 			catch (DirectoryNotFoundException)
 			{
 				MessageBox.Show("The file directory could not be accessed", "ObveTro");
+				success = false;
 			}
 			catch (UnauthorizedAccessException)
 			{
 				MessageBox.Show("Access to this file directory is not permitted", "ObveTro");
+				success = false;
 			}
 			catch (IOException)
 			{
 				MessageBox.Show("An input / output error occurred", "ObveTro");
+				success = false;
 			}
 			
 			return success;
@@ -1025,7 +1038,7 @@ namespace ObveTro
 				bin.Write(temp);
 				
 				
-				temp = att.drawZoom;			
+				temp = att.typeZoom;			
 				bin.Write(temp);
 				
 				temp = 2;
@@ -1045,7 +1058,7 @@ namespace ObveTro
 				bin.Write(temp);
 				
 				
-				temp = att.typeZoom;
+				temp = att.drawZoom;
 				bin.Write(temp);
 				
 				temp = 16;
@@ -1295,7 +1308,7 @@ namespace ObveTro
             {
                 ParsePWI(pwiInput, rtfOutput);
 
-                rtfbuf = rtfStream.GetBuffer();
+                rtfbuf = rtfStream.ToArray();
                 rtfOutput.Close();
                 pwiInput.Close();
                 rtfStream.Close();
@@ -1337,8 +1350,8 @@ namespace ObveTro
 
 
 				string rtfhead = "{\\rtf1\\ansi " +
-					"\\deff0{\\fonttbl{" +
-					".{\\rtf1\\ansi \\deff0{\\fonttbl{\\f0\\fnil\\fcharset0\\fprq0 Tahoma;}{\\f1\\froman\\fcharset" +
+					"\\deff0{\\fonttbl" +
+					"{\\f0\\fnil\\fcharset0\\fprq0 Tahoma;}{\\f1\\froman\\fcharset" +
 					"2\\fprq2 Symbol;}\r\n" +
 					"{\\f2\\fswiss\\fcharset204\\fprq2  ;}}\r\n{\\colortbl;\\red0\\green0\\blue0;\\red128\\green128" +
 					"\\blue128;\\red192\\green192\\blue192;\\red255\\green255\\blue255;\\red255\\green0\\blue" +
@@ -1406,6 +1419,7 @@ namespace ObveTro
 						break;
 					}
 				}
+				output.Write(StringToAscii("}"));
 				return true;
 			}
 			catch {}
@@ -1493,7 +1507,7 @@ namespace ObveTro
 						byte[] temp = new byte[1];
 						temp[0] = input.ReadByte();
 						string str = AsciiToString(temp);
-						byte[] utf = StringToBytes(str);
+						byte[] utf = StringToAscii(str);
 						output.Write(utf);
 						break;
 

@@ -48,8 +48,10 @@ namespace ObveTro
 		}
 		public static CategorySet ReadCategories(string section, CategorySet def)
 		{
-			// A missing Count reads as -1 and yields an empty set.
+			// A missing Count reads as -1 and yields def, or an empty set when def is null.
 			Int32 iCount = ReadInt(section, "Count", -1);
+			if (iCount < 0 && def != null)
+				return def;
 			CategorySet catCats = new CategorySet();
 			if (iCount >= 0)
 			{
@@ -145,7 +147,15 @@ namespace ObveTro
 			// A missing size falls back to 10 pt.
 			float size = ReadFloat(fullpath, "Size", 10.0f);
 			FontStyle style = (FontStyle) ReadInt(fullpath, "Style", (Int32) FontStyle.Regular);
-			font = new Font(new FontFamily(fontname), size, style);
+			// A family that is no longer installed falls back to def.
+			try
+			{
+				font = new Font(new FontFamily(fontname), size, style);
+			}
+			catch (ArgumentException)
+			{
+				font = def;
+			}
 
 			return font;
 		}

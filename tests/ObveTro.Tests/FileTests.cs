@@ -50,6 +50,9 @@ namespace ObveTro.Tests
 			Assert.True(fm.SaveFile(path, items, View(null)));
 			fm.WriteFileCategories(cats, path);
 			OutlineControl.HideChecked = false;
+			// A folder that is gone: the save reports its failure.
+			Ui.Answer(Ui.Ok);
+			Assert.False(fm.SaveFile(Path.Combine(path + "-gone", "Groceries.cn"), items, View(null)));
 
 			bool hide;
 			CategorySet loadedCats;
@@ -131,6 +134,22 @@ namespace ObveTro.Tests
 					bw.Write(0xFF00FF);
 					FileManager.WriteString(text, bw);
 				}
+				// A Pocket Word attachment on the title, only its text: "Hello".
+				byte[] pwi = new byte[294];
+				Encoding.ASCII.GetBytes(@"{\pwi").CopyTo(pwi, 0);
+				pwi[222] = 1;	// one section
+				pwi[254] = 0x41;	// a text section
+				pwi[262] = 5;
+				Encoding.ASCII.GetBytes("Hello").CopyTo(pwi, 284);
+				pwi[292] = 0x42;
+				bw.Write(1002);
+				bw.Write(0);
+				bw.Write(68 + pwi.Length);
+				for (int i = 0; i < 15; i++)
+					bw.Write(0);
+				bw.Write(pwi.Length);
+				bw.Write(pwi);
+				bw.Write(0);
 				bw.Write(1002);
 				bw.Write(1);
 				bw.Write(68 + rtf.Length);
@@ -154,6 +173,9 @@ namespace ObveTro.Tests
 			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), loaded[1].TextColor.ToArgb());
 			Assert.Equal(@"{\rtf1 old}", Encoding.ASCII.GetString(loaded[1].Attach.rtfBuffer));
 			Assert.Equal(2, loaded[1].Attach.typeZoom);
+			string generated = Encoding.ASCII.GetString(loaded[0].Attach.rtfBuffer);
+			Assert.StartsWith(@"{\rtf1\ansi \deff0{\fonttbl{\f0\fnil", generated);
+			Assert.EndsWith(@"\f0 Hello}", generated);
 			Assert.Equal(new CategorySet { "Work" }, new FileManager().ReadFileCategories(path));
 		}
 

@@ -50,6 +50,7 @@ namespace ObveTro.Tests
 				Ui.Menu(form, "File", "Password...");
 				Assert.Contains("doesn't match", LastSaid);
 				Assert.Equal("abc", view.Password);
+				view.Categories = new CategorySet { "Home" };
 				Ui.Menu(form, "File", "Save");
 				Assert.DoesNotContain("Pin 4711", Encoding.Unicode.GetString(File.ReadAllBytes(path)));
 				Assert.Null(new FileManager().LoadFile(path));
@@ -63,6 +64,7 @@ namespace ObveTro.Tests
 				Assert.StartsWith("Type password", Ui.Said[Ui.Said.Count - 1]);
 				Assert.Equal("Pin 4711", view.Outline.Items[1].Text);
 				Assert.Equal("abc", view.Password);
+				Assert.Equal(new CategorySet { "Home" }, view.Categories);
 
 				Ui.Answer(f => { Ui.Button(f, "Clear"); Ui.Ok(f); });
 				Ui.Menu(form, "File", "Password...");
