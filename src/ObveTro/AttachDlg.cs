@@ -107,6 +107,8 @@ namespace ObveTro
             menuZoom.MenuItems.Add(menuZoom150);
             menuZoom.MenuItems.Add(menuZoom200);
             menuZoom.MenuItems.Add(menuZoom300);
+            // The zoom items leave the View menu for the text's own context menu.
+            richText.ContextMenu = menuZoom;
 
             this.menuPageSetup.Click += new System.EventHandler(this.menuPageSetup_Click);
             this.menuPrintPreview.Click += new System.EventHandler(this.menuPrintPreview_Click);
@@ -210,6 +212,7 @@ namespace ObveTro
             // 
             this.mainMenu.MenuItems.Add(this.menuFile);
             this.mainMenu.MenuItems.Add(this.menuEdit);
+            this.mainMenu.MenuItems.Add(this.menuView);
             // 
             // menuFile
             // 

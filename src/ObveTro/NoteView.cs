@@ -483,8 +483,9 @@ namespace ObveTro
             }
 
             // The current note is saved and closed before the new file is loaded into the same
-            // outline.
-            CloseNote();
+            // outline. If the user keeps a note that could not be saved, nothing else opens.
+            if (!CloseNote())
+                return false;
 
             // On a failed open, currentPath becomes null, so a later save derives a fresh path
             // from the title instead of overwriting the file that failed to load.
@@ -517,7 +518,8 @@ namespace ObveTro
                 return;
             }
 
-            CloseNote();
+            if (!CloseNote())
+                return;
 
             NewNote();
 
@@ -592,7 +594,8 @@ namespace ObveTro
                 return;
             }
 
-            CloseNote();
+            if (!CloseNote())
+                return;
 
             NewNote();
 
@@ -716,6 +719,9 @@ namespace ObveTro
                 try
                 {
                     SaveNote();
+                    // SaveNote shows its own error and leaves the note dirty when it failed.
+                    if (Outline.Dirty && Visible)
+                        throw new IOException("The note was not saved.");
                     Outline.Items.Clear();
                 }
                 catch (Exception)
@@ -1535,6 +1541,8 @@ MainForm.menuPrint_Click(this , null);
                                     writer.Write(itemBullet);
                                     writer.Write("; ");
                                 }
+                                else
+                                    writer.Write(" style=\"");
 
                                 writer.Write("background-color: ");
                                 writer.Write(itemBack);
@@ -1741,6 +1749,7 @@ MainForm.menuPrint_Click(this , null);
                 Outline.Font = dialog.Font;
                 RegistryManager.WriteFont("Fonts", "OutlineFont", dialog.Font);
             }
+            dialog.Dispose();
         }
 
         private void FocusOutline(object sender, EventArgs e)

@@ -623,9 +623,8 @@ namespace ObveTro
         }
 
         /// <summary>
-        /// Selects the run around pos of one class: punctuation, spaces, or word characters. The
-        /// forward scans stop before the last character, so a run that reaches the end keeps the
-        /// default end of the last character.
+        /// Selects the run around pos of one class: punctuation, spaces, or word characters. A run
+        /// that reaches the end keeps the default end of the last character.
         /// </summary>
         public void SelectWord(int itemIndex, int pos)
         {
@@ -655,7 +654,7 @@ namespace ObveTro
                     }
                 }
 
-                for (int i = pos + 1; i < s.Length - 1; i++)
+                for (int i = pos + 1; i < s.Length; i++)
                 {
                     ch = s[i];
                     if (!char.IsPunctuation(ch))
@@ -682,7 +681,7 @@ namespace ObveTro
                     }
                 }
 
-                for (int i = pos + 1; i < s.Length - 1; i++)
+                for (int i = pos + 1; i < s.Length; i++)
                 {
                     ch = s[i];
                     if (ch != ' ')
@@ -715,7 +714,7 @@ namespace ObveTro
                     }
                 }
 
-                for (int i = pos + 1; i < s.Length - 1; i++)
+                for (int i = pos + 1; i < s.Length; i++)
                 {
                     ch = s[i];
                     if (char.IsPunctuation(ch) || char.IsSeparator(ch))
@@ -802,8 +801,9 @@ namespace ObveTro
         {
             Item item = Items[currentItem];
             string s = item.Text;
-            // At the end of the text the caret moves to the start of the next visible item.
-            if (selectionStart + 1 > s.Length)
+            // At the end of the text (with Shift, the end of the selection) the caret moves to
+            // the start of the next visible item.
+            if (selectionStart + (shiftDown ? selectionLength : 0) + 1 > s.Length)
             {
                 int next = GetNextVisible(currentItem);
                 if (next >= 0)
@@ -1158,8 +1158,9 @@ namespace ObveTro
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
             if (result != DialogResult.OK)
                 return;
+            string command = UndoCommand;
             if (!Undo())
-                MessageBox.Show("Can't undo " + UndoCommand, "ObveTro");
+                MessageBox.Show("Can't undo " + command, "ObveTro");
         }
 
         /// <summary>
@@ -1603,10 +1604,12 @@ namespace ObveTro
             {
                 // prevent drag from starting unless we move some distance in some direction
                 int damper = bulletDiameter / 2;
-                int deltaX = mouseDownPoint.X - toX;
+                // The pointer is in page coordinates, where it was pressed in world coordinates.
+                Point to = PageToWorld(toX, toY);
+                int deltaX = mouseDownPoint.X - to.X;
                 if (deltaX < 0)
                     deltaX = -deltaX;
-                int deltaY = mouseDownPoint.Y - toY;
+                int deltaY = mouseDownPoint.Y - to.Y;
                 if (deltaY < 0)
                     deltaY = -deltaY;
                 if (deltaX < damper && deltaY < damper)
@@ -1648,6 +1651,9 @@ namespace ObveTro
                     return;
                 }
             }
+            // A drop on no item (below the last one) moves nothing.
+            else
+                itemIndex = movingItemIndex;
             mouseMoving = false;
             if (movingItemIndex != itemIndex)
                 MoveItem(movingItemIndex, itemIndex);
@@ -2151,7 +2157,6 @@ namespace ObveTro
             int selectedIndex = currentItem;
             if (!ValidIndex(selectedIndex))
                 return;
-            ClearUndo();
             if (multiSelectRange == 0 && selectionLength > 0)
             {
                 var dataObj = new DataObject();
@@ -2338,8 +2343,9 @@ namespace ObveTro
                             ni.Level = 1;
                         Items.Insert(selectedIndex + i, ni);
                         index = selectedIndex + i;
-                        // The caret ends at the end of the last pasted line.
-                        pos = items[i].Length;
+                        // The caret ends after the last pasted line, before the text that
+                        // followed the selection.
+                        pos = Math.Max(0, items[i].Length - s.Substring(selectionStart + t.Length).TrimEnd().Length);
                         undoCount++;
                     }
                     undoIndex2 = selectedIndex + 1;
@@ -2835,7 +2841,7 @@ namespace ObveTro
                                 SelectWord(itemIndex, textPosition);
                             else if (ModifierKeys == Keys.Shift)
                             {
-                                if (currentItem == itemIndex && multiSelectStart != -1)
+                                if (currentItem == itemIndex && multiSelectRange == 0)
                                 {
                                     int r;
                                     if (textPosition > selectionStart)
