@@ -124,6 +124,8 @@ namespace ObveTro.Tests
 					Ui.Answer(g => { Ui.All(g).OfType<RadioButton>().First(r => r.Text.Replace("&", "") == "Landscape").Checked = true; Ui.Ok(g); });
 					Ui.Menu(f, "File", "Page Setup...");
 					Assert.True(((PrintDocument)typeof(AttachDlg).GetField("printDoc", Private).GetValue(f)).DefaultPageSettings.Landscape);
+					Ui.Menu(f, "View", "Drawing");
+					rich.ContextMenu.MenuItems.Cast<MenuItem>().Single(m => m.Text == "Zoom 200").PerformClick();
 					Ui.Menu(f, "File", "Close");
 				});
 				Ui.Keys("key", "ctrl+j");
@@ -141,6 +143,7 @@ namespace ObveTro.Tests
 
 				OpenFromList(form, path);
 				Assert.Equal("Milks", outline.Items[1].Text);
+				Assert.True(outline.Items[1].Attach.drawing && outline.Items[1].Attach.drawZoom == 200);
 				outline.CurrentItem = 1;
 				Ui.Answer(f =>
 				{

@@ -206,6 +206,10 @@ namespace ObveTro.Tests
 				Click(outline, new Point(caret.Position.X + 4, caret.Position.Y + 4), 2);
 				Ui.Keys("type", "Get");
 				Assert.Equal("Get fresh milk today?!", outline.Items[1].Text);
+				// Shift+Right at the end of the text goes on to the next item, as Right does.
+				Ui.Keys("key", "End", "Left", "shift+Right", "shift+Right");
+				Ui.Keys("type", ".");
+				Assert.Equal(new[] { "Get fresh milk today?!", ".#Line 1" }, Texts(outline.Items).Skip(1).Take(2));
 			}
 			finally
 			{

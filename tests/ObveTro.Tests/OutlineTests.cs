@@ -208,13 +208,38 @@ namespace ObveTro.Tests
 				RectangleF fruit = Laid(outline, 1), cheese = Laid(outline, 5);
 				Point from = outline.PointToScreen(new Point((int)fruit.Left + 8, (int)(fruit.Top + fruit.Height / 2)));
 				Point to = outline.PointToScreen(new Point((int)cheese.Left + 40, (int)(cheese.Top + cheese.Height / 2)));
-				Ui.Keys("mousemove", from.X.ToString(), from.Y.ToString());
-				Ui.Keys("mousedown", "1");
-				Ui.Keys("mousemove", from.X.ToString(), (from.Y + 12).ToString());
-				Ui.Keys("mousemove", to.X.ToString(), to.Y.ToString());
-				Ui.Keys("mouseup", "1");
-				Assert.Equal(new[] { "Shopping", "\tBread", "\tCheese", "\tFruit", "\t\tApples", "\t\tPears" }, Lines(form));
+				Action<int> drag = dy =>
+				{
+					Ui.Keys("mousemove", from.X.ToString(), from.Y.ToString());
+					Ui.Keys("mousedown", "1");
+					Ui.Keys("mousemove", from.X.ToString(), (from.Y + dy).ToString());
+					Ui.Keys("mousemove", to.X.ToString(), to.Y.ToString());
+					Ui.Keys("mouseup", "1");
+				};
+				drag(12);
+				string[] moved = { "Shopping", "\tBread", "\tCheese", "\tFruit", "\t\tApples", "\t\tPears" };
+				Assert.Equal(moved, Lines(form));
 				Assert.Equal("Move", form.noteView.UndoCommand);
+
+				// Dropped below the last item, Cheese stays where it is.
+				RectangleF pears = Laid(outline, 5);
+				from = outline.PointToScreen(new Point((int)cheese.Left + 8, (int)(Laid(outline, 2).Top + cheese.Height / 2)));
+				to = outline.PointToScreen(new Point((int)pears.Left + 40, (int)pears.Bottom + 40));
+				drag(12);
+				Assert.Equal(moved, Lines(form));
+				form.Dispose();
+
+				// Scrolled down, a bullet pressed with a slight move of the pointer is clicked: Fruit
+				// closes.
+				form = Open(new[] { "Long" }.Concat(Enumerable.Range(1, 60).Select(i => "\tLine " + i)).Concat(Shopping.Skip(1)).ToArray());
+				outline = form.noteView.Outline;
+				outline.ScrollToEnd();
+				Application.DoEvents();
+				fruit = Laid(outline, 61);
+				from = to = outline.PointToScreen(new Point((int)fruit.Left + 8, (int)(fruit.Top + fruit.Height / 2) + outline.AutoScrollPosition.Y));
+				Assert.True(outline.AutoScrollPosition.Y < 0);
+				drag(2);
+				Assert.False(outline.Items[61].Open);
 			}
 			finally
 			{
