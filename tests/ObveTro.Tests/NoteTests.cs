@@ -162,6 +162,15 @@ namespace ObveTro.Tests
 
 				Ui.Keys("key", "Down", "End");
 				Ui.Keys("type", "!");
+				// A save that fails keeps the note open when the user cancels the close.
+				File.Delete(alpha);
+				Directory.CreateDirectory(alpha);
+				Ui.Said.Clear();
+				Ui.Answer(Ui.Ok, Ui.Cancel);
+				ListKey(form, 1, "Right");
+				Assert.Contains("close the note anyway", Ui.Said.Last());
+				Assert.Equal("one!", form.noteView.Outline.Items[1].Text);
+				Directory.Delete(alpha);
 				form.Close();
 				Assert.Equal(new[] { "Alpha", "one!" }, Texts(new FileManager().LoadFile(alpha)));
 			}
