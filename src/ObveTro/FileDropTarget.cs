@@ -42,6 +42,7 @@ namespace ObveTro {
 				filename = new string((char*)p);
 			}
 			NativeMethods.GlobalUnlock(new System.Runtime.InteropServices.HandleRef(null, stgmedium.unionmember));
+			NativeMethods.ReleaseStgMedium(stgmedium);
 
 			return filename;
 		}
@@ -272,8 +273,8 @@ namespace ObveTro {
 			}
 
 			try {
-				// Only stream and storage media are raised to listeners. An HGLOBAL result is
-				// accepted and reported as success without raising anything.
+				// Only stream and storage media are raised to listeners. An HGLOBAL result has no
+				// listener to take it, so it is reported as a failure.
 				switch (stgmedium.tymed) {
 					case NativeMethods.TYMED.TYMED_ISTREAM:
 						SaveStreamToStream(filename, (NativeMethods.IStream)Marshal.GetTypedObjectForIUnknown(stgmedium.unionmember, typeof(NativeMethods.IStream)));
@@ -282,6 +283,7 @@ namespace ObveTro {
 						SaveStorageToStream(filename, (NativeMethods.IStorage)Marshal.GetTypedObjectForIUnknown(stgmedium.unionmember, typeof(NativeMethods.IStorage)));
 						break;
 					case NativeMethods.TYMED.TYMED_HGLOBAL:
+						res = unchecked((int)0x80004005);
 						break;
 				}
 			}

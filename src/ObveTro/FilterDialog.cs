@@ -301,6 +301,7 @@ namespace ObveTro
                     // is never removed.
                     if (catToRemove == "<unfiled>") return; // can't remove this
                     masterCats.Remove(catToRemove);
+                    selectedCats.Remove(catToRemove);
                     listCtrl.Items.Remove(item);
                 }
             }
@@ -313,6 +314,7 @@ namespace ObveTro
                 string catToRemove = item.Text;
                 if (catToRemove == "<unfiled>") return; // can't remove this
                 masterCats.Remove(catToRemove);
+                selectedCats.Remove(catToRemove);
                 listCtrl.Items.Remove(item);
             }
         }

@@ -116,7 +116,7 @@ namespace ObveTro
             // The dialog takes a third of the screen's working area in width and a quarter in
             // height, offset by the same fractions.
             Rectangle workingArea = Screen.GetWorkingArea(this);
-            Rectangle bounds = new Rectangle(workingArea.Width / 3, workingArea.Height / 4, workingArea.Width / 3, workingArea.Height / 4);
+            Rectangle bounds = new Rectangle(workingArea.X + workingArea.Width / 3, workingArea.Y + workingArea.Height / 4, workingArea.Width / 3, workingArea.Height / 4);
             Bounds = bounds;
         }
 

@@ -212,13 +212,16 @@ namespace ObveTro
 			string appDataPath = FileManager.AppDataPath;
 			if(!string.IsNullOrEmpty(appDataPath)) {
 				try {
-					// Notes in AppData are moved into the note folder. A name clash throws, and
-					// the catch silently stops the remaining moves.
+					// Notes in AppData are moved into the note folder. A name clash throws, and that
+					// note stays where it is while the others move.
 					FileInfo[] files = FileManager.GetFiles(appDataPath, "*.cn");
 					if((files != null) && (files.Length > 0)) {
 						foreach(FileInfo file in files) {
 							string path = currentDirectory + @"\" + file.Name;
-							File.Move(file.FullName, path);
+							try {
+								File.Move(file.FullName, path);
+							}
+							catch {}
 						}
 					}
 				}
@@ -583,6 +586,7 @@ namespace ObveTro
 		private void listView_ItemActivate(object sender, EventArgs e)
 		{
 			ListViewItem item = this.listView.FocusedItem;
+			if(item == null) return;
 			string path = (string) item.Tag;
 
 			this.mainForm.noteView.ActivateFile(path, 0);
@@ -1059,9 +1063,14 @@ namespace ObveTro
 				FileManager archive = new FileManager();
 				CategorySet cats;
 				foreach(FileInfo f in parent.GetFiles("*.cn")) {
-					cats = archive.ReadFileCategories(f.FullName);
-					if(cats.Contains("Templates")) {
-						templates.Add(f);
+					// A note that cannot be read is no template; the others are still offered.
+					try {
+						cats = archive.ReadFileCategories(f.FullName);
+						if(cats.Contains("Templates")) {
+							templates.Add(f);
+						}
+					}
+					catch {
 					}
 				}
 				templatesCached = true;

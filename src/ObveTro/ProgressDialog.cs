@@ -33,6 +33,7 @@ namespace ObveTro
 			if (!disposed)
 				timer.Dispose();
 			disposed = true;
+			base.Dispose();
 		}
 
 		public ProgressDialog()

@@ -210,6 +210,7 @@ namespace ObveTro
                 {
                     MessageBox.Show("Unable to access information on mobile device. Please ensure ObveTro has run at least once on your device. Restart ObveTro Desktop Edition and try again.",
                         "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    syncing = false;
                     rapi.Disconnect();
                     return;
                 }
@@ -218,6 +219,7 @@ namespace ObveTro
                 {
                     MessageBox.Show("Unable to determine location of ObveTro directory on your mobile device. Please run ObveTro at least once on your device, then try again.",
                         "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    syncing = false;
                     rapi.Disconnect();
                     return;
                 }
@@ -226,6 +228,7 @@ namespace ObveTro
             {
                 MessageBox.Show("Error accessing your mobile device registry. Please restart your device then try again.",
                     "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                syncing = false;
                 rapi.Disconnect();
                 return;
             }
@@ -236,6 +239,7 @@ namespace ObveTro
                 {
                     MessageBox.Show("Can't access ObveTro folder on your Pocket PC: " + devicePath,
                         "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    syncing = false;
                     rapi.Disconnect();
                     return;
                 }
@@ -256,7 +260,7 @@ namespace ObveTro
                 {
                     // Without a usable PC history, one-sided files can't be told apart from
                     // deleted ones, so the run falls back to merge, which only copies.
-                    merge = (String.IsNullOrEmpty(lastSyncFile) || !File.Exists(lastSyncFile));
+                    merge = (String.IsNullOrEmpty(lastSyncFile) || !File.Exists(lastSyncFile) || oldSyncList == null);
                 }
                 if (!merge)
                 {
@@ -559,6 +563,7 @@ namespace ObveTro
                     if (DialogResult.OK != MessageBox.Show("Ready to synchronize.\n\n" + synopsis, "ObveTro",
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1))
                     {
+                        syncing = false;
                         rapi.Disconnect();
                         return;
                     }
@@ -579,12 +584,14 @@ namespace ObveTro
             catch (AccessViolationException)
             {
                 MessageBox.Show("Unable to access device memory. Please check your device connection and try again.", "ObveTro");
+                syncing = false;
                 rapi.Disconnect();
                 return;
             }
             catch (Exception exc)
             {
                 MessageBox.Show("Unable to sync due to an error. " + exc.Message, "ObveTro");
+                syncing = false;
                 rapi.Disconnect();
                 return;
             }
@@ -592,6 +599,7 @@ namespace ObveTro
             SyncProgress syncForm = new SyncProgress(this, script);
             Cursor.Current = Cursors.Default;
             syncForm.ShowDialog();
+            syncForm.Dispose();
         }
 
         /// <summary>

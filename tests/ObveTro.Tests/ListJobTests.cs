@@ -268,7 +268,9 @@ namespace ObveTro.Tests
 
 				form.noteListView.Filter = new CategorySet { "Work", "<unfiled>" };
 				Ui.Answer(f => { Assert.Equal("Trip", Ui.All(f).OfType<ListBox>().Single().Text); Ui.Ok(f); });
-				form.noteListView.OnNewFromTemplate();
+				// A note held open by another program cannot be read; the templates are still offered.
+				using (new FileStream(Path.Combine(dir, "Other.cn"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+					form.noteListView.OnNewFromTemplate();
 				Assert.Null(form.noteView.CurrentPath);
 				Assert.Equal(new[] { "Trip", "Passport", "Valid?" }, form.noteView.Outline.Items.Select(i => i.Text));
 				form.noteView.SaveNote();

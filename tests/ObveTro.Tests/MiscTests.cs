@@ -467,6 +467,12 @@ namespace ObveTro.Tests
 				Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(notes, "Virtual.cn")));
 				Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Path.Combine(notes, "Home(1).cn")));
 				Assert.Equal(new[] { "Home", "Home(1)", "Virtual" }, Listed(form.noteListView));
+
+				// Contents given in global memory have no listener to store them: the drop fails.
+				data.Blocks[NativeMethods.ShellClipboardFormats.CFSTR_FILECONTENTS.Id] = block;
+				int effect = -1;
+				((NativeMethods.IOleDropTarget)target).OleDrop(data, 0, 0, ref effect);
+				Assert.Equal((int)DragDropEffects.None, effect);
 			}
 			finally
 			{

@@ -233,6 +233,17 @@ namespace ObveTro.Tests
 				Assert.Equal(Path.Combine(notes, "Beta.cn"), form.noteView.CurrentPath);
 				ListKey(form, 0, "Right");
 				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
+
+				// With no note listed there is nothing to open.
+				form.noteListView.Filter = new CategorySet { "Work" };
+				form.noteListView.RefreshNoteList();
+				Exception thrown = null;
+				System.Threading.ThreadExceptionEventHandler failed = (s, e) => thrown = e.Exception;
+				Application.ThreadException += failed;
+				ListKey(form, 0, "Right");
+				Application.ThreadException -= failed;
+				Assert.Null(thrown);
+				Assert.Equal(new[] { "Alpha", "one" }, Texts(form.noteView.Outline.Items));
 			}
 			finally
 			{

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,6 +13,8 @@ namespace ObveTro.Tests
 	/// </summary>
 	public class SyncTests
 	{
+		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
 		static readonly DateTime Old = new DateTime(2021, 3, 4, 10, 0, 0, DateTimeKind.Utc);
 
 		/// <summary>
@@ -68,6 +71,36 @@ namespace ObveTro.Tests
 				Application.DoEvents();
 				System.Threading.Thread.Sleep(20);
 			}
+		}
+
+		/// <summary>
+		/// The device is unplugged (the stand-in's device never goes away by itself): the number of
+		/// message boxes that follow, each closed.
+		/// </summary>
+		static int Unplug(MainForm form)
+		{
+			object manager = typeof(NoteListView).GetField("syncManager", Private).GetValue(form.noteListView);
+			object rapi = manager.GetType().GetField("rapi", Private).GetValue(manager);
+			int shown = 0;
+			Timer closer = new Timer { Interval = 50 };
+			closer.Tick += (s, e) =>
+			{
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+				{
+					shown++;
+					f.DialogResult = DialogResult.OK;
+				}
+			};
+			closer.Start();
+			try
+			{
+				((Delegate)rapi.GetType().GetField("RAPIDisconnected", Private).GetValue(rapi)).DynamicInvoke();
+			}
+			finally
+			{
+				closer.Dispose();
+			}
+			return shown;
 		}
 
 		static Func<bool> HistoryChanged()
@@ -147,7 +180,16 @@ namespace ObveTro.Tests
 			MainForm form = Ui.Start(notes);
 			try
 			{
+				// Cancelled at the question, then the device is unplugged: nothing to report, and the
+				// history stays as it was.
 				int said = Ui.Said.Count;
+				Ui.Answer(Ui.Cancel);
+				Sync(form, () => Ui.Said.Count > said);
+				Assert.Equal(0, Unplug(form));
+				Assert.Equal(lastList, RegistryManager.ReadString("Sync", "List", null));
+				Assert.True(File.Exists(lastList) && File.Exists(Path.Combine(onDevice, "cnsync-2021-03-04-10-00-00.lst")));
+
+				said = Ui.Said.Count;
 				Ui.Answer(Ui.Ok);
 				Sync(form, HistoryChanged());
 				Assert.Contains("One note will be deleted from device.\nOne note will be deleted from PC.", Ui.Said[said]);
@@ -193,6 +235,7 @@ namespace ObveTro.Tests
 				Sync(form, () => Ui.Said.Count > said);
 				Assert.Equal(1, Ui.Said.Count - said);
 				Assert.Contains("Unable to determine location of ObveTro directory", Ui.Said[said]);
+				Assert.Equal(0, Unplug(form));
 
 				Environment.SetEnvironmentVariable("OBVETRO_DEVICE", Path.Combine(device, "missing"));
 				Sync(form, () => Ui.Said.Count > said + 1);

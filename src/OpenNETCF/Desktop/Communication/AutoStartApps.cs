@@ -25,12 +25,13 @@ namespace OpenNETCF.Desktop.Communication
 		{
 			m_key = RegKey;
 			string[] valueNames = null;
+			RegistryKey key = null;
 			// Check to see if the registry key for the AutoStart location exists.  If it does, open it, get all of
 			// the data associated with each value name, and add that to the strongly typed collection.
 			// Nothing will break if the registry key does not exist - we just won't load any data into the collection.
 			try
 			{
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(m_key);
+				key = Registry.LocalMachine.OpenSubKey(m_key);
 				// Only this array's length is used; it bounds the loop over the names from
 				// GetValueNames. A value whose data is not a string makes the cast throw, which
 				// ends loading there.
@@ -44,6 +45,7 @@ namespace OpenNETCF.Desktop.Communication
 			}
 			catch(Exception)
 			{
+				if(key != null) key.Close();
 			}
 		}
 
@@ -81,6 +83,8 @@ namespace OpenNETCF.Desktop.Communication
 			{
 				if(string.Compare((string)key.GetValue(valueNames[j]), AppPath, true) == 0)
 				{
+					// The list holds the path as it was stored, in its own letter case.
+					AppPath = (string)key.GetValue(valueNames[j]);
 					key.DeleteValue(valueNames[j], false);
 					break;
 				}
