@@ -967,14 +967,15 @@ namespace ObveTro
                     else if (e.Control)
                         Copy();
                     break;
-                // Under X, Shift+Tab types no character for OnKeyPress, so it outdents here; the
-                // suppressed key press keeps Windows from outdenting twice.
+                // Under X, Shift+Tab types no character for OnKeyPress, and Tab's character is
+                // lost when the keys come faster than they are handled, so both act here; the
+                // suppressed key press keeps Windows from acting twice.
                 case Keys.Tab:
                     if (e.Shift)
-                    {
                         PromoteItem(currentItem);
-                        e.SuppressKeyPress = true;
-                    }
+                    else if (!e.Control)
+                        DemoteItem(currentItem);
+                    e.SuppressKeyPress = true;
                     break;
                 default:
                     break;
