@@ -968,8 +968,8 @@ namespace ObveTro
                         Copy();
                     break;
                 // Under X, Shift+Tab types no character for OnKeyPress, and Tab's character is
-                // lost when the keys come faster than they are handled, so both act here; the
-                // suppressed key press keeps Windows from acting twice.
+                // lost when the keys come faster than they are handled, so both act here and
+                // their key press is suppressed.
                 case Keys.Tab:
                     if (e.Shift)
                         PromoteItem(currentItem);
@@ -1097,13 +1097,6 @@ namespace ObveTro
                     case (char)13:
                         tmp = selectionStart;
                         SplitItem(currentItem, tmp);
-                        return;
-                    // Shift+Tab outdents and Tab indents.
-                    case (char)9:
-                        if (ModifierKeys == Keys.Shift)
-                            PromoteItem(currentItem);
-                        else
-                            DemoteItem(currentItem);
                         return;
                     // Control characters such as Escape are not text.
                     default:
