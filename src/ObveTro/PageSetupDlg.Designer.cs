@@ -30,11 +30,11 @@ namespace ObveTro {
         this.fontPanel = new System.Windows.Forms.Panel();
         this.fontExample = new System.Windows.Forms.TextBox();
         this.footerRadio = new System.Windows.Forms.RadioButton();
-        this.taskRadio = new System.Windows.Forms.RadioButton();
+        this.noteRadio = new System.Windows.Forms.RadioButton();
         this.headerRadio = new System.Windows.Forms.RadioButton();
         this.label4 = new System.Windows.Forms.Label();
         this.footerFontButton = new System.Windows.Forms.Button();
-        this.taskFontButton = new System.Windows.Forms.Button();
+        this.noteFontButton = new System.Windows.Forms.Button();
         this.headerFontButton = new System.Windows.Forms.Button();
         this.okButton = new System.Windows.Forms.Button();
         this.cancelButton = new System.Windows.Forms.Button();
@@ -93,11 +93,11 @@ namespace ObveTro {
         this.fontPanel.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         this.fontPanel.Controls.Add(this.fontExample);
         this.fontPanel.Controls.Add(this.footerRadio);
-        this.fontPanel.Controls.Add(this.taskRadio);
+        this.fontPanel.Controls.Add(this.noteRadio);
         this.fontPanel.Controls.Add(this.headerRadio);
         this.fontPanel.Controls.Add(this.label4);
         this.fontPanel.Controls.Add(this.footerFontButton);
-        this.fontPanel.Controls.Add(this.taskFontButton);
+        this.fontPanel.Controls.Add(this.noteFontButton);
         this.fontPanel.Controls.Add(this.headerFontButton);
         this.fontPanel.Location = new System.Drawing.Point(17, 122);
         this.fontPanel.Name = "fontPanel";
@@ -126,18 +126,18 @@ namespace ObveTro {
         this.footerRadio.UseVisualStyleBackColor = true;
         this.footerRadio.CheckedChanged += new System.EventHandler(this.footerRadio_CheckedChanged);
         // 
-        // taskRadio
+        // noteRadio
         // 
-        this.taskRadio.AutoSize = true;
-        this.taskRadio.Checked = true;
-        this.taskRadio.Location = new System.Drawing.Point(16, 64);
-        this.taskRadio.Name = "taskRadio";
-        this.taskRadio.Size = new System.Drawing.Size(48, 17);
-        this.taskRadio.TabIndex = 11;
-        this.taskRadio.TabStop = true;
-        this.taskRadio.Text = "Note";
-        this.taskRadio.UseVisualStyleBackColor = true;
-        this.taskRadio.CheckedChanged += new System.EventHandler(this.taskRadio_CheckedChanged);
+        this.noteRadio.AutoSize = true;
+        this.noteRadio.Checked = true;
+        this.noteRadio.Location = new System.Drawing.Point(16, 64);
+        this.noteRadio.Name = "noteRadio";
+        this.noteRadio.Size = new System.Drawing.Size(48, 17);
+        this.noteRadio.TabIndex = 11;
+        this.noteRadio.TabStop = true;
+        this.noteRadio.Text = "Note";
+        this.noteRadio.UseVisualStyleBackColor = true;
+        this.noteRadio.CheckedChanged += new System.EventHandler(this.noteRadio_CheckedChanged);
         // 
         // headerRadio
         // 
@@ -170,15 +170,15 @@ namespace ObveTro {
         this.footerFontButton.UseVisualStyleBackColor = true;
         this.footerFontButton.Click += new System.EventHandler(this.footerFontButton_Click);
         // 
-        // taskFontButton
+        // noteFontButton
         // 
-        this.taskFontButton.Location = new System.Drawing.Point(82, 62);
-        this.taskFontButton.Name = "taskFontButton";
-        this.taskFontButton.Size = new System.Drawing.Size(52, 20);
-        this.taskFontButton.TabIndex = 5;
-        this.taskFontButton.Text = "Font...";
-        this.taskFontButton.UseVisualStyleBackColor = true;
-        this.taskFontButton.Click += new System.EventHandler(this.taskFontButton_Click);
+        this.noteFontButton.Location = new System.Drawing.Point(82, 62);
+        this.noteFontButton.Name = "noteFontButton";
+        this.noteFontButton.Size = new System.Drawing.Size(52, 20);
+        this.noteFontButton.TabIndex = 5;
+        this.noteFontButton.Text = "Font...";
+        this.noteFontButton.UseVisualStyleBackColor = true;
+        this.noteFontButton.Click += new System.EventHandler(this.noteFontButton_Click);
         // 
         // headerFontButton
         // 
@@ -241,14 +241,14 @@ namespace ObveTro {
     private System.Windows.Forms.RadioButton landscapeRadio;
     private System.Windows.Forms.RadioButton portraitRadio;
     private System.Windows.Forms.Button footerFontButton;
-    private System.Windows.Forms.Button taskFontButton;
+    private System.Windows.Forms.Button noteFontButton;
     private System.Windows.Forms.Button headerFontButton;
     private System.Windows.Forms.Label label6;
     private System.Windows.Forms.Label label4;
     private System.Windows.Forms.Button okButton;
     private System.Windows.Forms.Button cancelButton;
     private System.Windows.Forms.RadioButton footerRadio;
-    private System.Windows.Forms.RadioButton taskRadio;
+    private System.Windows.Forms.RadioButton noteRadio;
     private System.Windows.Forms.RadioButton headerRadio;
     private System.Windows.Forms.TextBox fontExample;
     private System.Windows.Forms.FontDialog fontDialog;

@@ -43,7 +43,7 @@ namespace ObveTro {
     void ShowFont() {
       if (headerRadio.Checked) {
         fontExample.Font = HeaderFont;
-      } else if (taskRadio.Checked) {
+      } else if (noteRadio.Checked) {
         fontExample.Font = NoteFont;
       } else if (footerRadio.Checked) {
         fontExample.Font = FooterFont;
@@ -54,7 +54,7 @@ namespace ObveTro {
       ShowFont();
     }
 
-    void taskRadio_CheckedChanged(object sender, EventArgs e) {
+    void noteRadio_CheckedChanged(object sender, EventArgs e) {
       ShowFont();
     }
 
@@ -75,13 +75,13 @@ namespace ObveTro {
       }
     }
 
-    void taskFontButton_Click(object sender, EventArgs e) {
+    void noteFontButton_Click(object sender, EventArgs e) {
       fontDialog.Font = NoteFont;
 
       if (fontDialog.ShowDialog() == DialogResult.OK) {
         NoteFont = fontDialog.Font;
 
-        taskRadio.Checked = true;
+        noteRadio.Checked = true;
         ShowFont();
       }
     }
