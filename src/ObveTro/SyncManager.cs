@@ -247,7 +247,7 @@ namespace ObveTro
                 // Only *.cn files take part. The history .lst files in the same folders are never
                 // treated as notes.
                 string syncPath = devicePath + @"\*.cn";
-                OpenNETCF.Desktop.Communication.FileList files = rapi.EnumFiles(syncPath);
+                OpenNETCF.Desktop.Communication.FileList deviceFiles = rapi.EnumFiles(syncPath);
                 // Check for the sync history file in the PC notes folder. A log of the last sync is stored in a file
                 // such as cnsync-2006-01-01-06-43-25.lst. It contains one entry per line.
                 // A copy is also saved in the notes folder on the device.
@@ -283,7 +283,7 @@ namespace ObveTro
                 localPath = NoteListView.CurrentDirectory;
                 // Get a list of the local notes
                 DirectoryInfo localDir = new DirectoryInfo(localPath);
-                FileInfo[] files2 = localDir.GetFiles("*.cn");
+                FileInfo[] localFiles = localDir.GetFiles("*.cn");
                 script.Clear();
                 copyFromDeviceCount = 0;
                 copyToDeviceCount = 0;
@@ -300,9 +300,9 @@ namespace ObveTro
                 script.Add(action);
                 if (merge)
                 {
-                    if (files2 != null)
+                    if (localFiles != null)
                     {
-                        foreach (FileInfo find in files2)
+                        foreach (FileInfo localFile in localFiles)
                         {
                             // Checked per file because the connection can drop while the lists are
                             // compared.
@@ -312,61 +312,61 @@ namespace ObveTro
                                 MessageBox.Show("Device has become disconnected.", "ObveTro");
                                 return;
                             }
-                            ScriptAction do1;
-                            do1 = new ScriptAction();
-                            do1.name = FileManager.NameFromPath(find.Name);
-                            FileInformation fi = FindOnDevice(find.Name, files);
-                            if (fi != null)
+                            ScriptAction step;
+                            step = new ScriptAction();
+                            step.name = FileManager.NameFromPath(localFile.Name);
+                            FileInformation deviceFile = FindOnDevice(localFile.Name, deviceFiles);
+                            if (deviceFile != null)
                             {
                                 // There's a note with this name on the device
-                                if (fi.LastWriteTimeUtc != find.LastWriteTimeUtc)
+                                if (deviceFile.LastWriteTimeUtc != localFile.LastWriteTimeUtc)
                                 {
                                     // Merge mode uses a 20-second window instead. Device 10:00:25
                                     // against local 10:00:00 is downloaded, while 10:00:15 is left
                                     // as is.
-                                    if (fi.LastWriteTimeUtc > find.LastWriteTimeUtc.AddSeconds(20))
+                                    if (deviceFile.LastWriteTimeUtc > localFile.LastWriteTimeUtc.AddSeconds(20))
                                     {
                                         // Needs downloading from device
-                                        do1.command = ScriptCommand.CopyFromDevice;
+                                        step.command = ScriptCommand.CopyFromDevice;
                                         // The device times are kept so DoAction can stamp them on
                                         // the local copy, making both dates equal at the next
                                         // comparison.
-                                        do1.CreateTimeUtc = fi.CreateTimeUtc;
-                                        do1.LastAccessTimeUtc = fi.LastAccessTimeUtc;
-                                        do1.LastWriteTimeUtc = fi.LastWriteTimeUtc;
-                                        script.Add(do1);
+                                        step.CreateTimeUtc = deviceFile.CreateTimeUtc;
+                                        step.LastAccessTimeUtc = deviceFile.LastAccessTimeUtc;
+                                        step.LastWriteTimeUtc = deviceFile.LastWriteTimeUtc;
+                                        script.Add(step);
                                         copyFromDeviceCount++;
                                     }
-                                    else if (fi.LastWriteTimeUtc < find.LastWriteTimeUtc.AddSeconds(-20))
+                                    else if (deviceFile.LastWriteTimeUtc < localFile.LastWriteTimeUtc.AddSeconds(-20))
                                     {
                                         // Needs uploading to device
-                                        do1.command = ScriptCommand.CopyToDevice;
-                                        script.Add(do1);
+                                        step.command = ScriptCommand.CopyToDevice;
+                                        script.Add(step);
                                         copyToDeviceCount++;
                                     }
                                     else
                                     {
                                         // File dates must be almost identical
-                                        newSyncList.Add(do1.name);
+                                        newSyncList.Add(step.name);
                                     }
                                 }
                                 else
                                 {
-                                    newSyncList.Add(do1.name);
+                                    newSyncList.Add(step.name);
                                 }
                             }
                             else
                             {
                                 // File only exists locally - copy to the device
-                                do1.command = ScriptCommand.CopyToDevice;
+                                step.command = ScriptCommand.CopyToDevice;
                                 copyToDeviceCount++;
-                                script.Add(do1);
+                                script.Add(step);
                             }
                         }
                     }
-                    if (files != null)
+                    if (deviceFiles != null)
                     {
-                        foreach (FileInformation find in files)
+                        foreach (FileInformation deviceFile in deviceFiles)
                         {
                             if (!rapi.Connected)
                             {
@@ -374,19 +374,19 @@ namespace ObveTro
                                 MessageBox.Show("Device has become disconnected.", "ObveTro");
                                 return;
                             }
-                            ScriptAction do1;
-                            do1 = new ScriptAction();
-                            do1.name = FileManager.NameFromPath(find.FileName);
-                            FileInfo fi = FindLocal(find.FileName, files2);
-                            if (fi == null)
+                            ScriptAction step;
+                            step = new ScriptAction();
+                            step.name = FileManager.NameFromPath(deviceFile.FileName);
+                            FileInfo localFile = FindLocal(deviceFile.FileName, localFiles);
+                            if (localFile == null)
                             {
                                 // File found on device but not locally
-                                do1.command = ScriptCommand.CopyFromDevice;
-                                do1.CreateTimeUtc = find.CreateTimeUtc;
-                                do1.LastAccessTimeUtc = find.LastAccessTimeUtc;
-                                do1.LastWriteTimeUtc = find.LastWriteTimeUtc;
+                                step.command = ScriptCommand.CopyFromDevice;
+                                step.CreateTimeUtc = deviceFile.CreateTimeUtc;
+                                step.LastAccessTimeUtc = deviceFile.LastAccessTimeUtc;
+                                step.LastWriteTimeUtc = deviceFile.LastWriteTimeUtc;
                                 copyFromDeviceCount++;
-                                script.Add(do1);
+                                script.Add(step);
                             }
                         }
                     }
@@ -395,9 +395,9 @@ namespace ObveTro
                 {
                     // Analyses local files first, comparing with remote. files deleted during last
                     // sync get deleted from the device and are no longer in the new sync history.
-                    if (files2 != null)
+                    if (localFiles != null)
                     {
-                        foreach (FileInfo find in files2)
+                        foreach (FileInfo localFile in localFiles)
                         {
                             if (!rapi.Connected)
                             {
@@ -405,64 +405,64 @@ namespace ObveTro
                                 MessageBox.Show("Device has become disconnected.", "ObveTro");
                                 return;
                             }
-                            FileInformation fi = FindOnDevice(find.Name, files);
-                            ScriptAction do1;
-                            do1 = new ScriptAction();
-                            do1.name = FileManager.NameFromPath(find.Name);
+                            FileInformation deviceFile = FindOnDevice(localFile.Name, deviceFiles);
+                            ScriptAction step;
+                            step = new ScriptAction();
+                            step.name = FileManager.NameFromPath(localFile.Name);
                             // If the same name, but different date, pick the newer
-                            if (fi != null)
+                            if (deviceFile != null)
                             {
                                 // There's a note with this name on the device
-                                if (fi.LastWriteTimeUtc != find.LastWriteTimeUtc)
+                                if (deviceFile.LastWriteTimeUtc != localFile.LastWriteTimeUtc)
                                 {
                                     // Can't trust seconds because some file systems have rounding errors, but minutes is probably OK
-                                    if (fi.LastWriteTimeUtc > find.LastWriteTimeUtc.AddMinutes(1))
+                                    if (deviceFile.LastWriteTimeUtc > localFile.LastWriteTimeUtc.AddMinutes(1))
                                     {
                                         // Needs downloading from device
-                                        do1.command = ScriptCommand.CopyFromDevice;
-                                        do1.CreateTimeUtc = fi.CreateTimeUtc;
-                                        do1.LastAccessTimeUtc = fi.LastAccessTimeUtc;
-                                        do1.LastWriteTimeUtc = fi.LastWriteTimeUtc;
+                                        step.command = ScriptCommand.CopyFromDevice;
+                                        step.CreateTimeUtc = deviceFile.CreateTimeUtc;
+                                        step.LastAccessTimeUtc = deviceFile.LastAccessTimeUtc;
+                                        step.LastWriteTimeUtc = deviceFile.LastWriteTimeUtc;
                                         copyFromDeviceCount++;
-                                        script.Add(do1);
+                                        script.Add(step);
                                     }
-                                    else if (fi.LastWriteTimeUtc < find.LastWriteTimeUtc.AddMinutes(-1))
+                                    else if (deviceFile.LastWriteTimeUtc < localFile.LastWriteTimeUtc.AddMinutes(-1))
                                     {
                                         // Needs uploading to device
-                                        do1.command = ScriptCommand.CopyToDevice;
+                                        step.command = ScriptCommand.CopyToDevice;
                                         copyToDeviceCount++;
-                                        script.Add(do1);
+                                        script.Add(step);
                                     }
                                     else
                                     {
                                         // File dates must be almost identical
-                                        newSyncList.Add(do1.name);
+                                        newSyncList.Add(step.name);
                                     }
                                 }
                                 else
                                 {
-                                    newSyncList.Add(do1.name);
+                                    newSyncList.Add(step.name);
                                 }
                             }
-                            else if (oldSyncList.Contains(do1.name))
+                            else if (oldSyncList.Contains(step.name))
                             {
                                 // File only exists locally, but was on last sync - delete it
-                                do1.command = ScriptCommand.DeleteLocal;
+                                step.command = ScriptCommand.DeleteLocal;
                                 deleteFromPCCount++;
-                                script.Add(do1);
+                                script.Add(step);
                             }
                             else
                             {
                                 // File only exists locally - copy to the device
-                                do1.command = ScriptCommand.CopyToDevice;
+                                step.command = ScriptCommand.CopyToDevice;
                                 copyToDeviceCount++;
-                                script.Add(do1);
+                                script.Add(step);
                             }
                         }
                     }
-                    if (files != null)
+                    if (deviceFiles != null)
                     {
-                        foreach (FileInformation find in files)
+                        foreach (FileInformation deviceFile in deviceFiles)
                         {
                             if (!rapi.Connected)
                             {
@@ -470,35 +470,35 @@ namespace ObveTro
                                 MessageBox.Show("Device has become disconnected.", "ObveTro");
                                 return;
                             }
-                            ScriptAction do1;
-                            do1 = new ScriptAction();
-                            do1.name = FileManager.NameFromPath(find.FileName);
-                            FileInfo fi = FindLocal(find.FileName, files2);
-                            if (fi == null)
+                            ScriptAction step;
+                            step = new ScriptAction();
+                            step.name = FileManager.NameFromPath(deviceFile.FileName);
+                            FileInfo localFile = FindLocal(deviceFile.FileName, localFiles);
+                            if (localFile == null)
                             {
                                 // File found on device but not locally
                                 // Find out if it existed last time, or is new on the device
                                 // This file was here last time we sync'd
-                                if (oldSyncList.Contains(do1.name))
+                                if (oldSyncList.Contains(step.name))
                                 {
                                     // Delete since it's gone from the PC
-                                    do1.command = ScriptCommand.DeleteOnDevice;
+                                    step.command = ScriptCommand.DeleteOnDevice;
                                     deleteFromDeviceCount++;
-                                    script.Add(do1);
+                                    script.Add(step);
                                 }
                                 else
                                 {
-                                    do1.command = ScriptCommand.CopyFromDevice;
-                                    do1.CreateTimeUtc = find.CreateTimeUtc;
-                                    do1.LastAccessTimeUtc = find.LastAccessTimeUtc;
-                                    do1.LastWriteTimeUtc = find.LastWriteTimeUtc;
+                                    step.command = ScriptCommand.CopyFromDevice;
+                                    step.CreateTimeUtc = deviceFile.CreateTimeUtc;
+                                    step.LastAccessTimeUtc = deviceFile.LastAccessTimeUtc;
+                                    step.LastWriteTimeUtc = deviceFile.LastWriteTimeUtc;
                                     copyFromDeviceCount++;
-                                    script.Add(do1);
+                                    script.Add(step);
                                 }
                             }
                         }
                         // The device list is only needed for planning and is released here.
-                        files.Clear();
+                        deviceFiles.Clear();
                     }
                 }
                 if (script.Count <= 1)
@@ -617,10 +617,10 @@ namespace ObveTro
             {
                 return null;
             }
-            string find = FileManager.NameFromPath(path);
+            string name = FileManager.NameFromPath(path);
             foreach (FileInformation fi in list)
             {
-                if ((FileManager.NameFromPath(fi.FileName)) == find)
+                if ((FileManager.NameFromPath(fi.FileName)) == name)
                 {
                     return fi;
                 }
@@ -641,10 +641,10 @@ namespace ObveTro
             {
                 return null;
             }
-            string find = FileManager.NameFromPath(path);
+            string name = FileManager.NameFromPath(path);
             foreach (FileInfo fi in files)
             {
-                if ((FileManager.NameFromPath(fi.Name)) == find)
+                if ((FileManager.NameFromPath(fi.Name)) == name)
                 {
                     return fi;
                 }
@@ -749,11 +749,10 @@ namespace ObveTro
                     MessageBoxIcon.Stop);
                 return false;
             }
-            string friendlyName = script[scriptIndex].name;
-            // These locals shadow the fields of the same name. Note names are stored without the
-            // extension, so ".cn" is added back.
-            string devicePath = this.devicePath + @"\" + script[scriptIndex].name + ".cn";
-            string localPath = this.localPath + @"\" + script[scriptIndex].name + ".cn";
+            string logLine = script[scriptIndex].name;
+            // Note names are stored without the extension, so ".cn" is added back.
+            string deviceFile = this.devicePath + @"\" + script[scriptIndex].name + ".cn";
+            string localFile = this.localPath + @"\" + script[scriptIndex].name + ".cn";
             try
             {
                 ScriptAction action;
@@ -761,47 +760,47 @@ namespace ObveTro
                 switch (action.command)
                 {
                     case ScriptCommand.CopyFromDevice:
-                        friendlyName += " - copied from device";
-                        rapi.CopyFileFromDevice(localPath, devicePath, true);
+                        logLine += " - copied from device";
+                        rapi.CopyFileFromDevice(localFile, deviceFile, true);
                         DateTime date = action.CreateTimeUtc;
-                        friendlyName += " created " + date.ToShortDateString() + " " + date.ToLongTimeString();
-                        File.SetCreationTimeUtc(localPath, date);
+                        logLine += " created " + date.ToShortDateString() + " " + date.ToLongTimeString();
+                        File.SetCreationTimeUtc(localFile, date);
                         date = action.LastWriteTimeUtc;
-                        friendlyName += " modified " + date.ToShortDateString() + " " + date.ToLongTimeString();
-                        File.SetLastWriteTimeUtc(localPath, date);
+                        logLine += " modified " + date.ToShortDateString() + " " + date.ToLongTimeString();
+                        File.SetLastWriteTimeUtc(localFile, date);
                         date = action.LastAccessTimeUtc;
-                        friendlyName += " accessed " + date.ToShortDateString() + " " + date.ToLongTimeString();
-                        File.SetLastAccessTimeUtc(localPath, date);
-                        Log(friendlyName);
+                        logLine += " accessed " + date.ToShortDateString() + " " + date.ToLongTimeString();
+                        File.SetLastAccessTimeUtc(localFile, date);
+                        Log(logLine);
                         // Recorded only after the copy succeeded. A failed action the user skips
                         // past is left out of the new history.
                         newSyncList.Add(script[scriptIndex].name);
                         break;
                     case ScriptCommand.CopyToDevice:
-                        friendlyName += " - copied to device";
-                        rapi.CopyFileToDevice(localPath, devicePath, true);
+                        logLine += " - copied to device";
+                        rapi.CopyFileToDevice(localFile, deviceFile, true);
                         // The device copy is given the local file's times so the next sync sees
                         // matching dates and doesn't copy it back.
-                        DateTime createTime = File.GetCreationTimeUtc(localPath);
-                        friendlyName += " created " + createTime.ToShortDateString() + " " + createTime.ToLongTimeString();
-                        DateTime writeTime = File.GetLastWriteTimeUtc(localPath);
-                        friendlyName += " modified " + writeTime.ToShortDateString() + " " + writeTime.ToLongTimeString();
-                        DateTime accessTime = File.GetLastAccessTimeUtc(localPath);
-                        friendlyName += " accessed " + accessTime.ToShortDateString() + " " + accessTime.ToLongTimeString(); ;
-                        rapi.SetDeviceFileTimesUtc(devicePath, createTime, accessTime, writeTime);
-                        Log(friendlyName);
+                        DateTime createTime = File.GetCreationTimeUtc(localFile);
+                        logLine += " created " + createTime.ToShortDateString() + " " + createTime.ToLongTimeString();
+                        DateTime writeTime = File.GetLastWriteTimeUtc(localFile);
+                        logLine += " modified " + writeTime.ToShortDateString() + " " + writeTime.ToLongTimeString();
+                        DateTime accessTime = File.GetLastAccessTimeUtc(localFile);
+                        logLine += " accessed " + accessTime.ToShortDateString() + " " + accessTime.ToLongTimeString(); ;
+                        rapi.SetDeviceFileTimesUtc(deviceFile, createTime, accessTime, writeTime);
+                        Log(logLine);
                         newSyncList.Add(script[scriptIndex].name);
                         break;
                     case ScriptCommand.DeleteLocal:
-                        friendlyName += " - deleted from PC";
+                        logLine += " - deleted from PC";
                         // Logged before deleting, so the line appears even if the delete throws.
-                        Log(friendlyName);
-                        File.Delete(localPath);
+                        Log(logLine);
+                        File.Delete(localFile);
                         break;
                     case ScriptCommand.DeleteOnDevice:
-                        friendlyName += "  - deleted from Device";
-                        Log(friendlyName);
-                        rapi.DeleteDeviceFile(devicePath);
+                        logLine += "  - deleted from Device";
+                        Log(logLine);
+                        rapi.DeleteDeviceFile(deviceFile);
                         break;
                 }
                 return true;
@@ -823,23 +822,21 @@ namespace ObveTro
 
         private bool HandleSyncError(string message, string location, bool tryContinue)
         {
-            StringBuilder b = new StringBuilder(message);
+            StringBuilder text = new StringBuilder(message);
             if (!string.IsNullOrEmpty(location))
             {
-                b.Append(" ");
-                b.Append(location);
+                text.Append(" ");
+                text.Append(location);
             }
             if (tryContinue)
             {
-                b.Append(". Do you want to try to continue?");
-                DialogResult result;
-                result = MessageBox.Show(b.ToString(), "ObveTro", MessageBoxButtons.OKCancel, MessageBoxIcon.Stop);
+                text.Append(". Do you want to try to continue?");
                 // True only when the user chooses OK to carry on after the error.
-                return (result == DialogResult.OK);
+                return MessageBox.Show(text.ToString(), "ObveTro", MessageBoxButtons.OKCancel, MessageBoxIcon.Stop) == DialogResult.OK;
             }
             else
             {
-                MessageBox.Show(b.ToString(), "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                MessageBox.Show(text.ToString(), "ObveTro", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 // Without tryContinue the result is always false, and the caller decides what that
                 // means.
                 return false;
@@ -883,10 +880,10 @@ namespace ObveTro
                 logWriter.Close();
                 logWriter = null;
             }
-            int changesOnPC = copyToDeviceCount + deleteFromDeviceCount;
-            int changesOnDevice = copyFromDeviceCount + deleteFromPCCount;
+            int changesOnDevice = copyToDeviceCount + deleteFromDeviceCount;
+            int changesOnPC = copyFromDeviceCount + deleteFromPCCount;
             syncing = false;
-            OnEndSync(this, new SyncEventArgs(changesOnPC, changesOnDevice));
+            OnEndSync(this, new SyncEventArgs(changesOnDevice, changesOnPC));
             disconnecting = true;
             rapi.Disconnect();
             disconnecting = false;
