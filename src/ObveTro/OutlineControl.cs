@@ -205,8 +205,7 @@ namespace ObveTro
 
             public Rectangle ToRectangle()
             {
-                var r = new Rectangle(Left, Top, Right - Left, Bottom - Top);
-                return r;
+                return new Rectangle(Left, Top, Right - Left, Bottom - Top);
             }
 
             public int Width => Right - Left;
@@ -323,11 +322,11 @@ namespace ObveTro
             AutoScrollMinSize = parent.Size;
             DoubleBuffered = true;
             Items = new ItemArray();
-            Item i = new Item
+            Item item = new Item
             {
                 Text = ""
             };
-            Items.Add(i);
+            Items.Add(item);
             currentItem = 0;
             selectionStart = 0;
             selectionLength = 0;
@@ -346,7 +345,7 @@ namespace ObveTro
             DoLayout();
             MainForm.TimeTrace("End OutlineControl DoLayout");
 
-            movingBullet = new Bullet(bulletWidth, bulletWidth - 2, 1, true)
+            movingBullet = new Bullet(bulletWidth, bulletDiameter, bulletLineThickness, true)
             {
                 Bounds = new Rectangle(0, 0, bulletWidth, bulletWidth)
             };
@@ -840,8 +839,7 @@ namespace ObveTro
         }
         public static Rectangle ConvertRectangleF(RectangleF rectf)
         {
-            var rect = new Rectangle((int)rectf.Left, (int)rectf.Top, (int)rectf.Width, (int)rectf.Height);
-            return rect;
+            return new Rectangle((int)rectf.Left, (int)rectf.Top, (int)rectf.Width, (int)rectf.Height);
         }
         /// <summary>
         /// Cheap repaint after a text edit. When the item's measured height has not changed, only
@@ -1032,45 +1030,45 @@ namespace ObveTro
         }
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
-            bool ctrlDown = ModifierKeys == Keys.Control;
-            if (ctrlDown)
+            bool ctrlOnly = ModifierKeys == Keys.Control;
+            if (ctrlOnly)
             {
                 // With Ctrl held, letters arrive as control codes 1 to 26. Adding 64 gives the
                 // uppercase letter's code; for example, Ctrl+C arrives as 3 and becomes 67, 'C'.
                 int intKey = e.KeyChar + 64;
                 switch (intKey)
                 {
-                    case 85: // CTRL-U
+                    case (int)Keys.U: // CTRL-U
                         ScrollPageUp();
                         break;
-                    case 68: // CTRL-D
+                    case (int)Keys.D: // CTRL-D
                         ScrollPageDown();
                         break;
-                    case 78: // CTRL-N
+                    case (int)Keys.N: // CTRL-N
                         NewItem(CurrentItem);
                         break;
-                    case 67: // CTRL-C
+                    case (int)Keys.C: // CTRL-C
                         Copy();
                         break;
-                    case 86: // CTRL-V
+                    case (int)Keys.V: // CTRL-V
                         Paste();
                         break;
-                    case 88: // CTRL-X
+                    case (int)Keys.X: // CTRL-X
                         Cut();
                         break;
-                    case 79: // CTRL-O
+                    case (int)Keys.O: // CTRL-O
                         OpenItem(CurrentItem);
                         break;
-                    case 89: // CTRL-Y
+                    case (int)Keys.Y: // CTRL-Y
                         SetCheck(CurrentItem);
                         break;
-                    case 75: // CTRL-K
+                    case (int)Keys.K: // CTRL-K
                         ShowCheckbox(CurrentItem);
                         break;
-                    case 90: // CTRL-Z
+                    case (int)Keys.Z: // CTRL-Z
                         OnUndo();
                         break;
-                    case 74: // CTRL-J
+                    case (int)Keys.J: // CTRL-J
                         OnAttachment();
                         break;
                     default:
@@ -1079,12 +1077,11 @@ namespace ObveTro
             }
             else
             {
-                int tmp;
                 switch (e.KeyChar)
                 {
                     // Backspace with the caret at the start and no selection joins this item onto
                     // the previous visible one instead of deleting a character.
-                    case (char)8:
+                    case (char)Keys.Back:
                         if (selectionStart == 0 && selectionLength == 0)
                         {
                             JoinItem(currentItem);
@@ -1094,9 +1091,8 @@ namespace ObveTro
                             DoTyping(e.KeyChar);
                         break;
                     // Enter splits the item at the caret and does not pass the key on.
-                    case (char)13:
-                        tmp = selectionStart;
-                        SplitItem(currentItem, tmp);
+                    case (char)Keys.Enter:
+                        SplitItem(currentItem, selectionStart);
                         return;
                     // Control characters such as Escape are not text.
                     default:
@@ -1304,8 +1300,8 @@ namespace ObveTro
                 return;
             if (Items.IsParent(itemIndex))
             {
-                Item i = Items[itemIndex];
-                i.Open = !i.Open;
+                Item item = Items[itemIndex];
+                item.Open = !item.Open;
                 SetDirty(true);
                 Redraw(itemIndex);
             }
@@ -1451,23 +1447,23 @@ namespace ObveTro
         }
         public int GetNextVisible(int itemIndex)
         {
-            int d = FindItemData(itemIndex);
+            int dataIndex = FindItemData(itemIndex);
 
-            if (d < 0)
+            if (dataIndex < 0)
                 return -1;
-            if (d >= itemData.Count - 1)
+            if (dataIndex >= itemData.Count - 1)
                 return -1;
-            return itemData[d + 1].itemIndex;
+            return itemData[dataIndex + 1].itemIndex;
         }
         public int GetPriorVisible(int itemIndex)
         {
-            int d = FindItemData(itemIndex);
+            int dataIndex = FindItemData(itemIndex);
 
-            if (d < 0)
+            if (dataIndex < 0)
                 return -1;
-            if (d == 0)
+            if (dataIndex == 0)
                 return -1;
-            return itemData[d - 1].itemIndex;
+            return itemData[dataIndex - 1].itemIndex;
         }
         /// <summary>
         /// The root cannot have an attachment. A link is opened rather than edited. An attachment
@@ -1698,8 +1694,8 @@ namespace ObveTro
             undoCount = list.Count;
             if (adjust != 0)
             {
-                foreach (Item i in list)
-                    i.Level += adjust;
+                foreach (Item item in list)
+                    item.Level += adjust;
             }
             // Removing the group shifts later indices up. For example, moving a 3-item group from
             // index 2 with an insertion point of 8 inserts at 5.
@@ -1956,9 +1952,9 @@ namespace ObveTro
                 {
                     for (int i = from; i <= to;)
                     {
-                        var l2 = ListGroup(i);
-                        list.AddRange(l2);
-                        i += l2.Count;
+                        var group = ListGroup(i);
+                        list.AddRange(group);
+                        i += group.Count;
                     }
                 }
                 else
@@ -2035,11 +2031,11 @@ namespace ObveTro
             undoValues = new int[list.Count];
             undoCount = list.Count;
             SetDirty(true);
-            bool bNewValue = !list[0].ShowCheck;
+            bool newShowCheck = !list[0].ShowCheck;
             for (int i = 0; i < list.Count; i++)
             {
                 undoValues[i] = list[i].ShowCheck ? 1 : 0;
-                list[i].ShowCheck = bNewValue;
+                list[i].ShowCheck = newShowCheck;
             }
             ClearMultiSelect(false);
             Redraw();
@@ -2114,8 +2110,7 @@ namespace ObveTro
         }
         public void SetBackgroundColor(Color color)
         {
-            int itemIndex = currentItem;
-            if (!ValidIndex(itemIndex))
+            if (!ValidIndex(currentItem))
                 return;
             ClearUndo();
             UndoCommand = "background color";
@@ -2148,8 +2143,7 @@ namespace ObveTro
         /// </summary>
         public void Copy()
         {
-            int selectedIndex = currentItem;
-            if (!ValidIndex(selectedIndex))
+            if (!ValidIndex(currentItem))
                 return;
             if (multiSelectRange == 0 && selectionLength > 0)
             {
@@ -2276,14 +2270,14 @@ namespace ObveTro
                 undoText1 = null;
                 if (adjust != 0)
                 {
-                    foreach (Item i in list)
+                    foreach (Item item in list)
                     {
                         // No pasted item may end at level 0 or below, since level 0 is reserved
                         // for the root. Once an item is clamped, the smaller shift also applies to
                         // every item after it.
-                        if (i.Level + adjust <= 0)
-                            adjust = 1 - i.Level;
-                        i.Level += adjust;
+                        if (item.Level + adjust <= 0)
+                            adjust = 1 - item.Level;
+                        item.Level += adjust;
                     }
                 }
                 undoIndex2 = ins;
@@ -2319,27 +2313,27 @@ namespace ObveTro
                 // same properties.
                 s = s.Insert(selectionStart, t);
                 int pos = selectionStart + t.Length;
-                string[] items = ParseText(s);
+                string[] lines = ParseText(s);
 
-                Items[selectedIndex].Text = items[0];
+                Items[selectedIndex].Text = lines[0];
                 SetDirty(true);
                 int index = selectedIndex;
-                if (items.Length > 1)
+                if (lines.Length > 1)
                 {
-                    for (int i = 1; i < items.Length; i++)
+                    for (int i = 1; i < lines.Length; i++)
                     {
-                        var ni = new Item();
-                        ni.CopyProperties(Items[selectedIndex]);
-                        ni.Text = items[i];
+                        var newItem = new Item();
+                        newItem.CopyProperties(Items[selectedIndex]);
+                        newItem.Text = lines[i];
                         // A line pasted into the root becomes level 1, so it is never a second
                         // root.
-                        if (ni.Level == 0)
-                            ni.Level = 1;
-                        Items.Insert(selectedIndex + i, ni);
+                        if (newItem.Level == 0)
+                            newItem.Level = 1;
+                        Items.Insert(selectedIndex + i, newItem);
                         index = selectedIndex + i;
                         // The caret ends after the last pasted line, before the text that
                         // followed the selection.
-                        pos = Math.Max(0, items[i].Length - s.Substring(selectionStart + t.Length).TrimEnd().Length);
+                        pos = Math.Max(0, lines[i].Length - s.Substring(selectionStart + t.Length).TrimEnd().Length);
                         undoCount++;
                     }
                     undoIndex2 = selectedIndex + 1;
@@ -2442,28 +2436,28 @@ namespace ObveTro
         /// </summary>
         private string[] ParseText(string textIn)
         {
-            var items = new List<string>();
+            var lines = new List<string>();
             // Text from X clients ends its lines with a lone LF, which separates lines too.
-            string tmp = textIn.Replace("\r\n", "\r").Replace('\n', '\r');
+            string rest = textIn.Replace("\r\n", "\r").Replace('\n', '\r');
 
-            var pos = tmp.IndexOf('\n');
+            var pos = rest.IndexOf('\n');
             while (pos >= 0)
             {
-                tmp = tmp.Remove(pos, 1);
-                pos = tmp.IndexOf('\n');
+                rest = rest.Remove(pos, 1);
+                pos = rest.IndexOf('\n');
             }
 
-            pos = tmp.IndexOf('\r');
+            pos = rest.IndexOf('\r');
             while (pos >= 0)
             {
-                items.Add(tmp.Substring(0, pos).Trim());
-                tmp = tmp.Remove(0, pos + 1);
-                pos = tmp.IndexOf('\r');
+                lines.Add(rest.Substring(0, pos).Trim());
+                rest = rest.Remove(0, pos + 1);
+                pos = rest.IndexOf('\r');
             }
-            if (tmp.Length > 0)
-                items.Add(tmp.Trim());
+            if (rest.Length > 0)
+                lines.Add(rest.Trim());
 
-            return items.ToArray();
+            return lines.ToArray();
         }
         /// <summary>
         /// Applies one keystroke to the current item. 0x08 is backspace, 0x7F is delete, and
@@ -2488,7 +2482,7 @@ namespace ObveTro
                 s = s.Remove(selectionStart, selectionLength);
                 selectionLength = 0;
             }
-            if (ch == 0x08)
+            if (ch == (char)Keys.Back)
             {
                 if (selectionStart > 0)
                 {
@@ -2703,10 +2697,10 @@ namespace ObveTro
         {
             if (!ValidIndex(index))
                 return;
-            int d = FindItemData(index);
-            if (d < 0)
+            int dataIndex = FindItemData(index);
+            if (dataIndex < 0)
                 return;
-            RectangleF rect = itemData[d].rect;
+            RectangleF rect = itemData[dataIndex].rect;
             int lines = (int)rect.Height / textHeight;
             if (fromLine == -1)
                 fromLine = lines - 1;
@@ -2731,7 +2725,6 @@ namespace ObveTro
             using (new Bitmap(bitmapWidth, bitmapWidth))
             {
                 int d = circleWidth;
-                float t = lineThickness;
                 g.SmoothingMode = SmoothingMode.HighQuality;
                 using (var white = new SolidBrush(Color.White))
                     g.FillRectangle(white, x, y, bitmapWidth, bitmapWidth);
@@ -2754,7 +2747,7 @@ namespace ObveTro
                     int left = x + off;
                     int right = x + d - off;
                     int mid = y + d / 2;
-                    using (var pen = new Pen(contrastColor, t))
+                    using (var pen = new Pen(contrastColor, lineThickness))
                     {
                         g.DrawLine(pen, left, mid, right, mid);
 
@@ -3091,11 +3084,11 @@ namespace ObveTro
         /// </summary>
         private Point CharToPoint(int itemIndex, int pos)
         {
-            int d = FindItemData(itemIndex);
-            if (d < 0 || pos < 0)
+            int dataIndex = FindItemData(itemIndex);
+            if (dataIndex < 0 || pos < 0)
                 return new Point(-1, -1);
 
-            var id = itemData[d];
+            var id = itemData[dataIndex];
             Item item = Items[itemIndex];
             int offset = GetTextOffset(item);
             string s = item.Text;
@@ -3159,15 +3152,15 @@ namespace ObveTro
             // The string is measured against a very wide limit so that the call fills an extent
             // for every character. Wrapping is then done here against the real width, not by the
             // measuring call.
-            int width2 = 10000;
+            int maxExtent = 10000;
             int nFit = 0;
 
             // Each entry in dx is the cumulative extent from the start of the string to the end of
             // that character. A character's own width is therefore the difference from the
             // previous entry. For example, dx = {7, 14, 18} gives widths 7, 7 and 4.
-            if (GetTextExtentExPoint(hDC, text, nChars, width2, out nFit, dx, out SIZE charPoints))
+            if (GetTextExtentExPoint(hDC, text, nChars, maxExtent, out nFit, dx, out SIZE textExtent))
             {
-                int charHeight = charPoints.cy;
+                int charHeight = textExtent.cy;
                 int lastSpace = 0;
                 int lastCut = 0;
                 int xCoord = 0;
@@ -3290,9 +3283,9 @@ namespace ObveTro
             }
             using (Graphics g = CreateGraphics())
             {
-                SizeF rc = MeasureString(g, text, width);
-                rc.Width += offset;
-                return rc;
+                SizeF size = MeasureString(g, text, width);
+                size.Width += offset;
+                return size;
             }
         }
 
@@ -3364,16 +3357,16 @@ namespace ObveTro
 
                     rc.X = x;
                     rc.Width = thisId.rect.Width + thisId.rect.X - x;
-                    var r1 = new RECT(rc);
+                    var textRect = new RECT(rc);
                     // The HDC is taken with the control's font selected and must be released
                     // before the Graphics object is used again. The old font is restored first.
                     IntPtr hDC = g.GetHdc();
                     IntPtr hOld = SelectObject(hDC, hFont);
                     // Each GetHdc may start with the DC's own colours, so the first line sets them.
                     currentTextColor = currentBackColor = Color.Empty;
-                    Rectangle[] itemRects = GetTextRects(hDC, thisItem.Text, r1.Width, out int[] lineIndices, out Rectangle envelope);
-                    int xOffset = r1.Left;
-                    int yOffset = r1.Top;
+                    Rectangle[] itemRects = GetTextRects(hDC, thisItem.Text, textRect.Width, out int[] lineIndices, out Rectangle envelope);
+                    int xOffset = textRect.Left;
+                    int yOffset = textRect.Top;
                     bool highlight = false;
                     if (multiSelectRange != 0)
                     {
@@ -3389,7 +3382,7 @@ namespace ObveTro
                         }
                     }
 
-                    RECT r2;
+                    RECT lineRect;
                     string s = thisItem.Text;
                     int slen = s.Length;
                     if (slen > 0)
@@ -3400,11 +3393,11 @@ namespace ObveTro
                             // its first character.
                             int to = (j < jMax - 1 ? lineIndices[j + 1] : slen) - 1;
                             string t = s.Substring(from, to - from + 1);
-                            r2 = new RECT(
+                            lineRect = new RECT(
                                     xOffset + itemRects[from].X,
                                     yOffset + itemRects[from].Y,
                                     xOffset + itemRects[to].X + itemRects[to].Width,
-                                    r1.Top + itemRects[to].Bottom
+                                    textRect.Top + itemRects[to].Bottom
                                     );
                             if (highlight)
                             {
@@ -3430,7 +3423,7 @@ namespace ObveTro
                                     currentBackColor = thisItem.BackColor;
                                 }
                             }
-                            ExtTextOut(hDC, (int)r2.Left, r2.Top, 0, ref r2, t, (uint)(to - from + 1), null);
+                            ExtTextOut(hDC, lineRect.Left, lineRect.Top, 0, ref lineRect, t, (uint)(to - from + 1), null);
                             // The selected part of the current item is drawn a second time in
                             // white on blue, over the normal text.
                             if (!highlight && thisId.itemIndex == currentItem && selectionLength > 0 && selectionStart <= to && selectionStart + selectionLength > from)
@@ -3442,13 +3435,13 @@ namespace ObveTro
                                     xOffset + itemRects[start].X,
                                     yOffset + itemRects[start].Y,
                                     xOffset + itemRects[end].X + itemRects[end].Width,
-                                    r1.Top + itemRects[end].Bottom
+                                    textRect.Top + itemRects[end].Bottom
                                     );
                                 SetTextColor(hDC, 0xffffff);
                                 SetBkColor(hDC, MakeCOLORREF(Color.Blue));
                                 currentTextColor = Color.White;
                                 currentBackColor = Color.Blue;
-                                ExtTextOut(hDC, (int)r.Left, r.Top, 0, ref r, u, (uint)(end - start + 1), null);
+                                ExtTextOut(hDC, r.Left, r.Top, 0, ref r, u, (uint)(end - start + 1), null);
                             }
                         }
                     SelectObject(hDC, hOld);
