@@ -95,13 +95,13 @@ namespace ObveTro
 			CategorySet cats;
 			string pass;
 
-			ItemArray arry = LoadFile(path, out hideChecked, false, out cats, false, out pass);
+			ItemArray items = LoadFile(path, out hideChecked, false, out cats, false, out pass);
 			
 			
 			if (cats != null)
 				cats.Clear();
 
-			return arry;
+			return items;
 		}
 		
 		
@@ -162,7 +162,7 @@ namespace ObveTro
 			passwordOut = null;
 			hideCheckedOut = false;
 			catsOut = null;
-			ItemArray arry = new ItemArray();
+			ItemArray items = new ItemArray();
 			
 			try
 			{
@@ -173,8 +173,8 @@ namespace ObveTro
 				{
 					try
 					{
-						string signat = ReadAnsiString(binary);
-						if (signat != FileSignature)
+						string signature = ReadAnsiString(binary);
+						if (signature != FileSignature)
 						{
 							MessageBox.Show("This is not a ObveTro file");
 							return null;
@@ -202,11 +202,11 @@ namespace ObveTro
 							if (getPassword == false)
 								return null;
 
-							AskPasswordDialog aboutbox = new AskPasswordDialog();
-							if (aboutbox.ShowDialog() != DialogResult.OK)
+							AskPasswordDialog passwordDialog = new AskPasswordDialog();
+							if (passwordDialog.ShowDialog() != DialogResult.OK)
 								return null;
 
-							password = aboutbox.Password;
+							password = passwordDialog.Password;
 							key = DeriveKey(password);
 
 							string filePass;
@@ -247,7 +247,7 @@ namespace ObveTro
 										using (CryptoStream crypto = new CryptoStream(stream, rijndael.CreateDecryptor(), CryptoStreamMode.Read, true))
 										using (BinaryReader cryptread = new BinaryReader(crypto))
 										{
-											arry.Deserialize(cryptread);
+											items.Deserialize(cryptread);
 											try
 											{
 												cryptread.Close();      // may throw exception about not finished crypto block
@@ -276,7 +276,7 @@ namespace ObveTro
 							else
 							{
 								
-								arry.Deserialize(binary);
+								items.Deserialize(binary);
 							}
 						}
 						else
@@ -287,42 +287,42 @@ namespace ObveTro
 							
                             System.Windows.Forms.Cursor.Current = Cursors.WaitCursor;
 
-							arry.Capacity = (itmCount * 5) / 4;		// about 80% full once loaded
+							items.Capacity = (itmCount * 5) / 4;		// about 80% full once loaded
 
 							
 							for (int i = 0; i < itmCount; ++i)
 							{
 								
-								int version10 = binary.ReadInt32();	// itemversion of current item
-								if (version10 > 2)
+								int itemVersion = binary.ReadInt32();	// itemversion of current item
+								if (itemVersion > 2)
 								{
 									MessageBox.Show("This file is from a later version of ObveTro - please upgrade");
 									return null;
 								}
-								int itmSerial = binary.ReadInt32();
-								bool itmChecked = binary.ReadBoolean();
-								bool bullets = binary.ReadBoolean();
-								bool bold = binary.ReadBoolean();
-								Color cPole = ReadColor(binary);
-								Color cHighlight = ReadColor(binary);
-								Color cBullet;
-								if (version10 >= 2)
-									cBullet = ReadColor(binary, NoteView.DefaultBulletColor);
+								int level = binary.ReadInt32();
+								bool open = binary.ReadBoolean();
+								bool showCheck = binary.ReadBoolean();
+								bool check = binary.ReadBoolean();
+								Color textColor = ReadColor(binary);
+								Color backColor = ReadColor(binary);
+								Color bulletColor;
+								if (itemVersion >= 2)
+									bulletColor = ReadColor(binary, NoteView.DefaultBulletColor);
 								else
-									cBullet = NoteView.DefaultBulletColor;
+									bulletColor = NoteView.DefaultBulletColor;
 								
 								
-								string str = "";
+								string text = "";
 								if (encrypted)
-									str = ReadEncryptedString(binary);
+									text = ReadEncryptedString(binary);
 								else if (version < 4)
-									str = ReadAnsiString(binary);
+									text = ReadAnsiString(binary);
 								else
-									str = ReadString(binary, -1);
+									text = ReadString(binary, -1);
 
-								Item itm = new Item(itmSerial, bullets, bold, itmChecked, cPole,
-									cHighlight, cBullet, str, null);
-								arry.Add(itm);
+								Item item = new Item(level, showCheck, check, open, textColor,
+									backColor, bulletColor, text, null);
+								items.Add(item);
 							}
 							
 							
@@ -341,12 +341,12 @@ namespace ObveTro
 								{
 								case 1001:      // "ATT0"
 									if (index < itmCount)
-										arry[index].Attach = ReadAttachment(binary, size, 1001);
+										items[index].Attach = ReadAttachment(binary, size, 1001);
 									break;
 
 								case 1002:      // "ATT1"
 									if (index < itmCount)
-										arry[index].Attach = ReadAttachment(binary, size, 1002);
+										items[index].Attach = ReadAttachment(binary, size, 1002);
 									break;
 								}
 								streamPos += size + 12;
@@ -355,7 +355,7 @@ namespace ObveTro
 						}
 
 						currentPath = path;
-						arry[0].Text = NameFromPath(path);	// set title
+						items[0].Text = NameFromPath(path);	// set title
 
 						
 						if (getCategories)
@@ -401,7 +401,7 @@ namespace ObveTro
 				return null;
 			}
 			
-			return arry;
+			return items;
 		}
 
 		
@@ -549,11 +549,10 @@ namespace ObveTro
 		{
 			int i = bin.ReadInt32();
 
-			int blue = i & 0xFF;
+			int red = i & 0xFF;
 			int green = (i >> 8) & 0xFF;
-			int red = (i >> 16) & 0xFF;
-			Color clr = Color.FromArgb(blue, green, red);
-			return clr;	
+			int blue = (i >> 16) & 0xFF;
+			return Color.FromArgb(red, green, blue);
 		}
 		
 		
@@ -563,18 +562,16 @@ namespace ObveTro
 			if (i == -1)
 				return deflt;
 
-			int blue = i & 0xFF;
+			int red = i & 0xFF;
 			int green = (i >> 8) & 0xFF;
-			int red = (i >> 16) & 0xFF;
-			Color clr = Color.FromArgb(blue, green, red);
-			return clr;	
+			int blue = (i >> 16) & 0xFF;
+			return Color.FromArgb(red, green, blue);
 		}
 
 		
 		public void WriteColor(Color color, BinaryWriter bin)
 		{
-			int i = color.ToArgb();
-			bin.Write(i);
+			bin.Write(color.ToArgb());
 		}
 
 		
@@ -698,12 +695,12 @@ namespace ObveTro
 		private byte[] DeriveKey(string password)
 		{
 			byte[] buffer = StringToBytes(password);
-			SHA1CryptoServiceProvider SHA = new SHA1CryptoServiceProvider();
-			byte[] hash = SHA.ComputeHash(buffer);
+			SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+			byte[] hash = sha1.ComputeHash(buffer);
 
 			string saltedPassword = password + "#@!%";
 			buffer = StringToBytes(saltedPassword);
-			byte[] hash2 = SHA.ComputeHash(buffer);
+			byte[] hash2 = sha1.ComputeHash(buffer);
 
 			byte[] hash3 = new byte[32];
 			for (int i = 0; i < 20; ++i)			// 256-bit key
@@ -722,8 +719,7 @@ namespace ObveTro
 		
 		public static byte[] StringToBytes(string str)
 		{
-			byte[] b = System.Text.Encoding.Unicode.GetBytes(str);
-			return b;
+			return System.Text.Encoding.Unicode.GetBytes(str);
 		}
 
 		
@@ -763,7 +759,7 @@ namespace ObveTro
 			
 			if (set == null)
 			{
-				bin.Write((int)0);
+				bin.Write(0);
 				return;
 			}
 			set.Serialize(bin);
@@ -792,8 +788,8 @@ namespace ObveTro
 			{
 				long len = binary.BaseStream.Length;
 				binary.BaseStream.Seek(len - 4, SeekOrigin.Begin);
-				int signat = binary.ReadInt32();
-				if (signat == CatSignature)
+				int signature = binary.ReadInt32();
+				if (signature == CatSignature)
 				{
 					binary.BaseStream.Seek(-12, SeekOrigin.Current);
 					long catStart = binary.ReadInt64();		// next 8 bytes have relative offset to catStart
@@ -801,12 +797,12 @@ namespace ObveTro
 					if (catStart < binary.BaseStream.Length - 12)
 					{
 						binary.BaseStream.Seek(catStart - 4, SeekOrigin.Begin);
-						signat = binary.ReadInt32();
-						if (signat == catSignature1)		// legacy only
+						signature = binary.ReadInt32();
+						if (signature == catSignature1)		// legacy only
 						{
 							set.Deserialize(binary);
 						}
-						else if (signat == CatSignature)
+						else if (signature == CatSignature)
 							set = ReadCategories(binary);
 					}
 				}
@@ -853,9 +849,9 @@ namespace ObveTro
 			{
 				long len = reader.BaseStream.Length;
 				reader.BaseStream.Seek(len - 4, SeekOrigin.Begin);
-				int signat = reader.ReadInt32();
+				int signature = reader.ReadInt32();
 				long catStart;
-				if (signat == CatSignature)
+				if (signature == CatSignature)
 				{
 					reader.BaseStream.Seek(-12, SeekOrigin.Current);
 					catStart = reader.ReadInt64();		// next 8 bytes have relative offset to catStart
@@ -877,12 +873,12 @@ namespace ObveTro
 				
 				
 
-				writer.Write((long)(currentPos+4));	// offset to start of category set data
+				writer.Write(currentPos+4);	// offset to start of category set data
 				writer.Write(CatSignature);
 
 				while (writer.BaseStream.Position < endStream)
 				{
-					writer.Write((long)(currentPos + 4));	// offset to start of category set data
+					writer.Write(currentPos + 4);	// offset to start of category set data
 					writer.Write(CatSignature);
 				}
 			}
@@ -909,30 +905,27 @@ namespace ObveTro
 			
 			attach.typeZoom = bin.ReadInt32();
 			
-			int temp;
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
 			
 			attach.drawZoom = bin.ReadInt32();
 			
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
-			temp = bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
+			bin.ReadInt32();
 			int typeSize;
 			switch (type)
 			{
 			case 1001:      // "ATT0" legacy
 				typeSize = bodyLength - 60;
-				byte[] unenc;
 				byte[] pwi = bin.ReadBytes(typeSize);
 				if (encrypted)
 				{
-					unenc = EncDec.Decrypt(pwi, key, IV);
-					attach.pwiBuffer = unenc;
+					attach.pwiBuffer = EncDec.Decrypt(pwi, key, IV);
 				}
 				else
 					attach.pwiBuffer = pwi;
@@ -946,8 +939,7 @@ namespace ObveTro
 					byte[] pwibuf = bin.ReadBytes(lenPwi);
 					if (encrypted)
 					{
-						byte[] pwiBufUnenc = EncDec.Decrypt(pwibuf, key, IV);
-						attach.pwiBuffer = pwiBufUnenc;
+						attach.pwiBuffer = EncDec.Decrypt(pwibuf, key, IV);
 					}
 					else
 						attach.pwiBuffer = pwibuf;
@@ -958,8 +950,7 @@ namespace ObveTro
 					byte[] rtfbuf = bin.ReadBytes(lenRtf);
 					if (encrypted)
 					{
-						byte[] rtfBufUnenc = EncDec.Decrypt(rtfbuf, key, IV);
-						attach.rtfBuffer = rtfBufUnenc;
+						attach.rtfBuffer = EncDec.Decrypt(rtfbuf, key, IV);
 					}
 					else
 						attach.rtfBuffer = rtfbuf;
@@ -1013,73 +1004,57 @@ namespace ObveTro
 				}
 				else
 					rtfbuf = att.rtfBuffer;
-				int type = 1002;	// "ATT1"
-				bin.Write(type);
+				bin.Write(1002);	// "ATT1"
 
 				bin.Write(index);
 
 				int pwiSize = (pwibuf == null) ? 0 : pwibuf.Length;
 				int rtfSize = (rtfbuf == null) ? 0 : rtfbuf.Length;
-				int size = (int)68 + pwiSize + rtfSize;
+				int size = 68 + pwiSize + rtfSize;
 
 				bin.Write(size);
-				int pwilen = pwiSize;
-				bin.Write(pwilen);	// size of pwi buffer
+				bin.Write(pwiSize);	// size of pwi buffer
 				
 				
-				int temp;		// attachFlags
-				temp = (att.drawing) ? 1 : 0;
-				bin.Write(temp);
+				bin.Write((att.drawing) ? 1 : 0);		// attachFlags
 				
-				temp = 15;
-				bin.Write(temp);            // type add header
+				bin.Write(15);            // type add header
 				
-				temp = 2;						// versn
-				bin.Write(temp);
+				bin.Write(2);						// versn
 				
 				
-				temp = att.typeZoom;			
-				bin.Write(temp);
+				bin.Write(att.typeZoom);
 				
-				temp = 2;
-				bin.Write(temp);				// header size
+				bin.Write(2);				// header size
 				
-				temp = 0;
-				bin.Write(temp);
+				bin.Write(0);
 				
-				temp = 0;
-				bin.Write(temp);
+				bin.Write(0);
 
 				
-				temp = 15;
-				bin.Write(temp);
+				bin.Write(15);
 				
-				temp = 0;					// versn
-				bin.Write(temp);
+				bin.Write(0);					// versn
 				
 				
-				temp = att.drawZoom;
-				bin.Write(temp);
+				bin.Write(att.drawZoom);
 				
-				temp = 16;
-				bin.Write(temp);            // type header size
+				bin.Write(16);            // type header size
 				
-				temp = 0;
-				bin.Write(temp);
+				bin.Write(0);
 
-				bin.Write(temp);		// write all the remaining "other" values
-				bin.Write(temp);
+				bin.Write(0);		// write all the remaining "other" values
+				bin.Write(0);
 
 				
-				bin.Write(pwilen);		// length of pwi info
-				if (pwilen > 0)
-					bin.Write(pwibuf, 0, pwilen);
+				bin.Write(pwiSize);		// length of pwi info
+				if (pwiSize > 0)
+					bin.Write(pwibuf, 0, pwiSize);
 
 				
-				int rtflen = rtfSize;		// length of rtf info
-				bin.Write(rtflen);
-				if (rtflen > 0)
-					bin.Write(rtfbuf, 0, rtflen);
+				bin.Write(rtfSize);		// length of rtf info
+				if (rtfSize > 0)
+					bin.Write(rtfbuf, 0, rtfSize);
 			}
 			catch (Exception)
 			{
@@ -1185,25 +1160,25 @@ namespace ObveTro
 		
 		
 		
-		public static string MakeValidFilename(string str)
+		public static string MakeValidFilename(string name)
 		{
-			string filter = str;
+			string fileName = name;
 
 			int k;
-			for (k = filter.IndexOfAny(invalidChars); k >= 0; k = filter.IndexOfAny(invalidChars))
+			for (k = fileName.IndexOfAny(invalidChars); k >= 0; k = fileName.IndexOfAny(invalidChars))
 			{
-				filter = filter.Remove(k, 1);
-				filter = filter.Insert(k, ".");
+				fileName = fileName.Remove(k, 1);
+				fileName = fileName.Insert(k, ".");
 			}
-			filter = filter.Trim();
-			if (filter.Length == 0)
-				filter = "Note";
+			fileName = fileName.Trim();
+			if (fileName.Length == 0)
+				fileName = "Note";
 
-			char ch = filter[0];
+			char ch = fileName[0];
 			if (!char.IsLetter(ch))
-				filter = ("Note - " + filter);
+				fileName = ("Note - " + fileName);
 
-			return filter;
+			return fileName;
 		}
 		
 		
@@ -1216,27 +1191,25 @@ namespace ObveTro
 		
 		
 		
-		public static string PathFromName(string str, string dir)
+		public static string PathFromName(string name, string dir)
 		{
-			string filter = MakeValidFilename(str);
+			string fileName = MakeValidFilename(name);
 			
 			if (!Directory.Exists(dir))
 				dir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
-			string path = dir + "\\" + filter + extn;
+			string path = dir + "\\" + fileName + extn;
 			if (!File.Exists(path))
 				return path;
 			
 			for (int k = 1; k < 10000; ++k)
 			{
-				string num = k.ToString();
-				path = dir + "\\" + filter + "(" + num + ")" + extn;
+				path = dir + "\\" + fileName + "(" + k.ToString() + ")" + extn;
 				if (!File.Exists(path))
 					return path;
 			}
-			path = null;			// over 10000 files of more than 10000 names
 			
-			return path;	
+			return null;			// over 10000 files of more than 10000 names
 			
 		}
 
@@ -1446,8 +1419,7 @@ namespace ObveTro
 		{
 			input.BaseStream.Position += 4;						// skip tag1, tag 2
 			input.ReadInt16();
-			uint ustrsize = 0;
-			ustrsize = (uint)input.ReadInt16();
+			uint ustrsize = (uint)input.ReadInt16();
 			
 			input.BaseStream.Position += 20;						
 			long endpos = input.BaseStream.Position + ustrsize;
@@ -1507,8 +1479,8 @@ namespace ObveTro
 						byte[] temp = new byte[1];
 						temp[0] = input.ReadByte();
 						string str = AsciiToString(temp);
-						byte[] utf = StringToAscii(str);
-						output.Write(utf);
+						byte[] asciiBytes = StringToAscii(str);
+						output.Write(asciiBytes);
 						break;
 
 					case 194:	// Font change command
@@ -1546,9 +1518,7 @@ namespace ObveTro
 					case 237:		// bullet command
 					case 238:		// indent
 					case 240:		// Start of an extended character
-						char newchar;
-						newchar = input.ReadChar();
-						output.Write(newchar);
+						output.Write(input.ReadChar());
 						break;
 
 					case 241:		// global style command
@@ -1583,9 +1553,8 @@ namespace ObveTro
 		public static byte[] StringToAscii(string str)
 		{
 			System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-			byte[] b = ascii.GetBytes(str);
 
-			return b;
+			return ascii.GetBytes(str);
 		}
 
 		
