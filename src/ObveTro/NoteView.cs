@@ -181,17 +181,17 @@ namespace ObveTro
             // editing.
             this.GotFocus += new System.EventHandler(this.FocusOutline);
 
-            Outline.KeyPress +=new KeyPressEventHandler(OnKeyPress);
+            Outline.KeyPress +=new KeyPressEventHandler(Outline_KeyPress);
             Outline.ContentChanged += new System.EventHandler(this.Outline_ContentChanged);
             Outline.ItemTextChanged += new EventHandler<OutlineEventArgs>(Outline_ItemTextChanged);
-            Outline.KeyDown += new KeyEventHandler(OnKeyDown);
+            Outline.KeyDown += new KeyEventHandler(Outline_KeyDown);
 
             MainForm.TimeTrace("End NoteView Constructor");
         }
 
 
         //Handles all key input
-        void OnKeyDown(object sender, KeyEventArgs e)
+        void Outline_KeyDown(object sender, KeyEventArgs e)
         {
             switch (e.KeyCode)
             {
@@ -217,7 +217,7 @@ namespace ObveTro
 
         void Outline_ContentChanged(object sender, System.EventArgs e)
         {
-            this.SetWindowsCaption(true);
+            this.SetWindowCaption(true);
 
             
             // Turning the timer off and on again restarts the countdown, so the automatic save
@@ -228,7 +228,7 @@ namespace ObveTro
         }
 
 
-        void OnKeyPress(object sender, KeyPressEventArgs e)
+        void Outline_KeyPress(object sender, KeyPressEventArgs e)
         {
 
             bool isCtrl = (ModifierKeys == Keys.Control);
@@ -466,17 +466,15 @@ namespace ObveTro
             System.Diagnostics.Process.Start(System.Windows.Forms.Application.ExecutablePath, "\"" + path + "\"");
         }
 
-        public bool ActivateFile(string path, int showItem)
+        public bool ActivateFile(string path, int itemIndex)
         {
             if (!CheckRegistered()) return false;
-
-            string pathString = path;
 
             // With multiple windows, any other file opens in a separate process. The same path
             // reopens in this window instead.
             if (MainForm.MultipleWindows && MainForm.noteListView.Visible == true
                 && this.Visible &&
-                pathString != currentPath)
+                path != currentPath)
             {
                 ActivateNewWindow(path);
                 return true;
@@ -489,8 +487,8 @@ namespace ObveTro
 
             // On a failed open, currentPath becomes null, so a later save derives a fresh path
             // from the title instead of overwriting the file that failed to load.
-            if (OpenNote(pathString))
-                currentPath = pathString;
+            if (OpenNote(path))
+                currentPath = path;
             else
                 currentPath = null;
 
@@ -499,10 +497,10 @@ namespace ObveTro
                 this.MainForm.Text = "ObveTro Desktop - " + name;
             }
 
-            // showItem 0 means the first line, which is already selected by OpenNote, so only
+            // itemIndex 0 means the first line, which is already selected by OpenNote, so only
             // later items need scrolling into view.
-            if (showItem > 0)
-                Outline.ShowItem(showItem, 0, -1);
+            if (itemIndex > 0)
+                Outline.ShowItem(itemIndex, 0, -1);
 
             return true;
         }
@@ -535,21 +533,19 @@ namespace ObveTro
             if (!CheckRegistered())
                 return;
 
-            string pathString = path;
-
             if (MainForm.MultipleWindows && MainForm.noteListView.Visible == true && this.Visible )
             {
-                ActivateNewWindow("[NewFromTemplate]" + pathString);
+                ActivateNewWindow("[NewFromTemplate]" + path);
                 return;
             }
 
             // The current note is closed only when it differs from the template. If the user
             // cancels the close, no template is loaded.
-            if (pathString != currentPath && !CloseNote()) {
+            if (path != currentPath && !CloseNote()) {
                 return;
             }
 
-            if (!OpenNote(pathString)) {
+            if (!OpenNote(path)) {
                 return;
             }
 
@@ -744,7 +740,7 @@ namespace ObveTro
                     Outline.Items.Clear();
                 }
             }
-            SetWindowsCaption(false);
+            SetWindowCaption(false);
             Hide();
             return true;
         }
@@ -831,7 +827,7 @@ namespace ObveTro
                     currentPath = path;
 
                     fileRenamed = false;
-                    SetWindowsCaption(false);
+                    SetWindowCaption(false);
                 }
             }
             catch
@@ -946,7 +942,7 @@ MainForm.menuPrint_Click(this , null);
         {
         }
 
-        private void SetWindowsCaption(bool dirty)
+        private void SetWindowCaption(bool dirty)
         {
             StringBuilder firstLine;
             // With no items, the caption shows only the program name.
@@ -1010,8 +1006,7 @@ MainForm.menuPrint_Click(this , null);
 
         public void OnNewItem()
         {
-            int currentItemIndex = Outline.CurrentItem;
-            Outline.NewItem(currentItemIndex);
+            Outline.NewItem(Outline.CurrentItem);
         }
 
         public void OnDelete()
@@ -1035,8 +1030,6 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            int[] selectedIndices = Outline.SelectedIndices;
-
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())
             {
@@ -1052,7 +1045,7 @@ MainForm.menuPrint_Click(this , null);
                     if (dlg.SetDefault)
                     {
                         DefaultTextColor = dlg.SelectedColor;
-                        RegistryManager.WriteInt("Preferences", "DefaultTextColor", dlg.SelectedColor.ToArgb());
+                        RegistryManager.WriteInt(RegistryManager.Prefs, "DefaultTextColor", dlg.SelectedColor.ToArgb());
                     }
                 }
                 else return;
@@ -1066,8 +1059,6 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            int[] selectedIndices = Outline.SelectedIndices;
-
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())
             {
@@ -1079,7 +1070,7 @@ MainForm.menuPrint_Click(this , null);
                     if (dlg.SetDefault)
                     {
                         DefaultBackgroundColor = dlg.SelectedColor;
-                        RegistryManager.WriteInt("Preferences", "DefaultBackColor", dlg.SelectedColor.ToArgb());
+                        RegistryManager.WriteInt(RegistryManager.Prefs, "DefaultBackColor", dlg.SelectedColor.ToArgb());
                     }
                 }
                 else return;
@@ -1093,8 +1084,6 @@ MainForm.menuPrint_Click(this , null);
             if (!ValidIndex(index))
                 return;
 
-            int[] selectedIndices = Outline.SelectedIndices;
-
             Color selectedColor;
             using (MyColorDialog dlg = new MyColorDialog())
             {
@@ -1105,7 +1094,7 @@ MainForm.menuPrint_Click(this , null);
                     if (dlg.SetDefault)
                     {
                         DefaultBulletColor = dlg.SelectedColor;
-                        RegistryManager.WriteInt("Preferences", "DefaultBulletColor", dlg.SelectedColor.ToArgb());
+                        RegistryManager.WriteInt(RegistryManager.Prefs, "DefaultBulletColor", dlg.SelectedColor.ToArgb());
                     }
                     selectedColor = dlg.SelectedColor;
                 }
@@ -1357,8 +1346,6 @@ MainForm.menuPrint_Click(this , null);
 
         public void OnSaveAsTemplate()
         {
-            bool oldDirty = Outline.Dirty;
-
             // The note and the master category list both gain "Templates", so the category can be
             // chosen elsewhere. The note is then saved so the category is stored with it.
             if (!this.Categories.Contains("Templates")) this.Categories.Add("Templates");
@@ -1511,8 +1498,8 @@ MainForm.menuPrint_Click(this , null);
                                         // This pops one list per level stepped back. With
                                         // lastLevel 3 and level 1, it writes two closings (3→2,
                                         // 2→1); the test 1 < 1 then fails. The post-decrement
-                                        // leaves lastLevel one lower, but line 1413 overwrites it
-                                        // anyway.
+                                        // leaves lastLevel one lower, but lastLevel = level; below
+                                        // overwrites it anyway.
                                         while (level < lastLevel--)
                                             writer.WriteLine("</li></ul>");
                                     }
@@ -1528,9 +1515,9 @@ MainForm.menuPrint_Click(this , null);
                                 else
                                     writer.Write("<p");
 
-                                string itemText = HTMLColor(item.TextColor);
-                                string itemBack = HTMLColor(item.BackColor);
-                                string itemBullet = HTMLColor(item.BulletColor);
+                                string textColor = HTMLColor(item.TextColor);
+                                string backColor = HTMLColor(item.BackColor);
+                                string bulletColor = HTMLColor(item.BulletColor);
 
                                 // The list entry's colour is the bullet colour, so the bullet
                                 // marker takes it. The text itself gets its own colour in the span
@@ -1538,19 +1525,19 @@ MainForm.menuPrint_Click(this , null);
                                 if (level > 0)
                                 {
                                     writer.Write(" style=\"color: ");
-                                    writer.Write(itemBullet);
+                                    writer.Write(bulletColor);
                                     writer.Write("; ");
                                 }
                                 else
                                     writer.Write(" style=\"");
 
                                 writer.Write("background-color: ");
-                                writer.Write(itemBack);
+                                writer.Write(backColor);
                                 writer.Write(";\"");
 
                                 writer.Write(">");
                                 writer.Write("<span style=\"color: ");
-                                writer.Write(itemText);
+                                writer.Write(textColor);
                                 writer.Write("\">");
 
                                 if (item.ShowCheck)
@@ -1577,15 +1564,15 @@ MainForm.menuPrint_Click(this , null);
                                             // Embedded attachments are written to a "<export
                                             // name>_files" folder next to the HTML file. For
                                             // example, notes.html gives notes_files\file1.rtf.
-                                            string localLink = Path.GetFileNameWithoutExtension(path) + "_files";
-                                            string linkFolder = Path.GetDirectoryName(path) + "\\" + localLink;
+                                            string filesFolderName = Path.GetFileNameWithoutExtension(path) + "_files";
+                                            string linkFolder = Path.GetDirectoryName(path) + "\\" + filesFolderName;
                                             if (!Directory.Exists(linkFolder))
                                                 Directory.CreateDirectory(linkFolder);
                                             // fileNumber counts across the whole export, so every
                                             // embedded attachment gets a distinct file name.
                                             string linkFile = "file" + (++fileNumber).ToString();
                                             string fullPath = linkFolder + "\\" + linkFile;
-                                            string relPath = localLink + "\\" + linkFile;
+                                            string relPath = filesFolderName + "\\" + linkFile;
 
                                             if (item.Attach.rtfBuffer != null)
                                             {
