@@ -228,7 +228,7 @@ namespace ObveTro
             this.menuOpen.Text = "Open...";
             this.menuOpen.Click += new System.EventHandler(this.menuOpen_Click);
             this.menuSave.Text = "Save...";
-            this.menuSave.Click += new System.EventHandler(this.menuSave_Click_1);
+            this.menuSave.Click += new System.EventHandler(this.menuSave_Click);
             this.menuPrintSep1.Text = "-";
             this.menuPrintSep2.Text = "-";
             this.menuPageSetup.Text = "Page Setup...";
@@ -396,11 +396,11 @@ namespace ObveTro
             // current text. Printing starts only on OK. The count takes the whole text, whatever
             // range the last job printed.
             printDoc.PrinterSettings.PrintRange = PrintRange.AllPages;
-            int max = PageCountPrintController.GetPageCount(printDoc);
+            int pageCount = PageCountPrintController.GetPageCount(printDoc);
             printDoc.PrinterSettings.FromPage = 1;
-            printDoc.PrinterSettings.ToPage = max;
+            printDoc.PrinterSettings.ToPage = pageCount;
             printDoc.PrinterSettings.MinimumPage = 1;
-            printDoc.PrinterSettings.MaximumPage = max;
+            printDoc.PrinterSettings.MaximumPage = pageCount;
 
             printDialog.AllowSomePages = true;
             printDialog.AllowSelection = true;
@@ -671,7 +671,7 @@ namespace ObveTro
             DialogResult = DialogResult.OK;
         }
 
-        private void menuSave_Click_1(object sender, EventArgs e)
+        private void menuSave_Click(object sender, EventArgs e)
         {
             SaveFile();
         }
@@ -864,11 +864,11 @@ namespace ObveTro
 
         private void Clear()
         {
-            DialogResult aResult = MessageBox.Show("Clear Attachment?", "ObveTro",
+            DialogResult result = MessageBox.Show("Clear Attachment?", "ObveTro",
                                                    MessageBoxButtons.OKCancel,
                                                    MessageBoxIcon.Warning,
                                                    MessageBoxDefaultButton.Button1);
-            if (aResult == DialogResult.OK)
+            if (result == DialogResult.OK)
             {
                 richText.Clear();
                 // Modified is set so that OnClosing stores the cleared text, which ends up as a

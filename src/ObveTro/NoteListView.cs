@@ -138,7 +138,6 @@ namespace ObveTro
 			this.ReadPrefs();
 
 			// add a filter flag control
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainForm));
 			this.filterFlag = new PictureBox();
 			filterFlag.Image = Properties.Resources.filter24;
 			filterFlag.BackColor = Color.White;
@@ -251,9 +250,9 @@ namespace ObveTro
 		private void listView_ItemDrag(object sender, ItemDragEventArgs e)
 		{
 			int topIndex = (listView.TopItem == null) ? -1 : listView.TopItem.Index;
-			ListViewItem curr = listView.FocusedItem;
+			ListViewItem focusedItem = listView.FocusedItem;
 
-			int focusedIndex = (curr == null) ? -1 : curr.Index;
+			int focusedIndex = (focusedItem == null) ? -1 : focusedItem.Index;
 
 			string[] selectedFiles = this.SelectedFiles();
 
@@ -314,11 +313,11 @@ namespace ObveTro
 			string firstFile = null;
 			try {
 				if(e.Data.GetDataPresent(DataFormats.FileDrop) == true) {
-					string[] fileList = (string[])e.Data.GetData(DataFormats.FileDrop);
+					string[] droppedFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
 
 					// Check each element as a filename...
-					for(int i = 0; i < fileList.Length; i++) {
-						string f = fileList[i];
+					for(int i = 0; i < droppedFiles.Length; i++) {
+						string f = droppedFiles[i];
 
 						// Make sure that the file is not in the current directory
 						string dir = FileManager.DirFromPath(f);
@@ -327,22 +326,22 @@ namespace ObveTro
 						if(dir != NoteListView.CurrentDirectory) {
 							if( System.IO.Path.GetExtension(f) == ".cn" && File.Exists(f) ) {
 								// Remove leading path information and add it to selection...
-								string localPath = FileManager.NameFromPath(f);
-								string filePath = FileManager.PathFromName(localPath, NoteListView.CurrentDirectory);
+								string noteName = FileManager.NameFromPath(f);
+								string targetPath = FileManager.PathFromName(noteName, NoteListView.CurrentDirectory);
 								// Only the first dropped file is reselected. If that file was
 								// skipped, nothing is reselected.
-								if(i == 0) firstFile = filePath;
+								if(i == 0) firstFile = targetPath;
 								if(isCopy) {
 									// The user wants to copy the file...
 									FileInfo info = new FileInfo(f);
 									// CopyTo does not overwrite, so an existing name throws. The
 									// catch then stops the loop, and files handled before it stay
 									// copied or moved without a refresh.
-									info.CopyTo(filePath);
+									info.CopyTo(targetPath);
 								}
 								else {
 									// The user wants to move the file...
-									File.Move(f, filePath);
+									File.Move(f, targetPath);
 								}
 								success = true;
 							}
@@ -1232,26 +1231,26 @@ namespace ObveTro
 				// 64 maps it back to the capital letter. For example, Ctrl+U gives 21, and 21 + 64
 				// = 85, which is 'U'. The ctrl flag comes from OnKeyDown, which runs before
 				// KeyPress.
-				int cnum = (int) c;
+				int cnum = c;
 				cnum += 64;
 				switch(cnum) {
-					case (int) 'U':
+					case 'U':
 						ScrollUp();
 						handled = true;
 						break;
-					case (int) 'D':
+					case 'D':
 						ScrollDown();
 						handled = true;
 						break;
-					case (int) 'N':
+					case 'N':
 						OnNewNote();
 						handled = true;
 						break;
-					case (int) 'A':
+					case 'A':
 						SelectAll();
 						handled = true;
 						break;
-					case (int) 'F':
+					case 'F':
 						OnFind();
 						handled = true;
 						break;
@@ -1262,7 +1261,7 @@ namespace ObveTro
 			else {
 				switch (c) {
 					// Character 8 is Backspace, which deletes like the Delete key.
-					case (char) 8:
+					case (char) Keys.Back:
 						OnFileDelete();
 						handled = true;
 						break;
