@@ -11,8 +11,8 @@ namespace ObveTro
 	{
 		// Note that new Attachments must also set and serialize the drawing flag, which should be false by default
 		public const int Version = 2;   // Serialization version id
-		public AttachmentType type;    // Identifies how pwi should be interpretted
-		public byte[] pwiBuffer;       // Phandlr WindowLess surface data
+		public AttachmentType type;    // Identifies how pwi should be interpreted
+		public byte[] pwiBuffer;       // Pocket Word Ink (.pwi) document data
 		public byte[] rtfBuffer;       // RichTextBox formatting data
 		public int drawZoom;           // User zoom state in freehand drawing
 		public int typeZoom;           // User zoom state in text editing

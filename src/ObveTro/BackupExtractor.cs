@@ -73,8 +73,7 @@ namespace ObveTro
 					try
 					{
 						bin.BaseStream.Position = pos;
-						int len = bin.ReadInt32();
-						end = len;
+						end = bin.ReadInt32();
 						id = bin.ReadInt32();
 						if (id != BACKUP_NOTE_START)
 							break;
@@ -152,8 +151,8 @@ namespace ObveTro
 			long start = -1;
 			string msg;
 			bool result = true;
-			string st = noteList[index];
-			string name = st;
+			string listedName = noteList[index];
+			string name = listedName;
 			try
 			{
 				// start is the absolute offset of the next record. For example, a record at 100
@@ -172,7 +171,7 @@ namespace ObveTro
 				}
 				    
 				name = FileManager.ReadString(bin);
-				if (name != st)
+				if (name != listedName)
 				{
 					MainForm.Tracer.WriteLine("Names don't match");
 					return false;
@@ -253,16 +252,15 @@ namespace ObveTro
 					// Trailer layout: marker, category count, category names, the offset of the
 					// count, then the marker again. This lets a reader find the categories from
 					// the end of the file.
-					bw.Write(1126253345);
+					bw.Write(FileManager.CatSignature);
 					bw.Flush();
 					// Write card categories at the end of the new file
 					long bookmark = bw.BaseStream.Position;
-					int car = cards.Count;
-					bw.Write(car);
+					bw.Write(cards.Count);
 					foreach (string cat in cards)
 						FileManager.WriteString(cat, bw);
 					bw.Write(bookmark);
-					bw.Write(1126253345);
+					bw.Write(FileManager.CatSignature);
 					bw.Close();
 				}
 

@@ -13,7 +13,7 @@ namespace ObveTro
 		#region Unmanaged
 
 		[DllImport("user32")]
-		public extern static int CreateCaret(IntPtr hWnd, IntPtr hBitmap, int nWidth, int hHeight);
+		public extern static int CreateCaret(IntPtr hWnd, IntPtr hBitmap, int nWidth, int nHeight);
 		
 		[DllImport("user32")]
 		public extern static int ShowCaret(IntPtr hWnd);
@@ -46,11 +46,8 @@ namespace ObveTro
 			{
 				Point point = new Point(0,0);
 				// Get caret position.
-				if (GetCaretPos(ref point) != 0)
-				{
-					return point;
-				}
-				return point;	
+				GetCaretPos(ref point);
+				return point;
 			}
 			set
 			{

@@ -25,18 +25,16 @@ namespace ObveTro
 			SYSTEMTIME st = new SYSTEMTIME(); 
 			GetLocalTime(ref st);
 			// Kind stays Unspecified for both local and UTC results.
-			DateTime dt = new DateTime(st.year, st.month, st.day, st.hour,
+			return new DateTime(st.year, st.month, st.day, st.hour,
 				st.minute, st.second, st.milliseconds);
-			return dt;
 		}
 
 		static DateTime GetUtcNow()
 		{
 			SYSTEMTIME st = new SYSTEMTIME(); 
 			GetSystemTime(ref st);
-			DateTime dt = new DateTime(st.year, st.month, st.day, st.hour,
+			return new DateTime(st.year, st.month, st.day, st.hour,
 				st.minute, st.second, st.milliseconds);
-			return dt;
 		}
 
 		public static DateTime ToLocalTime(DateTime utc)
@@ -46,8 +44,7 @@ namespace ObveTro
 			// The offset is the current one, so a time on the other side of a daylight-saving
 			// change is shifted by today's offset.
 			TimeSpan diff = local - gmt;
-			DateTime eastern = utc+diff;
-			return eastern;
+			return utc+diff;
 		}
 		/// <summary>
 		/// Returns the next time of day matching the hour and minute, with seconds zeroed. At
@@ -56,10 +53,10 @@ namespace ObveTro
 		public static DateTime Future(DateTime time)
 		{
 			DateTime now = Clock.Now;
-			DateTime future = now.AddHours((double)(time.Hour-now.Hour));
-			future=future.AddMinutes((double)(time.Minute-now.Minute));
-			future=future.AddSeconds((double)(-now.Second));
-			future=future.AddMilliseconds((double)(-now.Millisecond));
+			DateTime future = now.AddHours(time.Hour-now.Hour);
+			future=future.AddMinutes(time.Minute-now.Minute);
+			future=future.AddSeconds(-now.Second);
+			future=future.AddMilliseconds(-now.Millisecond);
 			if(now > future)
 				future=future.AddDays(1);
 			return future;

@@ -105,11 +105,11 @@ namespace ObveTro {
 
          // And use that to recalibrate the calendar.
          picker.CalendarDimensions = new Size(cols, rows);
-         Size daSize = picker.GetPreferredSize(panel.Size);
+         Size calendarSize = picker.GetPreferredSize(panel.Size);
          // Centre the calendar; if it is larger than the panel the offset is negative, e.g. a
          // panel 200 wide and a calendar 240 wide gives x = -20.
-         picker.Bounds = new Rectangle(new Point((panel.Width - daSize.Width)/2,
-            (panel.Height - daSize.Height)/2), daSize);
+         picker.Bounds = new Rectangle(new Point((panel.Width - calendarSize.Width)/2,
+            (panel.Height - calendarSize.Height)/2), calendarSize);
       }
    }
 }

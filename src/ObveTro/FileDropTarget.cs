@@ -103,7 +103,7 @@ namespace ObveTro {
 			NativeMethods.FILEDESCRIPTOR[] files = GetFileDescriptorArray(dataObject);
 
 			if (files != null && files.Length > 0) {
-				res = CopyFileContents((NativeMethods.IOleDataObject)pDataObj, files);
+				res = CopyFileContents(dataObject, files);
 
 				if (NativeMethods.Succeeded(res)) {
 					owner.DragDrop();
@@ -239,7 +239,7 @@ namespace ObveTro {
 					// skip directories
 					if ((files[i].dwFileAttributes & NativeMethods.FILE_ATTRIBUTE_DIRECTORY) != NativeMethods.FILE_ATTRIBUTE_DIRECTORY) {
 						// get the file contents
-						res = SaveToFile(dataObject, (DataFormats.Format)NativeMethods.ShellClipboardFormats.CFSTR_FILECONTENTS, i, filename);
+						res = SaveToFile(dataObject, NativeMethods.ShellClipboardFormats.CFSTR_FILECONTENTS, i, filename);
 						// The first file that cannot be fetched stops the loop, and its error is
 						// returned.
 						if (NativeMethods.Failed(res)) {

@@ -73,7 +73,7 @@ namespace ObveTro
 			return i;
 		}
 
-		// Save/Load here for use by ItemSet
+		// Save/Load here for use by ItemArray
 		public void Serialize(BinaryWriter bin)
 		{
 			bin.Write(Version);
@@ -106,12 +106,12 @@ namespace ObveTro
 			ShowCheck = bin.ReadBoolean();
 			Open = bin.ReadBoolean();
 			Check = bin.ReadBoolean();
-			TextColor = System.Drawing.Color.FromArgb(bin.ReadInt32());
-			BackColor = System.Drawing.Color.FromArgb(bin.ReadInt32());
-			BulletColor = System.Drawing.Color.FromArgb(bin.ReadInt32());
+			TextColor = Color.FromArgb(bin.ReadInt32());
+			BackColor = Color.FromArgb(bin.ReadInt32());
+			BulletColor = Color.FromArgb(bin.ReadInt32());
 			// Repair any color issues
 			if (TextColor.A < 255)
-				TextColor = System.Drawing.Color.FromArgb(255, TextColor);
+				TextColor = Color.FromArgb(255, TextColor);
 			if (BackColor.A < 255)
 				BackColor = Color.FromArgb(255, BackColor);
 			if (BulletColor.A < 255)

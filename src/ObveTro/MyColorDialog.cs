@@ -116,8 +116,7 @@ namespace ObveTro
             // The dialog takes a third of the screen's working area in width and a quarter in
             // height, offset by the same fractions.
             Rectangle workingArea = Screen.GetWorkingArea(this);
-            Rectangle bounds = new Rectangle(workingArea.X + workingArea.Width / 3, workingArea.Y + workingArea.Height / 4, workingArea.Width / 3, workingArea.Height / 4);
-            Bounds = bounds;
+            Bounds = new Rectangle(workingArea.X + workingArea.Width / 3, workingArea.Y + workingArea.Height / 4, workingArea.Width / 3, workingArea.Height / 4);
         }
 
         protected override void DoLayout()
@@ -145,7 +144,7 @@ namespace ObveTro
 
         private void MyColorDialog_KeyDown(object sender, KeyEventArgs e)
         {
-            bool control = (e.Control == true);
+            bool control = e.Control;
 
             switch (e.KeyData) {
                 case Keys.Up:

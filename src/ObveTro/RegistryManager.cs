@@ -20,10 +20,10 @@ namespace ObveTro
 			string fullpath = path + section;
 			// GetValue returns null when the key is missing and def when only the value is
 			// missing, so both cases end up as def.
-			object sv = Registry.GetValue(fullpath, name, def);
-			if (sv == null)
+			object value = Registry.GetValue(fullpath, name, def);
+			if (value == null)
 				return def;
-			return (string)sv;
+			return (string)value;
 		}
 		public static Int32 ReadInt(string section, string name, Int32 def)
 		{
@@ -42,9 +42,7 @@ namespace ObveTro
 			Object val = Registry.GetValue(fullpath, name, def.ToArgb());
 			if (val == null)
 				return def;
-			Int32 intval = (Int32)val;
-			Color color = Color.FromArgb(intval);
-			return color;
+			return Color.FromArgb((Int32)val);
 		}
 		public static CategorySet ReadCategories(string section, CategorySet def)
 		{
@@ -52,17 +50,17 @@ namespace ObveTro
 			Int32 iCount = ReadInt(section, "Count", -1);
 			if (iCount < 0 && def != null)
 				return def;
-			CategorySet catCats = new CategorySet();
+			CategorySet cats = new CategorySet();
 			if (iCount >= 0)
 			{
-				catCats.Capacity = iCount;
+				cats.Capacity = iCount;
 				for (int index = 0; index < iCount; index++)
 				{
 					//"cat[123]"
-					catCats.Add(ReadString(section  , string.Format("cat[{0:D}]", index + 1), null));
+					cats.Add(ReadString(section  , string.Format("cat[{0:D}]", index + 1), null));
 				}
 			}
-			return catCats;
+			return cats;
 		}
 		public static void WriteString(string section, string name, string value)
 		{
@@ -94,8 +92,7 @@ namespace ObveTro
 			string fullpath = path + section;
 			// Stored as a signed ARGB DWORD, so opaque colours such as 0xFFFF0000 are saved as
 			// negative numbers.
-			int value32Bit = value.ToArgb(); 
-			Registry.SetValue(fullpath, name, value32Bit);
+			Registry.SetValue(fullpath, name, value.ToArgb());
 		}
 		public static float ReadFloat(string section, string name, float def)
 		{
@@ -115,8 +112,7 @@ namespace ObveTro
 			Object val = Registry.GetValue(fullpath, name, def ? 1 : 0);
 			if (val == null)
 				return def;
-			Int32 intval = (Int32)val;
-			return intval != 0;
+			return (Int32)val != 0;
 		}
 		public static void WriteBool(string section, string name, bool value)
 		{
@@ -132,7 +128,7 @@ namespace ObveTro
 		{
 			// Each font gets its own subkey, e.g. "Preferences\\EditorFont". Strikeout and
 			// Underline are also part of Style, which is the only one read back.
-			string fullpath = string.Format(section +"\\"+ name);
+			string fullpath = section + "\\" + name;
 			WriteString(fullpath, "Family", value.FontFamily.Name);
 			WriteBool(fullpath, "Strikeout", value.Strikeout);
 			WriteBool(fullpath, "Underline", value.Underline);
@@ -141,7 +137,9 @@ namespace ObveTro
 		}
 		public static Font ReadFont(string section, string name, Font def)
 		{
-			string fullpath = string.Format(section + "\\" + name);			Font font = def;			string fontname = ReadString(fullpath, "Family", null);
+			string fullpath = section + "\\" + name;
+			Font font = def;
+			string fontname = ReadString(fullpath, "Family", null);
 			if (string.IsNullOrEmpty(fontname))
 				return def;
 			// A missing size falls back to 10 pt.

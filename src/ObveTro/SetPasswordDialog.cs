@@ -143,8 +143,7 @@ namespace ObveTro
 		/// </summary>
 		public override bool ValidateResult()
 		{
-			bool retval = true;
-			retval = (textBox1.Text == textBox2.Text);
+			bool retval = textBox1.Text == textBox2.Text;
 			if (!retval)
 				MessageBox.Show("Password doesn't match confirmation: please try again");
 			return retval;

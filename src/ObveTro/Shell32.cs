@@ -57,9 +57,9 @@ namespace ObveTro
 
             // Icon.FromHandle does not take ownership of the handle, so a clone is kept and the
             // shell's handle is destroyed to avoid leaking it.
-            Icon f =  (Icon)Icon.FromHandle(info.hIcon).Clone();
+            Icon icon = (Icon)Icon.FromHandle(info.hIcon).Clone();
             DestroyIcon(info.hIcon);
-            return f;
+            return icon;
         }
 
         public static Icon GetLargeIcon(string fileName)
@@ -68,9 +68,9 @@ namespace ObveTro
             SHGetFileInfo(fileName, 0, ref info, (uint)Marshal.SizeOf(info), SHGFI_ICON | SHGFI_LARGEICON | SHGFI_USEFILEATTRIBUTES);
 
             // Same ownership rule as the small icon: clone first, then destroy the shell's handle.
-            Icon f = (Icon)Icon.FromHandle(info.hIcon).Clone();
+            Icon icon = (Icon)Icon.FromHandle(info.hIcon).Clone();
             DestroyIcon(info.hIcon);
-            return f;
+            return icon;
         }
 
     }
