@@ -656,9 +656,9 @@ namespace ObveTro
 
 			byte[] bytes = bin.ReadBytes(size);
 			Encoding ansi = Encoding.ASCII;
-			Char[] dst1 = new Char[ansi.GetCharCount(bytes, 0, bytes.Length)];	// convert byte array to Unicode array
-			ansi.GetChars(bytes, 0, bytes.Length, dst1, 0);
-			str = new string(dst1);
+			Char[] chars = new Char[ansi.GetCharCount(bytes, 0, bytes.Length)];	// convert byte array to Unicode array
+			ansi.GetChars(bytes, 0, bytes.Length, chars, 0);
+			str = new string(chars);
 
 			return str;
 		}
@@ -1309,11 +1309,11 @@ namespace ObveTro
 				{
 					
 					output.Write(tag);		// just copy through to output
-					int samlen = (int)(input.BaseStream.Length - input.BaseStream.Position);
-					if (samlen > 0)
+					int remaining = (int)(input.BaseStream.Length - input.BaseStream.Position);
+					if (remaining > 0)
 					{
-						byte[] buf1 = input.ReadBytes(samlen);
-						output.Write(buf1);
+						byte[] rest = input.ReadBytes(remaining);
+						output.Write(rest);
 					}
 
 					return true;
